@@ -1021,7 +1021,7 @@ namespace KeyReverse
 
             var licLabel = Note(pg, License.StatusText(), ref y, 44);
             licLabel.ForeColor = License.FullFeatures ? SystemColors.WindowText : Color.Firebrick;
-            Btn(pg, License.State == LicenseState.NotActivated ? "Лицензия…" : "Ввести ключ…", 14, y, 160, (s, e) =>
+            Btn(pg, License.State == LicenseState.Licensed ? "Лицензия…" : "Ввести ключ…", 14, y, 160, (s, e) =>
             {
                 if (LicenseForm.ShowDialog(this))
                 {
