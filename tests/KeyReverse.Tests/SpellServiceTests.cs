@@ -1,0 +1,45 @@
+using KeyReverse;
+using Xunit;
+
+public class SpellServiceTests
+{
+    public SpellServiceTests()
+    {
+        // словари грузятся при первом обращении; IsAvailable ждёт дольше, чем IsValid
+        Assert.True(SpellService.IsAvailable(Lang.Ru));
+        Assert.True(SpellService.IsAvailable(Lang.En));
+    }
+
+    [Fact]
+    public void ValidAndMisspeltWords()
+    {
+        Assert.True(SpellService.IsValid("привет", Lang.Ru));
+        Assert.False(SpellService.IsValid("првиет", Lang.Ru));
+        Assert.True(SpellService.IsValid("receive", Lang.En));
+        Assert.False(SpellService.IsValid("recieve", Lang.En));
+    }
+
+    [Fact]
+    public void SuggestionsHoldTheRightWord()
+    {
+        Assert.Contains("привет", SpellService.Suggest("првиет", Lang.Ru));
+        Assert.Contains("receive", SpellService.Suggest("recieve", Lang.En));
+        Assert.Equal(new[] { "привет" }, SpellService.Suggest("привет", Lang.Ru));
+    }
+
+    [Fact]
+    public void BoldModeFixesPlainTypo()
+    {
+        Assert.Equal("привет", SpellService.AutoCorrect("првиет", Lang.Ru, true));
+        Assert.Null(SpellService.AutoCorrect("привет", Lang.Ru, true));
+    }
+
+    [Fact]
+    public void CapitalsAndProperNames()
+    {
+        Assert.True(SpellService.IsValid("МОСКВА", Lang.Ru));
+        Assert.True(SpellService.IsValidExact("Москва", Lang.Ru));
+        Assert.False(SpellService.IsValidExact("москва", Lang.Ru));
+        Assert.Equal("Москва", SpellService.CaseVariant("москва", Lang.Ru));
+    }
+}
