@@ -1,6 +1,8 @@
 using KeyReverse;
 using Xunit;
 
+// один поток проверки на всех: тесты словарей идут по очереди, иначе 150 мс IsValid не хватает
+[Collection("spell")]
 public class SpellServiceTests
 {
     public SpellServiceTests()
