@@ -258,9 +258,9 @@ namespace KeyReverse
         // «предыдущие слова | набранное → ожидаемое»; раскладка набора — по письму набранного. null — совпало.
         private static string Case(string line, AppSettings s)
         {
-            int bar = line.IndexOf('|'), arrow = line.IndexOf('→');
+            int arrow = line.IndexOf('→'), bar = arrow < 0 ? -1 : line.LastIndexOf('|', arrow);
             if (arrow < 0) return "нет «→»";
-            var prev = bar >= 0 && bar < arrow ? line.Substring(0, bar).Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries) : new string[0];
+            var prev = line.Substring(0, bar + 1).Split(new[] { ' ', '|' }, StringSplitOptions.RemoveEmptyEntries);
             string typed = line.Substring(bar + 1, arrow - bar - 1).Trim(), want = line.Substring(arrow + 1).Trim();
             string got = Decide(typed, LayoutConverter.ScriptOf(typed), s,
                 prev.Length > 0 ? prev[prev.Length - 1] : null, prev.Length > 1 ? prev[prev.Length - 2] : null);
