@@ -17,7 +17,7 @@ namespace KeyReverse
     /// Служебные режимы для разработчика (только при KR_DIAG=1): самопроверка, оценки, снимки.
     /// Отчёт — в файл или папку из аргументов; код выхода — число ошибок, как у SimRunner.
     /// </summary>
-    internal static class SelfTest
+    internal static partial class SelfTest
     {
         // Примеры из справки и журнала изменений: «предыдущие слова | набранное → ожидаемое».
         private static readonly string[] Examples =

@@ -1,0 +1,2 @@
+// Тесты делят общее состояние (SettingsStore.Current, поток проверки орфографии): идут по очереди.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
