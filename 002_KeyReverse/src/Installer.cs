@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
+using System.Reflection;
 using System.IO;
 using System.Threading;
 using System.Windows.Forms;
@@ -12,7 +14,7 @@ namespace KeyReverse
     /// Установка, обновление и удаление. Папка по умолчанию — своя у пользователя (LocalAppData\Programs\KeyReverse),
     /// запись только в HKCU: прав администратора не нужно, поэтому без UAC, без запрета записи в папку и без
     /// SHA256.txt (их обещает журнал изменений от 10 октября; здесь — самый простой рабочий вариант).
-    /// Программа — один exe (словари и данные встроены), копируются он и его .config, если есть.
+    /// Копируются exe (словари и данные встроены), его .config и библиотеки, на которые он ссылается.
     /// Папка установки записана в HKCU\Software\KeyReverse\InstallDir; там же License держит TrialStart/LastSeen,
     /// поэтому удаление стирает только своё значение, а не раздел.
     /// </summary>
@@ -90,6 +92,7 @@ namespace KeyReverse
                     {
                         File.Copy(src, dst, true);
                         if (File.Exists(src + ".config")) File.Copy(src + ".config", dst + ".config", true);
+                        foreach (string f in Libraries(src)) File.Copy(f, Path.Combine(dir, Path.GetFileName(f)), true);
                         return null;
                     }
                     catch (IOException) when (i < 20)
@@ -102,6 +105,25 @@ namespace KeyReverse
             {
                 return "Не удалось скопировать программу в " + dir + ": " + e.Message;
             }
+        }
+
+        // Библиотеки, без которых программа не работает (проверка орфографии и её зависимости), — те, на которые
+        // она ссылается и которые лежат рядом с ней; вне Windows ещё и заменители Windows (stubs/).
+        private static IEnumerable<string> Libraries(string exe)
+        {
+            string dir = Path.GetDirectoryName(exe);
+            var found = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            var todo = new Stack<string>(new[] { exe });
+            while (todo.Count > 0)
+                foreach (var n in Assembly.ReflectionOnlyLoadFrom(todo.Pop()).GetReferencedAssemblies())
+                {
+                    string f = Path.Combine(dir, n.Name + ".dll");
+                    if (File.Exists(f) && found.Add(f)) todo.Push(f);
+                }
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+                foreach (string f in new[] { "libuser32.dll.so", "WinHost.exe" })
+                    if (File.Exists(Path.Combine(dir, f))) found.Add(Path.Combine(dir, f));
+            return found;
         }
 
         public static bool UpdateInstalled(out string exe, out string error)

@@ -4,8 +4,6 @@ using KeyReverse;
 using Microsoft.Win32;
 using Xunit;
 
-// тесты делят portable.flag и записи в реестре: по очереди
-
 public class InstallerTests : IDisposable
 {
     private const string RegKey = @"Software\KeyReverse";
@@ -37,6 +35,7 @@ public class InstallerTests : IDisposable
         Assert.True(Installer.Install(_dir, true, false, out var err), err);
         string exe = Path.Combine(_dir, "KeyReverse.exe");
         Assert.True(File.Exists(exe));
+        Assert.True(File.Exists(Path.Combine(_dir, "WeCantSpell.Hunspell.dll")));   // проверка орфографии едет с программой
         Assert.Equal(_dir, Reg(RegKey, "InstallDir"));
         Assert.Equal("\"" + exe + "\" /uninstall", Reg(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\KeyReverse", "UninstallString"));
         Assert.True(Autostart.IsEnabled());
