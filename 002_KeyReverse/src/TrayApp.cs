@@ -47,11 +47,6 @@ namespace KeyReverse
             PersonalWords.Use(s);
             PasswordGuard.Start();
 
-            // Скрытое окно: движок и сигналы приходят в поток интерфейса через него; не показывается никогда.
-            _host = new Form { ShowInTaskbar = false, WindowState = FormWindowState.Minimized, Opacity = 0 };
-            var _ = _host.Handle;
-            _engine = new InputEngine(_host, this);
-
             Clips = new ClipHistory();
             _clipSeq = GetClipboardSequenceNumber();
 
@@ -83,6 +78,13 @@ namespace KeyReverse
             Tray.DoubleClick += (_, _) => ShowSettings();
             RefreshIcon();
             Tray.Visible = true;
+
+            // Скрытое окно (не показывается никогда): через него движок и сигналы попадают в поток интерфейса.
+            // Движок создаётся последним: Clips и значок ему уже есть.
+            _host = new Form { ShowInTaskbar = false, WindowState = FormWindowState.Minimized, Opacity = 0 };
+            var _ = _host.Handle;
+            _engine = new InputEngine(_host, this);
+
             _timer.Tick += (_, _) => Tick();
             _timer.Start();
 
