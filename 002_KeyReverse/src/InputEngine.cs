@@ -303,7 +303,7 @@ namespace KeyReverse
         private sealed class Plan
         {
             public string Token, Cur, PrevFix, Sep;
-            public int From, TokenStart, PrevStart;
+            public int TokenStart, PrevStart;
             public ProcessResult R;
             public Lang Lang;
         }

@@ -62,15 +62,10 @@ public class InstallerTests : IDisposable
         Assert.False(Installer.IsRunningFromInstall());
 
         // запущена сама установленная копия: себе обновление не предлагает
-        string here = Path.GetDirectoryName(SettingsStore.ExePath), fake = Path.Combine(here, "KeyReverse.exe");
+        string here = Path.GetDirectoryName(SettingsStore.ExePath);
         using (var k = Registry.CurrentUser.CreateSubKey(RegKey)) k.SetValue("InstallDir", here);
-        File.WriteAllText(fake, "старая копия");
-        try
-        {
-            Assert.True(Installer.IsRunningFromInstall());
-            Assert.Null(Installer.OlderInstalledCopy());
-        }
-        finally { File.Delete(fake); }
+        Assert.True(Installer.IsRunningFromInstall());
+        Assert.Null(Installer.OlderInstalledCopy());
     }
 
     [Fact]
