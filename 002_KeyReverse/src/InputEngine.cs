@@ -38,6 +38,11 @@ namespace KeyReverse
         private Hint _hint, _hintPast;
         private HintBubble _bubble;
 
+        // Меню действий после двойного Backspace; первый Backspace сразу после пробела — когда.
+        private ActionMenu _menu;
+        private bool _bsArmed;
+        private DateTime _bsAt;
+
         // Очередь: клавиши, нажатые во время правки, отдаются после неё.
         private bool _busy;
         private sealed class Queued { public int Vk; public bool Down; public DateTime At; }
@@ -90,6 +95,7 @@ namespace KeyReverse
             _timer.Stop();
             _timer.Dispose();
             CloseHint(false);
+            CloseMenu();
             try { if (_kbHook != IntPtr.Zero) Native.UnhookWindowsHookEx(_kbHook); if (_mouseHook != IntPtr.Zero) Native.UnhookWindowsHookEx(_mouseHook); }
             catch { }
             _queue.Clear();
@@ -134,7 +140,7 @@ namespace KeyReverse
                 var p = (Native.MSLLHOOKSTRUCT)Marshal.PtrToStructure(lParam, typeof(Native.MSLLHOOKSTRUCT));
                 var pt = new Point(p.pt.X, p.pt.Y);
                 // щелчок по своей подсказке её и выбирает — состояние не сбрасывается
-                try { _host.BeginInvoke((Action)(() => { if (_bubble == null || !_bubble.Bounds.Contains(pt)) Clicked(); })); } catch { }
+                try { _host.BeginInvoke((Action)(() => { if ((_bubble == null || !_bubble.Bounds.Contains(pt)) && (_menu == null || !_menu.Bounds.Contains(pt))) Clicked(); })); } catch { }
             }
             return Native.CallNextHookEx(_mouseHook, nCode, wParam, lParam);
         }
@@ -158,16 +164,25 @@ namespace KeyReverse
             if (Diag.Verbose) Diag.V("клавиша 0x" + vk.ToString("X2"));
             if (Modifier(vk, true, at)) return true;
             _shiftSolo = false; _shiftTap = DateTime.MinValue;
+            bool armed = _bsArmed;
+            _bsArmed = false;
 
             var s = SettingsStore.Current;
             var fg = Win.GetForeground();
             if (fg.Hwnd != _hwnd) { _hwnd = fg.Hwnd; Reset(); PasswordGuard.Touch(fg, true); }
             else PasswordGuard.Touch(fg);
+            // «молчать» включается и выключается и там, где программа молчит
+            if (Matches(s.HkSilence, vk) && s.Enabled && !License.IsBlocked)
+            { _swallowUp.Add(vk); PasswordGuard.ToggleSilence(); _app?.RefreshIcon(); Reset(); return false; }
             if (!s.Enabled || License.IsBlocked || fg.IsOwn || s.SkipFullscreen && Win.IsFullscreen(fg)
                 || PasswordGuard.Check(fg) || Win.IsPasswordFocus(fg))
             { Reset(); return true; }
 
             if (_hint != null && HintKey(vk)) { _swallowUp.Add(vk); return false; }
+            if (_menu != null && MenuKey(vk)) { _swallowUp.Add(vk); return false; }
+            // окно списка открыто, но фокус у другого окна: его клавиши — ему
+            if (!Sim.On && !_ctrl && !_alt && PopupList.OpenWithoutFocus && (vk == 0x1B || vk == 0x0D || vk == 0x26 || vk == 0x28 || vk >= 0x31 && vk <= 0x39))
+            { PopupList.ExternalKey(vk); _swallowUp.Add(vk); return false; }
             if (Sim.On && vk == 0x1B && Sim.PopupItems != null)
             {
                 var cancel = Sim.PopupCancel;
@@ -177,12 +192,20 @@ namespace KeyReverse
                 return false;
             }
             if (Matches(s.HkConvertWord, vk)) { _swallowUp.Add(vk); ConvertWord(fg, s); return false; }
+            if (Hotkey(vk, fg, s)) { _swallowUp.Add(vk); return false; }
             if (_ctrl || _alt || _win) { Reset(); return true; }
 
             switch (vk)
             {
                 case 0x20: case 0x0D: return Boundary(vk, fg, s);
-                case 0x08: Backspace(); return true;
+                case 0x08:
+                    // второй быстрый Backspace после пробела — выделить слово
+                    if (armed && s.DoubleBackspaceSelects && (at - _bsAt).TotalMilliseconds < 350 && License.State != LicenseState.Limited)
+                    { _swallowUp.Add(vk); SelectLastWord(fg, s); return false; }
+                    _bsArmed = _tail.Length > 0 && _tail[_tail.Length - 1] == ' ';
+                    _bsAt = at;
+                    Backspace();
+                    return true;
                 case 0x14: case 0x1B: return true;
                 case 0x09: Reset(); return true;            // Tab слово не исправляет
             }
@@ -255,6 +278,7 @@ namespace KeyReverse
         private void Clicked()
         {
             Reset();
+            CloseMenu();
             if (Sim.On && Sim.PopupItems != null) { var c = Sim.PopupCancel; Sim.PopupItems = null; Sim.PopupPick = null; Sim.PopupCancel = null; c?.Invoke(); }
         }
 
@@ -640,6 +664,299 @@ namespace KeyReverse
             string t = WordProcessor.TrimNonLetters(h.Typed), c = WordProcessor.TrimNonLetters(v);
             LearnGate.Propose("подсказка", () => WordLearner.Fix(t, c), null);
             if (vl != Lang.None && vl != h.Lang) SwitchTo(vl, fg);
+        }
+
+        // ---------- клавиши действий, двойной Backspace и меню ----------
+
+        // Сработала клавиша действия (true — поглощена). Без ключа — только раскладка, «молчать» и автопереключение.
+        private bool Hotkey(int vk, ForegroundInfo fg, AppSettings s)
+        {
+            if (Matches(s.HkSwitchLayout, vk) || vk == 0x14 && s.CapsLockSwitchesLayout && !_shift && !_ctrl && !_alt && !_win)
+            { Win.SwitchToNextLayout(fg); Reset(); return true; }
+            if (Matches(s.HkToggleAuto, vk)) { s.AutoSwitch = !s.AutoSwitch; SettingsStore.Save(); _app?.RefreshIcon(); return true; }
+            if (Matches(s.HkConvertSelection, vk)) { Run(() => ConvertSelection(fg)); return true; }
+            if (License.State == LicenseState.Limited) return false;
+            if (Matches(s.HkCase, vk)) { Run(() => CaseList(fg)); return true; }
+            if (Matches(s.HkTranslit, vk)) { Run(TranslitTarget); return true; }
+            if (Matches(s.HkSpell, vk)) { Run(() => SpellTarget(fg)); return true; }
+            if (Matches(s.HkClipboard, vk)) { Run(() => ShowClips(fg)); return true; }
+            if (Matches(s.HkPastePlain, vk)) { Run(() => { string t = ClipText(); if (!string.IsNullOrEmpty(t)) Paste(t); }); return true; }
+            return false;
+        }
+
+        // Действие — когда отпущены модификаторы, иначе они сложатся с вводом программы.
+        private async void Run(Action action)
+        {
+            try { await Win.WaitModifiersReleased(); }
+            catch (Exception ex) { ErrorLog.Write(ex); }
+            Post(action);
+        }
+
+        private static Point CaretPoint() { return Win.TryCaretPoint() ?? Win.CaretScreenPoint(); }
+
+        // Что меняет действие: выделение (Start < 0 — выделил пользователь) или слово в _tail, за ним After пробелов.
+        private sealed class Target { public string Text; public int Start = -1, End, After; public bool Selected; }
+
+        // Выделение или последнее слово перед кареткой (number — вместе со словами числа перед ним).
+        private void WithTarget(bool number, Action<Target> then)
+        {
+            if (Win.UiaHasSelection(50))
+            {
+                CopySelection(t => { if (!string.IsNullOrEmpty(t)) then(new Target { Text = t, Selected = true }); });
+                return;
+            }
+            if (_fresh && _tail.Length == 0)
+            {
+                string before = Win.UiaTextBeforeCaret(200);
+                if (before != null) { _tail.Append(before); _fresh = false; }
+            }
+            string tail = _tail.ToString();
+            int end = tail.Length;
+            while (end > 0 && char.IsWhiteSpace(tail[end - 1])) end--;
+            int start = end;
+            while (start > 0 && !char.IsWhiteSpace(tail[start - 1])) start--;
+            if (start == end) return;
+            if (number) start = NumberWords.Start(tail, start);
+            then(new Target { Text = tail.Substring(start, end - start), Start = start, End = end, After = tail.Length - end });
+        }
+
+        // Вписать text вместо цели: поверх выделения — набором (каретка возвращается за пробелы), слово — правкой.
+        private void Put(Target t, string text)
+        {
+            _last = null;
+            if (!t.Selected)
+            {
+                if (_tail.Length == t.End + t.After && _tail.ToString(t.Start, t.End - t.Start) == t.Text) Edit(t.Start, text + _tail.ToString(t.End, t.After));
+                return;
+            }
+            var b = new List<Native.INPUT>();
+            Injector.Text(b, text);
+            for (int i = 0; i < t.After; i++) Injector.Tap(b, 0x27);
+            Injector.Send(b);
+            if (t.Start >= 0 && _tail.Length == t.End + t.After) { _tail.Remove(t.Start, t.End - t.Start); _tail.Insert(t.Start, text); }
+            else { _tail.Clear(); _fresh = true; }
+        }
+
+        // Снять выделение вправо и вернуть каретку за after пробелов.
+        private static void Collapse(int after)
+        {
+            var b = new List<Native.INPUT>();
+            for (int i = 0; i <= after; i++) Injector.Tap(b, 0x27);
+            Injector.Send(b);
+        }
+
+        // Текст выделения пробой через буфер: метка, Ctrl+C, чтение (когда окно ответит, до 0,5 с), буфер возвращается.
+        private void CopySelection(Action<string> then)
+        {
+            const string mark = "\u2063KeyReverse\u2063";
+            string saved = ClipText();
+            SetClip(mark);
+            var b = new List<Native.INPUT>();
+            Injector.Key(b, 0xA2, false); Injector.Tap(b, 0x43); Injector.Key(b, 0xA2, true);
+            Injector.Send(b);
+            var t0 = DateTime.UtcNow;
+            var t = new Timer { Interval = 20 };
+            t.Tick += delegate
+            {
+                string got = ClipText();
+                if (got == mark && (DateTime.UtcNow - t0).TotalMilliseconds < 500) return;
+                t.Stop(); t.Dispose();
+                SetClip(saved);
+                if (!_disposed) then(got == mark ? null : got);
+            };
+            t.Start();
+        }
+
+        private static string ClipText()
+        {
+            if (Sim.On) return Sim.Clipboard;
+            try { return Clipboard.ContainsText() ? Clipboard.GetText() : ""; } catch { return ""; }
+        }
+
+        private static void SetClip(string text)
+        {
+            if (Sim.On) { Sim.Clipboard = text; return; }
+            try { if (string.IsNullOrEmpty(text)) Clipboard.Clear(); else Clipboard.SetText(text); }
+            catch (Exception ex) { ErrorLog.Write(ex); }
+        }
+
+        // Вставить текст через буфер: в буфер простым текстом, затем Ctrl+V.
+        private void Paste(string text)
+        {
+            SetClip(text);
+            var b = new List<Native.INPUT>();
+            Injector.Key(b, 0xA2, false); Injector.Tap(b, 0x56); Injector.Key(b, 0xA2, true);
+            Injector.Send(b);
+            Reset();
+        }
+
+        // Shift+Pause: выделение — в другую раскладку, раскладка — туда же.
+        private void ConvertSelection(ForegroundInfo fg)
+        {
+            if (!Win.UiaHasSelection(50)) return;
+            WithTarget(false, t =>
+            {
+                Lang from = LayoutConverter.ScriptOf(t.Text);
+                if (from == Lang.None) from = Win.LangOf(Win.CurrentLayout(fg));
+                if (from == Lang.None) return;
+                Put(t, LayoutConverter.Convert(t.Text, from));
+                SwitchTo(LayoutConverter.Other(from), fg);
+            });
+        }
+
+        // Ctrl+Break: цель выделяется, список вариантов; выбор впечатывается, Esc снимает выделение.
+        private void CaseList(ForegroundInfo fg)
+        {
+            WithTarget(true, t =>
+            {
+                var items = NumberWords.Variants(t.Text, Win.LangOf(Win.CurrentLayout(fg)));
+                if (!t.Selected)
+                {
+                    var b = new List<Native.INPUT>();
+                    for (int i = 0; i < t.After; i++) Injector.Tap(b, 0x25);
+                    Injector.Key(b, 0xA0, false);
+                    for (int i = 0; i < t.Text.Length; i++) Injector.Tap(b, 0x25);
+                    Injector.Key(b, 0xA0, true);
+                    Injector.Send(b);
+                    t.Selected = true;
+                }
+                PopupList.ShowAt(CaretPoint(), "Регистр и число", items, i => Put(t, items[i]), fg.Hwnd, () => Collapse(t.After));
+            });
+        }
+
+        private void TranslitTarget()
+        {
+            WithTarget(false, t => { string r = Translit.Convert(t.Text); if (r != t.Text) Put(t, r); });
+        }
+
+        // Орфография: одно верное исправление — сразу, несколько вариантов — список, нет — ничего.
+        private void SpellTarget(ForegroundInfo fg)
+        {
+            WithTarget(false, t => Task.Run(() => SpellFixes(t.Text)).ContinueWith(r => Post(() =>
+            {
+                var v = r.Result;
+                if (v.Count == 1) Put(t, v[0]);
+                else if (v.Count > 1) PopupList.ShowAt(CaretPoint(), "Орфография", v, i => Put(t, v[i]), fg.Hwnd);
+            })));
+        }
+
+        // Одно слово: верное исправление или подсказки словаря; несколько слов — верные исправления каждого.
+        private static List<string> SpellFixes(string text)
+        {
+            var none = new List<string>();
+            var rx = new System.Text.RegularExpressions.Regex(@"\p{L}+");
+            var words = rx.Matches(text);
+            if (words.Count == 1)
+            {
+                var m = words[0];
+                Lang l = LayoutConverter.ScriptOf(m.Value);
+                if (l == Lang.None || SpellService.IsValid(m.Value, l) != false) return none;
+                string sure = SpellService.AutoCorrect(m.Value, l, false);
+                var v = sure != null ? new List<string> { sure } : SpellService.Suggest(m.Value, l);
+                return v.Where(x => x != m.Value).Distinct().Select(x => text.Substring(0, m.Index) + x + text.Substring(m.Index + m.Length)).ToList();
+            }
+            string all = rx.Replace(text, m =>
+            {
+                Lang l = LayoutConverter.ScriptOf(m.Value);
+                return l != Lang.None && SpellService.IsValid(m.Value, l) == false ? SpellService.AutoCorrect(m.Value, l, false) ?? m.Value : m.Value;
+            });
+            return all == text ? none : new List<string> { all };
+        }
+
+        // Ctrl+Alt+V: окно буфера у каретки; без значка (симуляция) — только закреплённое, как у значка.
+        private void ShowClips(ForegroundInfo fg)
+        {
+            if (_app != null) { _app.ShowClipboard(CaretPoint(), fg.Hwnd); return; }
+            var rows = TrayApp.ClipRows(PinnedStore.Items, new List<ClipItem>());
+            PopupList.ShowClipboard(CaretPoint(), TrayApp.ClipTitle, rows, row => Paste(row.Full), fg.Hwnd, null, null, null);
+        }
+
+        // Двойной Backspace: выделить последнее слово; с SelectionMenu — меню действий.
+        private void SelectLastWord(ForegroundInfo fg, AppSettings s)
+        {
+            int start = TokenStart(), n = _tail.Length - start;
+            if (n == 0) return;
+            var b = new List<Native.INPUT>();
+            Injector.Key(b, 0xA0, false);
+            for (int i = 0; i < n; i++) Injector.Tap(b, 0x25);
+            Injector.Key(b, 0xA0, true);
+            Injector.Send(b);
+            Reset();
+            if (!s.SelectionMenu) return;
+            var items = MenuCatalog.Shown(s).Select(id => new ActionMenu.Item
+                { Title = MenuCatalog.TitleOf(id), Group = MenuCatalog.GroupOf(id), Keys = KeyOf(id, s), Run = MenuAction(id, fg) }).ToList();
+            if (items.Count == 0) return;
+            var m = new ActionMenu(items);
+            m.Chosen += it => { CloseMenu(); it.Run(); };
+            m.CloseClicked += () => { CloseMenu(); Collapse(0); };
+            _menu = m;
+            var r = Win.UiaSelectionRect(100);
+            m.ShowNear(r.HasValue ? new Point(r.Value.Left, r.Value.Bottom) : CaretPoint());
+            if (Sim.On)
+            {
+                Sim.PopupItems = items.Select(x => x.Title).ToList();
+                Sim.PopupPick = i => { CloseMenu(); items[i].Run(); };
+                Sim.PopupCancel = () => { CloseMenu(); Collapse(0); };
+            }
+        }
+
+        // Клавиша пункта — как в настройках (SettingsForm.MenuKeyIndex).
+        private static string KeyOf(string id, AppSettings s)
+        {
+            Hotkey h = id == "layout" ? s.HkConvertWord : id == "cycle" ? s.HkCase : id == "translit" ? s.HkTranslit : id == "spell" ? s.HkSpell : null;
+            return h == null || h.Vk == 0 ? "" : h.ToString();
+        }
+
+        private Action MenuAction(string id, ForegroundInfo fg)
+        {
+            switch (id)
+            {
+                case "layout": return () => ConvertSelection(fg);
+                case "spell": return () => SpellTarget(fg);
+                case "cycle": return () => CaseList(fg);
+                case "translit": return TranslitTarget;
+                case "remember":
+                    return () => CopySelection(t =>
+                    {
+                        // явная команда: без вопроса, сразу в «не трогать»
+                        foreach (var w in (t ?? "").Split((char[])null, StringSplitOptions.RemoveEmptyEntries)) WordLearner.Keep(WordProcessor.TrimNonLetters(w));
+                        SettingsStore.Save();
+                        Collapse(0);
+                    });
+                case "pin": return () => CopySelection(t => { if (!string.IsNullOrEmpty(t)) PinnedStore.Toggle(t); Collapse(0); });
+            }
+            return () => { };
+        }
+
+        // Меню: ↑ ↓ Enter Esc ← — его; другая клавиша закрывает меню и идёт дальше.
+        private bool MenuKey(int vk)
+        {
+            if (_ctrl || _alt || _win) { CloseMenu(); return false; }
+            switch (vk)
+            {
+                case 0x26: _menu.MoveSelection(-1); return true;
+                case 0x28: _menu.MoveSelection(1); return true;
+                case 0x0D: { var it = _menu.Selected; CloseMenu(); it?.Run(); return true; }
+                case 0x1B: CloseMenu(); Collapse(0); return true;
+                case 0x25:
+                {
+                    // ещё одно слово перед выделенным
+                    var b = new List<Native.INPUT>();
+                    Injector.Key(b, 0xA2, false); Injector.Key(b, 0xA0, false); Injector.Tap(b, 0x25); Injector.Key(b, 0xA0, true); Injector.Key(b, 0xA2, true);
+                    Injector.Send(b);
+                    return true;
+                }
+            }
+            CloseMenu();
+            return false;
+        }
+
+        private void CloseMenu()
+        {
+            var m = _menu;
+            _menu = null;
+            if (m != null) try { m.Close(); m.Dispose(); } catch { }
+            if (Sim.On && Sim.PopupItems != null) { Sim.PopupItems = null; Sim.PopupPick = null; Sim.PopupCancel = null; }
         }
     }
 }
