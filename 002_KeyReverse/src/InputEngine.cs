@@ -202,6 +202,7 @@ namespace KeyReverse
                     // второй быстрый Backspace после пробела — выделить слово
                     if (armed && s.DoubleBackspaceSelects && (at - _bsAt).TotalMilliseconds < 350 && License.State != LicenseState.Limited)
                     { _swallowUp.Add(vk); SelectLastWord(fg, s); return false; }
+                    if (s.DoubleBackspaceSelects) EnsureTail();
                     _bsArmed = _tail.Length > 0 && _tail[_tail.Length - 1] == ' ';
                     _bsAt = at;
                     Backspace();
@@ -705,11 +706,7 @@ namespace KeyReverse
                 CopySelection(t => { if (!string.IsNullOrEmpty(t)) then(new Target { Text = t, Selected = true }); });
                 return;
             }
-            if (_fresh && _tail.Length == 0)
-            {
-                string before = Win.UiaTextBeforeCaret(200);
-                if (before != null) { _tail.Append(before); _fresh = false; }
-            }
+            EnsureTail();
             string tail = _tail.ToString();
             int end = tail.Length;
             while (end > 0 && char.IsWhiteSpace(tail[end - 1])) end--;
@@ -718,6 +715,14 @@ namespace KeyReverse
             if (start == end) return;
             if (number) start = NumberWords.Start(tail, start);
             then(new Target { Text = tail.Substring(start, end - start), Start = start, End = end, After = tail.Length - end });
+        }
+
+        // Текст перед кареткой неизвестен (после сброса) — прочитать его из поля.
+        private void EnsureTail()
+        {
+            if (!_fresh || _tail.Length > 0) return;
+            string before = Win.UiaTextBeforeCaret(200);
+            if (before != null) { _tail.Append(before); _fresh = false; }
         }
 
         // Вписать text вместо цели: поверх выделения — набором (каретка возвращается за пробелы), слово — правкой.
@@ -832,18 +837,20 @@ namespace KeyReverse
         // Орфография: одно верное исправление — сразу, несколько вариантов — список, нет — ничего.
         private void SpellTarget(ForegroundInfo fg)
         {
-            WithTarget(false, t => Task.Run(() => SpellFixes(t.Text)).ContinueWith(r => Post(() =>
+            WithTarget(false, t => Task.Run(() => { bool sure; var v = SpellFixes(t.Text, out sure); return new { v, sure }; }).ContinueWith(r => Post(() =>
             {
-                var v = r.Result;
-                if (v.Count == 1) Put(t, v[0]);
-                else if (v.Count > 1) PopupList.ShowAt(CaretPoint(), "Орфография", v, i => Put(t, v[i]), fg.Hwnd);
+                var v = r.Result.v;
+                if (v.Count == 0) return;
+                if (r.Result.sure) Put(t, v[0]);
+                else PopupList.ShowAt(CaretPoint(), "Орфография", v, i => Put(t, v[i]), fg.Hwnd);
             })));
         }
 
-        // Одно слово: верное исправление или подсказки словаря; несколько слов — верные исправления каждого.
-        private static List<string> SpellFixes(string text)
+        // Одно слово: верное исправление (sure) или подсказки словаря; несколько слов — верные исправления каждого.
+        private static List<string> SpellFixes(string text, out bool sure)
         {
             var none = new List<string>();
+            sure = false;
             var rx = new System.Text.RegularExpressions.Regex(@"\p{L}+");
             var words = rx.Matches(text);
             if (words.Count == 1)
@@ -851,8 +858,9 @@ namespace KeyReverse
                 var m = words[0];
                 Lang l = LayoutConverter.ScriptOf(m.Value);
                 if (l == Lang.None || SpellService.IsValid(m.Value, l) != false) return none;
-                string sure = SpellService.AutoCorrect(m.Value, l, false);
-                var v = sure != null ? new List<string> { sure } : SpellService.Suggest(m.Value, l);
+                string fix = SpellService.AutoCorrect(m.Value, l, false);
+                sure = fix != null;
+                var v = sure ? new List<string> { fix } : SpellService.Suggest(m.Value, l);
                 return v.Where(x => x != m.Value).Distinct().Select(x => text.Substring(0, m.Index) + x + text.Substring(m.Index + m.Length)).ToList();
             }
             string all = rx.Replace(text, m =>
@@ -860,7 +868,8 @@ namespace KeyReverse
                 Lang l = LayoutConverter.ScriptOf(m.Value);
                 return l != Lang.None && SpellService.IsValid(m.Value, l) == false ? SpellService.AutoCorrect(m.Value, l, false) ?? m.Value : m.Value;
             });
-            return all == text ? none : new List<string> { all };
+            sure = all != text;
+            return sure ? new List<string> { all } : none;
         }
 
         // Ctrl+Alt+V: окно буфера у каретки; без значка (симуляция) — только закреплённое, как у значка.

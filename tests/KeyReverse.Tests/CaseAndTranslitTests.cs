@@ -1,0 +1,45 @@
+using KeyReverse;
+using Xunit;
+
+public class CaseAndTranslitTests
+{
+    [Fact]
+    public void NumberInDigitsBecomesWordsInEachCase()
+    {
+        Assert.Equal(new[] { "двенадцать тысяч двести пятьдесят", "Двенадцать тысяч двести пятьдесят", "ДВЕНАДЦАТЬ ТЫСЯЧ ДВЕСТИ ПЯТЬДЕСЯТ" },
+            NumberWords.Variants("12 250", Lang.Ru));
+        Assert.Equal("two thousand", NumberWords.Variants("2000", Lang.En)[0]);
+    }
+
+    [Theory]
+    [InlineData("двенадцать тысяч двести пятьдесят", 12250L)]
+    [InlineData("ДВЕ ТЫСЯЧИ ОДИН", 2001L)]
+    [InlineData("тысяча", 1000L)]
+    [InlineData("три миллиона сорок тысяч", 3040000L)]
+    public void NumberWordsBecomeDigits(string words, long n)
+    {
+        Assert.Equal(n, NumberWords.Parse(words));
+        Assert.Equal(NumberWords.Format(n), NumberWords.Variants(words, Lang.Ru)[0]);
+    }
+
+    [Fact]
+    public void PlainWordGetsCaseVariantsAndNumberWordsBeforeTheLastAreTakenIn()
+    {
+        Assert.Null(NumberWords.Parse("двенадцать котов"));
+        Assert.Equal(new[] { "привет", "Привет", "ПРИВЕТ" }, NumberWords.Variants("пРИВЕТ", Lang.Ru));
+        Assert.Equal(6, NumberWords.Start("итого двенадцать тысяч", 17));
+        Assert.Equal(6, NumberWords.Start("итого 12 250", 9));
+        Assert.Equal(11, NumberWords.Start("итого 1250 12", 11));   // не группа тысяч
+    }
+
+    [Theory]
+    [InlineData("привет", "privet")]
+    [InlineData("Щука жуёт", "Shchuka zhuyot")]
+    [InlineData("мой ЧАЙ", "moy CHAY")]
+    [InlineData("мышь", "mysh'")]
+    public void TranslitGoesBothWaysByScript(string ru, string lat)
+    {
+        Assert.Equal(lat, Translit.Convert(ru));
+        Assert.Equal(ru, Translit.Convert(lat));
+    }
+}
