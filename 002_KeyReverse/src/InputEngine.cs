@@ -781,7 +781,14 @@ namespace KeyReverse
         private static void SetClip(string text)
         {
             if (Sim.On) { Sim.Clipboard = text; return; }
-            try { if (string.IsNullOrEmpty(text)) Clipboard.Clear(); else Clipboard.SetText(text); }
+            // свою запись история буфера (и чужие менеджеры) не берёт
+            try
+            {
+                if (string.IsNullOrEmpty(text)) { Clipboard.Clear(); return; }
+                var d = new DataObject(DataFormats.UnicodeText, text);
+                d.SetData("ExcludeClipboardContentFromMonitorProcessing", true);
+                Clipboard.SetDataObject(d, true);
+            }
             catch (Exception ex) { ErrorLog.Write(ex); }
         }
 
