@@ -50,11 +50,7 @@ namespace KeyReverse
                 t.Dispose();
                 return licence ? 0 : 1;
             }
-            catch (Exception ex)
-            {
-                Console.Error.WriteLine(ex);
-                return 1;
-            }
+            catch (Exception ex) { ErrorLog.Write(ex); return 1; }
         }
 
         private static void Present(Form f)
