@@ -183,14 +183,7 @@ namespace KeyReverse
             // окно списка открыто, но фокус у другого окна: его клавиши — ему
             if (!Sim.On && !_ctrl && !_alt && PopupList.OpenWithoutFocus && (vk == 0x1B || vk == 0x0D || vk == 0x26 || vk == 0x28 || vk >= 0x31 && vk <= 0x39))
             { PopupList.ExternalKey(vk); _swallowUp.Add(vk); return false; }
-            if (Sim.On && vk == 0x1B && Sim.PopupItems != null)
-            {
-                var cancel = Sim.PopupCancel;
-                Sim.PopupItems = null; Sim.PopupPick = null; Sim.PopupCancel = null;
-                cancel?.Invoke();
-                _swallowUp.Add(vk);
-                return false;
-            }
+            if (Sim.On && vk == 0x1B && Sim.PopupItems != null) { CancelSimPopup(); _swallowUp.Add(vk); return false; }
             if (Matches(s.HkConvertWord, vk)) { _swallowUp.Add(vk); ConvertWord(fg, s); return false; }
             if (Hotkey(vk, fg, s)) { _swallowUp.Add(vk); return false; }
             if (_ctrl || _alt || _win) { Reset(); return true; }
@@ -280,8 +273,12 @@ namespace KeyReverse
         {
             Reset();
             CloseMenu();
-            if (Sim.On && Sim.PopupItems != null) { var c = Sim.PopupCancel; Sim.PopupItems = null; Sim.PopupPick = null; Sim.PopupCancel = null; c?.Invoke(); }
+            if (Sim.On && Sim.PopupItems != null) CancelSimPopup();
         }
+
+        // Окошко вариантов в симуляции: закрыть его (и сказать тому, кто открыл) или только забыть.
+        private static void CancelSimPopup() { var c = Sim.PopupCancel; ClearSimPopup(); c?.Invoke(); }
+        private static void ClearSimPopup() { Sim.PopupItems = null; Sim.PopupPick = null; Sim.PopupCancel = null; }
 
         private int TokenStart()
         {
@@ -557,11 +554,7 @@ namespace KeyReverse
         private void ConvertWord(ForegroundInfo fg, AppSettings s)
         {
             if (_hint != null) { AcceptHint(_bubble != null ? _bubble.SelectedIndex : 0, fg); return; }
-            if (_fresh && _tail.Length == 0)
-            {
-                string before = Win.UiaTextBeforeCaret(200);
-                if (before != null) { _tail.Append(before); _fresh = false; }
-            }
+            EnsureTail();
             string tail = _tail.ToString();
             var c = _last;
             // последняя правка ещё стоит перед кареткой (за ней могут быть только пробелы)
@@ -580,14 +573,10 @@ namespace KeyReverse
                 return;
             }
             // иначе — перевести последнее слово в другую раскладку
-            int end = tail.Length;
-            while (end > 0 && char.IsWhiteSpace(tail[end - 1])) end--;
-            int start = end;
-            while (start > 0 && !char.IsWhiteSpace(tail[start - 1])) start--;
+            int start, end = LastWord(tail, out start);
             if (start == end) return;
             string word = tail.Substring(start, end - start);
-            Lang from = LayoutConverter.ScriptOf(word);
-            if (from == Lang.None) from = Win.LangOf(Win.CurrentLayout(fg));
+            Lang from = TypedIn(word, fg);
             if (from == Lang.None) return;
             string conv = LayoutConverter.Convert(word, from);
             Edit(start, conv + tail.Substring(end));
@@ -595,6 +584,23 @@ namespace KeyReverse
             string typed = WordProcessor.TrimNonLetters(word);
             LearnGate.Propose("Pause", () => WordLearner.Convert(typed, from), null);
             SwitchTo(LayoutConverter.Other(from), fg);
+        }
+
+        // Последнее слово перед кареткой (за ним — только пробелы): его конец; start — начало.
+        private static int LastWord(string tail, out int start)
+        {
+            int end = tail.Length;
+            while (end > 0 && char.IsWhiteSpace(tail[end - 1])) end--;
+            start = end;
+            while (start > 0 && !char.IsWhiteSpace(tail[start - 1])) start--;
+            return end;
+        }
+
+        // В какой раскладке набран текст: по его буквам, иначе — текущая раскладка окна.
+        private static Lang TypedIn(string text, ForegroundInfo fg)
+        {
+            Lang l = LayoutConverter.ScriptOf(text);
+            return l != Lang.None ? l : Win.LangOf(Win.CurrentLayout(fg));
         }
 
         private void Edit(int from, string text)
@@ -648,7 +654,7 @@ namespace KeyReverse
             var bb = _bubble;
             _bubble = null;
             if (bb != null) try { bb.Close(); bb.Dispose(); } catch { }
-            if (Sim.On && Sim.PopupItems != null) { Sim.PopupItems = null; Sim.PopupPick = null; Sim.PopupCancel = null; }
+            if (Sim.On && Sim.PopupItems != null) ClearSimPopup();
         }
 
         private void AcceptHint(int i, ForegroundInfo fg)
@@ -708,10 +714,7 @@ namespace KeyReverse
             }
             EnsureTail();
             string tail = _tail.ToString();
-            int end = tail.Length;
-            while (end > 0 && char.IsWhiteSpace(tail[end - 1])) end--;
-            int start = end;
-            while (start > 0 && !char.IsWhiteSpace(tail[start - 1])) start--;
+            int start, end = LastWord(tail, out start);
             if (start == end) return;
             if (number) start = NumberWords.Start(tail, start);
             then(new Target { Text = tail.Substring(start, end - start), Start = start, End = end, After = tail.Length - end });
@@ -740,6 +743,14 @@ namespace KeyReverse
             Injector.Send(b);
             if (t.Start >= 0 && _tail.Length == t.End + t.After) { _tail.Remove(t.Start, t.End - t.Start); _tail.Insert(t.Start, text); }
             else { _tail.Clear(); _fresh = true; }
+        }
+
+        // Выделить n знаков влево от каретки (Shift+←).
+        private static void SelectLeft(List<Native.INPUT> b, int n)
+        {
+            Injector.Key(b, 0xA0, false);
+            for (int i = 0; i < n; i++) Injector.Tap(b, 0x25);
+            Injector.Key(b, 0xA0, true);
         }
 
         // Снять выделение вправо и вернуть каретку за after пробелов.
@@ -808,8 +819,7 @@ namespace KeyReverse
             if (!Win.UiaHasSelection(50)) return;
             WithTarget(false, t =>
             {
-                Lang from = LayoutConverter.ScriptOf(t.Text);
-                if (from == Lang.None) from = Win.LangOf(Win.CurrentLayout(fg));
+                Lang from = TypedIn(t.Text, fg);
                 if (from == Lang.None) return;
                 Put(t, LayoutConverter.Convert(t.Text, from));
                 SwitchTo(LayoutConverter.Other(from), fg);
@@ -826,9 +836,7 @@ namespace KeyReverse
                 {
                     var b = new List<Native.INPUT>();
                     for (int i = 0; i < t.After; i++) Injector.Tap(b, 0x25);
-                    Injector.Key(b, 0xA0, false);
-                    for (int i = 0; i < t.Text.Length; i++) Injector.Tap(b, 0x25);
-                    Injector.Key(b, 0xA0, true);
+                    SelectLeft(b, t.Text.Length);
                     Injector.Send(b);
                     t.Selected = true;
                 }
@@ -893,9 +901,7 @@ namespace KeyReverse
             int start = TokenStart(), n = _tail.Length - start;
             if (n == 0) return;
             var b = new List<Native.INPUT>();
-            Injector.Key(b, 0xA0, false);
-            for (int i = 0; i < n; i++) Injector.Tap(b, 0x25);
-            Injector.Key(b, 0xA0, true);
+            SelectLeft(b, n);
             Injector.Send(b);
             Reset();
             if (!s.SelectionMenu) return;
@@ -972,7 +978,7 @@ namespace KeyReverse
             var m = _menu;
             _menu = null;
             if (m != null) try { m.Close(); m.Dispose(); } catch { }
-            if (Sim.On && Sim.PopupItems != null) { Sim.PopupItems = null; Sim.PopupPick = null; Sim.PopupCancel = null; }
+            if (Sim.On && Sim.PopupItems != null) ClearSimPopup();
         }
     }
 }
