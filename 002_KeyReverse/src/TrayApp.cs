@@ -35,9 +35,6 @@ namespace KeyReverse
         private uint _clipSeq;
         private bool _exiting;
 
-        [DllImport("user32.dll")]
-        private static extern uint GetClipboardSequenceNumber();
-
         public TrayApp(bool requireProfile, bool runTour)
         {
             Application.ThreadException += (_, e) => ErrorLog.Write(e.Exception);
@@ -48,7 +45,7 @@ namespace KeyReverse
             PasswordGuard.Start();
 
             Clips = new ClipHistory();
-            _clipSeq = GetClipboardSequenceNumber();
+            _clipSeq = Native.GetClipboardSequenceNumber();
 
             var menu = new ContextMenuStrip();
             _status = new ToolStripMenuItem { Enabled = false };
@@ -143,7 +140,7 @@ namespace KeyReverse
         // Буфер читается, только когда Windows сменила его номер; пароли и помеченное менеджерами паролей — мимо.
         private void PollClipboard()
         {
-            uint seq = GetClipboardSequenceNumber();
+            uint seq = Native.GetClipboardSequenceNumber();
             if (seq == _clipSeq) return;
             _clipSeq = seq;
             if (!SettingsStore.Current.ClipboardEnabled || !License.FullFeatures || PasswordGuard.ManualSilence || PasswordGuard.Check(_fg)) return;
