@@ -69,8 +69,9 @@ namespace KeyReverse
             // other way round, the box would run under the panel.
             f.Controls.Add(box);
             f.Controls.Add(bottom);
-            // Esc presses the close button.
+            // Esc presses the close button; the window is modeless, so the click closes it.
             f.CancelButton = close;
+            close.Click += delegate { f.Close(); };
             // Keeps the button 126 pixels from the right edge whenever the panel changes width.
             bottom.Resize += delegate { close.Left = bottom.Width - 126; };
             Fill(box);

@@ -219,6 +219,8 @@ namespace KeyReverse
                 RefreshIcon();
                 Diag.Write("настройки сохранены");
             };
+            // «Отмена» и Esc закрывают и немодальное окно (DialogResult сам закрывает только модальное)
+            ((Button)f.CancelButton).Click += (_, _) => f.Close();
             f.Show();
             f.Activate();
         }

@@ -99,6 +99,11 @@ public class StartTests
             {
                 show.Set(); Pump(1000);
                 show.Set(); Pump(1000);
+                Assert.Single(Application.OpenForms.OfType<SettingsForm>());
+                // окно немодальное: «Отмена» его всё равно закрывает
+                ((Button)Application.OpenForms.OfType<SettingsForm>().Single().CancelButton).PerformClick(); Pump(300);
+                Assert.Empty(Application.OpenForms.OfType<SettingsForm>());
+                show.Set(); Pump(1000);
             }
             Assert.Single(Application.OpenForms.OfType<SettingsForm>());
             using (var exit = EventWaitHandle.OpenExisting(TrayApp.ExitEventName)) exit.Set();
