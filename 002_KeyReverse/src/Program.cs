@@ -20,6 +20,9 @@ static class Program
         if (Environment.GetEnvironmentVariable("KR_DIAG") != "1" &&
             mode is "/selftest" or "/dragtest" or "/replay" or "/valid" or "/evaltypos" or "/ctxeval" or "/hintshots" or "/uishots" or "/iconshots" or "/sim")
             return 2;
+        // Режимы, решающие о словах, — как движок: только при полной лицензии, иначе её строка и выход с кодом 2.
+        if (mode is "/selftest" or "/replay" or "/valid" or "/evaltypos" or "/ctxeval" && !License.FullFeatures)
+        { Console.Error.WriteLine(License.StatusText()); return 2; }
         // Симуляция и самопроверки идут до проверки единственной копии: работающей копии они не мешают.
         if (mode == "/sim" && args.Length > 2)
         {

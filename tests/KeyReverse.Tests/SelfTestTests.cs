@@ -55,4 +55,31 @@ public class SelfTestTests
         Assert.Equal(1, SelfTest.CtxEval("-", "-", P("cases.txt"), P("ctx.txt")));
         Assert.Contains("FAIL  она | сказал → сказал   получилось «сказала»", File.ReadAllText(P("ctx.txt")));
     }
+
+    // Без ключа после пробного периода /replay, как его зовёт Program, журнал не исправляет: строка лицензии и код 2
+    [Fact]
+    public void BlockedLicenceRefusesReplay()
+    {
+        SettingsStore.SetForSim(new AppSettings { TrialStart = DateTime.Today.Ticks });
+        License.NowOverride = DateTime.Today.AddDays(90);
+        License.Invalidate();
+        var err = new StringWriter();
+        var was = Console.Error;
+        Console.SetError(err);
+        Environment.SetEnvironmentVariable("KR_DIAG", "1");
+        try
+        {
+            var args = new[] { "/replay", P("log.txt", "  слово «ghbdtn» [En] после «» «» → оставить\n"), P("diff.txt") };
+            Assert.Equal(2, typeof(SelfTest).Assembly.EntryPoint.Invoke(null, new object[] { args }));
+            Assert.Equal(License.StatusText(), err.ToString().Trim());
+            Assert.False(File.Exists(P("diff.txt")));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("KR_DIAG", null);
+            Console.SetError(was);
+            License.NowOverride = null;
+            License.Invalidate();
+        }
+    }
 }
