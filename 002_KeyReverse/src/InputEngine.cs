@@ -803,8 +803,8 @@ namespace KeyReverse
             catch (Exception ex) { ErrorLog.Write(ex); }
         }
 
-        // Вставить текст через буфер: в буфер простым текстом, затем Ctrl+V.
-        private void Paste(string text)
+        // Вставить текст через буфер: в буфер простым текстом, затем Ctrl+V (и выбор в окне буфера у значка).
+        internal void Paste(string text)
         {
             SetClip(text);
             var b = new List<Native.INPUT>();

@@ -26,7 +26,7 @@ namespace KeyReverse
         private readonly System.Windows.Forms.Timer _timer = new System.Windows.Forms.Timer { Interval = 300 };
         private readonly EventWaitHandle _showEvent, _exitEvent;
         private readonly RegisteredWaitHandle _showWait, _exitWait;
-        private readonly ToolStripMenuItem _status, _enabled, _auto, _mode, _exclude, _silence;
+        private readonly ToolStripMenuItem _status, _enabled, _auto, _mode, _exclude, _silence, _clips;
         private readonly List<ToolStripItem> _gated = new List<ToolStripItem>();   // при Blocked не работают
         private SettingsForm _settings;
         private TourForm _tour;
@@ -61,13 +61,13 @@ namespace KeyReverse
             }
             _exclude = Item("Не исправлять слова в этой программе", ToggleExclusion);
             _silence = Item("Молчать 2 минуты", () => { PasswordGuard.ToggleSilence(); RefreshIcon(); });
-            var clips = Item("История буфера обмена…", () => ShowClipboard(Cursor.Position, _fg == null ? IntPtr.Zero : _fg.Hwnd));
+            _clips = Item("История буфера обмена…", () => ShowClipboard(Cursor.Position, _fg == null ? IntPtr.Zero : _fg.Hwnd));
             var tour = Item("Вводный курс…", ShowTour);
-            _gated.AddRange(new ToolStripItem[] { _enabled, _auto, _mode, _exclude, _silence, clips, tour });
+            _gated.AddRange(new ToolStripItem[] { _enabled, _auto, _mode, _exclude, _silence, tour });
             menu.Items.AddRange(new ToolStripItem[]
             {
                 _status, new ToolStripSeparator(), _enabled, _auto, _mode, _exclude, _silence, new ToolStripSeparator(),
-                clips, Item("Настройки…", ShowSettings), Item("Лицензия…", () => { LicenseForm.ShowDialog(null); RefreshIcon(); }),
+                _clips, Item("Настройки…", ShowSettings), Item("Лицензия…", () => { LicenseForm.ShowDialog(null); RefreshIcon(); }),
                 Item("Справка…", HelpForm.ShowHelp), tour, new ToolStripSeparator(), Item("Выход", ExitApp)
             });
             menu.Opening += (_, _) => RefreshIcon();
@@ -185,6 +185,7 @@ namespace KeyReverse
             _silence.Checked = PasswordGuard.ManualSilence;
             bool blocked = License.IsBlocked;
             foreach (var it in _gated) it.Enabled = !blocked;
+            _clips.Enabled = License.FullFeatures;   // как Ctrl+Alt+V: в дни ограничения и без ключа — нет
         }
 
         // Последняя чужая программа впереди — в список «Где не вмешиваться» или из него.
@@ -237,11 +238,7 @@ namespace KeyReverse
         {
             var rows = ClipRows(PinnedStore.Items, Clips.Items);
             if (rows.Count == 0) { Tray.ShowBalloonTip(3000, "KeyReverse", "История буфера обмена пуста.", ToolTipIcon.Info); return; }
-            PopupList.ShowClipboard(where, ClipTitle, rows, row =>
-                {
-                    Clipboard.SetText(row.Full);
-                    SendKeys.SendWait("^v");
-                }, returnTo,
+            PopupList.ShowClipboard(where, ClipTitle, rows, row => _engine.Paste(row.Full), returnTo,
                 row =>
                 {
                     // открепили — текст возвращается в историю, как в настройках
