@@ -6,11 +6,10 @@ namespace KeyReverse
 {
     /// <summary>
     /// Ввод от имени программы: стирание, текст, клавиши. Одна пачка — одна правка: в реальном режиме
-    /// SendInput, в симуляции — в поле Sim.Field. Свои события помечены Marker, ловушка их пропускает.
+    /// SendInput, в симуляции — в поле Sim.Field. Ловушка пропускает весь программный ввод, свой и чужой.
     /// </summary>
     internal static class Injector
     {
-        public static readonly IntPtr Marker = new IntPtr(0x4B520001);
         private static DateTime _lastSent = DateTime.MinValue;
         private static int _sending;
 
@@ -69,7 +68,7 @@ namespace KeyReverse
         {
             var i = new Native.INPUT { type = Native.INPUT_KEYBOARD };
             if (vk != 0 && scan == 0) try { scan = (ushort)Native.MapVirtualKey(vk, 0); } catch { }
-            i.U.ki = new Native.KEYBDINPUT { wVk = vk, wScan = scan, dwFlags = flags, dwExtraInfo = Marker };
+            i.U.ki = new Native.KEYBDINPUT { wVk = vk, wScan = scan, dwFlags = flags };
             return i;
         }
     }

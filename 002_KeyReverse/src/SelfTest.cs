@@ -17,7 +17,7 @@ namespace KeyReverse
     /// Служебные режимы для разработчика (только при KR_DIAG=1): самопроверка, оценки, снимки.
     /// Отчёт — в файл или папку из аргументов; код выхода — число ошибок, как у SimRunner.
     /// </summary>
-    internal static partial class SelfTest
+    internal static class SelfTest
     {
         // Примеры из справки и журнала изменений: «предыдущие слова | набранное → ожидаемое».
         private static readonly string[] Examples =
@@ -185,6 +185,49 @@ namespace KeyReverse
             catch (Exception ex) { ErrorLog.Write(ex); return 1; }
         }
 
+        /// <summary>
+        /// /uishots &lt;папка&gt;: PNG каждой вкладки настроек (без работающей программы), справки, окна лицензии,
+        /// окна буфера обмена и вводного курса. 0 — всё снято, 1 — ошибка.
+        /// </summary>
+        public static int UiShots(string dir)
+        {
+            try
+            {
+                Directory.CreateDirectory(dir);
+                using (var f = new SettingsForm(null))
+                {
+                    var tabs = f.Controls.OfType<TabControl>().First();
+                    Present(f);
+                    for (int i = 0; i < tabs.TabCount; i++)
+                    {
+                        tabs.SelectedIndex = i;
+                        Snap(f, dir, "settings-" + (i + 1) + ".png");
+                    }
+                }
+                using (var f = HelpForm.Build()) { Present(f); Snap(f, dir, "help.png"); }
+                using (var f = new TourForm()) { Present(f); Snap(f, dir, "tour.png"); }
+                var rows = TrayApp.ClipRows(
+                    new List<PinnedItem> { new PinnedItem { Text = "С уважением,\nИван Петров" }, new PinnedItem { Text = "ул. Ленина, д. 1, кв. 2", Tag = "Адреса" } },
+                    new List<ClipItem> { new ClipItem { Text = "https://example.org/" }, new ClipItem { Text = "Встреча в 15:00" } });
+                using (var f = PopupList.ForShot(TrayApp.ClipTitle, rows)) { Present(f); Snap(f, dir, "clipboard.png"); }
+
+                // Окно лицензии модальное и строится внутри ShowDialog: снимок — по таймеру, пока оно открыто.
+                bool licence = false;
+                var t = new System.Windows.Forms.Timer { Interval = 500 };
+                t.Tick += (_, _) =>
+                {
+                    t.Stop();
+                    var lf = Application.OpenForms.Cast<Form>().LastOrDefault();
+                    if (lf != null) { Snap(lf, dir, "license.png"); licence = true; lf.Close(); }
+                };
+                t.Start();
+                LicenseForm.ShowDialog(null);
+                t.Dispose();
+                return licence ? 0 : 1;
+            }
+            catch (Exception ex) { ErrorLog.Write(ex); return 1; }
+        }
+
         // /dragtest: меню действий и окно буфера обмена тянутся за заголовок (нажатие в полосе заголовка,
         // как мышью); снимки экрана до и после и отчёт dragtest.txt в dir. Код 0 — оба окна сдвинулись,
         // 1 — нет или что-то упало: без Windows перенос делать некому, это и пишется.
@@ -285,6 +328,26 @@ namespace KeyReverse
             {
                 c.DrawToBitmap(bmp, new Rectangle(0, 0, c.Width, c.Height));
                 bmp.Save(file, ImageFormat.Png);
+            }
+        }
+
+        private static void Present(Form f)
+        {
+            f.StartPosition = FormStartPosition.Manual;
+            f.Location = new Point(0, 0);
+            f.TopMost = true;
+            f.Show();
+        }
+
+        // Снимок с экрана: DrawToBitmap под Mono рисует один фон формы, без дочерних элементов.
+        private static void Snap(Form f, string dir, string name)
+        {
+            for (int i = 0; i < 20; i++) { Application.DoEvents(); Thread.Sleep(10); }
+            var r = f.RectangleToScreen(f.ClientRectangle);   // без рамки: без оконного менеджера её и не рисуют
+            using (var bmp = new Bitmap(r.Width, r.Height))
+            {
+                using (var g = Graphics.FromImage(bmp)) g.CopyFromScreen(r.Location, Point.Empty, r.Size);
+                bmp.Save(Path.Combine(dir, name), ImageFormat.Png);
             }
         }
 

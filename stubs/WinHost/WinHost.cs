@@ -1,6 +1,6 @@
 // Stand-in for Windows' list of installed keyboard layouts, which Mono cannot give (it lists one invariant entry
 // with handle 0): fills Mono's InputLanguage list with en-US (HKL 0x04090409) and ru-RU (0x04190419), then runs
-// KeyReverse.exe's Main (KeyReverse.dll while the program is a library) with the same arguments. Built on non-Windows only.
+// KeyReverse.exe's Main with the same arguments. Built on non-Windows only.
 using System;
 using System.Globalization;
 using System.IO;
@@ -26,24 +26,16 @@ namespace KeyReverse
             object all = Activator.CreateInstance(typeof(InputLanguageCollection), inst, null, new object[] { langs }, null);
             typeof(InputLanguage).GetField("all", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, all);
 
-            string dir = AppDomain.CurrentDomain.BaseDirectory;
-            foreach (string name in new[] { "KeyReverse.exe", "KeyReverse.dll" })
+            MethodInfo main = Assembly.LoadFrom(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "KeyReverse.exe")).EntryPoint;
+            try
             {
-                string path = Path.Combine(dir, name);
-                MethodInfo main = File.Exists(path) ? Assembly.LoadFrom(path).EntryPoint : null;
-                if (main == null) continue;
-                try
-                {
-                    object r = main.Invoke(null, main.GetParameters().Length == 0 ? null : new object[] { args });
-                    return r is int code ? code : 0;
-                }
-                catch (TargetInvocationException e)
-                {
-                    ExceptionDispatchInfo.Capture(e.InnerException).Throw();
-                }
+                return (int)main.Invoke(null, new object[] { args });
             }
-            Console.Error.WriteLine("WinHost: no KeyReverse.exe or KeyReverse.dll with an entry point next to " + dir);
-            return 1;
+            catch (TargetInvocationException e)
+            {
+                ExceptionDispatchInfo.Capture(e.InnerException).Throw();
+                throw;
+            }
         }
     }
 }
