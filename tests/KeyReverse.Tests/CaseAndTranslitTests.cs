@@ -22,6 +22,17 @@ public class CaseAndTranslitTests
         Assert.Equal(NumberWords.Format(n), NumberWords.Variants(words, Lang.Ru)[0]);
     }
 
+    [Theory]
+    [InlineData("21%", "двадцать один процент")]
+    [InlineData("112 руб.", "сто двенадцать рублей")]
+    [InlineData("2,01 руб.", "два рубля одна копейка")]
+    [InlineData("1,22 руб.", "один рубль двадцать две копейки")]
+    public void PercentsAndSumsAgreeWithTheirNumber(string digits, string words)
+    {
+        Assert.Equal(words, NumberWords.Variants(digits, Lang.Ru)[0]);
+        Assert.Equal(digits, NumberWords.Variants(words, Lang.Ru)[0]);
+    }
+
     [Fact]
     public void PlainWordGetsCaseVariantsAndNumberWordsBeforeTheLastAreTakenIn()
     {
