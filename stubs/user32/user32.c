@@ -1,9 +1,13 @@
 /* Stand-in for Windows' user32.dll under Mono on Linux: Mono finds libuser32.dll.so next to the exe.
  * Only the functions the program imports. ToUnicodeEx, MapVirtualKeyW and VkKeyScanExW know the US (HKL 0x04090409)
  * and Russian ЙЦУКЕН (0x04190419) layouts; the rest answer as a desktop with no windows, no keys down and a hook that
- * never fires. x86-64: BOOL is int, WCHAR is uint16_t (Linux wchar_t is 4 bytes), handles are pointers. */
+ * never fires; GetClipboardSequenceNumber counts the owner changes of the X clipboard (the CLIPBOARD selection of the
+ * default display, through XFixes) and answers 0 without a display. x86-64: BOOL is int, WCHAR is uint16_t (Linux
+ * wchar_t is 4 bytes), handles are pointers. */
 #include <stdint.h>
 #include <stddef.h>
+#include <X11/Xlib.h>
+#include <X11/extensions/Xfixes.h>
 
 typedef struct { int32_t x, y; } POINT;
 typedef struct { int32_t left, top, right, bottom; } RECT;
@@ -105,11 +109,8 @@ int GetWindowRect(void *hwnd, RECT *r) { (void)hwnd; if (r) *r = (RECT){0, 0, 0,
 int32_t GetWindowLongW(void *hwnd, int32_t index) { (void)hwnd; (void)index; return 0; }
 int AttachThreadInput(uint32_t a, uint32_t b, int attach) { (void)a; (void)b; (void)attach; return 0; }
 int SetForegroundWindow(void *hwnd) { (void)hwnd; return 1; }
-void *WindowFromPoint(POINT pt) { (void)pt; return NULL; }
-void *GetAncestor(void *hwnd, uint32_t flags) { (void)hwnd; (void)flags; return NULL; }
 int PostMessageW(void *hwnd, uint32_t msg, intptr_t wp, intptr_t lp) { (void)hwnd; (void)msg; (void)wp; (void)lp; return 1; }
 intptr_t SendMessageA(void *hwnd, uint32_t msg, intptr_t wp, intptr_t lp) { (void)hwnd; (void)msg; (void)wp; (void)lp; return 0; }
-intptr_t SendMessageW(void *hwnd, uint32_t msg, intptr_t wp, intptr_t lp) { (void)hwnd; (void)msg; (void)wp; (void)lp; return 0; }
 int ReleaseCapture(void) { return 1; }
 
 /* Клавиши не нажаты. */
@@ -122,7 +123,27 @@ int UnhookWindowsHookEx(void *hook) { (void)hook; return 1; }
 intptr_t CallNextHookEx(void *hook, int32_t code, intptr_t wp, intptr_t lp) { (void)hook; (void)code; (void)wp; (void)lp; return 0; }
 uint32_t SendInput(uint32_t n, const void *inputs, int32_t size) { (void)inputs; (void)size; return n; }
 
-/* Буфер обмена: слушатель принят, уведомлений нет. */
-int AddClipboardFormatListener(void *hwnd) { (void)hwnd; return 1; }
-int RemoveClipboardFormatListener(void *hwnd) { (void)hwnd; return 1; }
-uint32_t GetClipboardSequenceNumber(void) { return 0; }
+/* Номер буфера обмена — сколько раз у CLIPBOARD сменился владелец: дисплей открывается при первом вызове,
+ * события XFixes выбираются без ожидания. Без дисплея — 0. */
+static Display *dpy;
+static int opened, xfixes;
+static uint32_t clip_seq;
+
+uint32_t GetClipboardSequenceNumber(void)
+{
+    if (!opened) {
+        int err;
+        opened = 1;
+        dpy = XOpenDisplay(NULL);
+        if (dpy && XFixesQueryExtension(dpy, &xfixes, &err))
+            XFixesSelectSelectionInput(dpy, DefaultRootWindow(dpy), XInternAtom(dpy, "CLIPBOARD", False),
+                                       XFixesSetSelectionOwnerNotifyMask);
+        else if (dpy) { XCloseDisplay(dpy); dpy = NULL; }
+    }
+    while (dpy && XPending(dpy)) {
+        XEvent e;
+        XNextEvent(dpy, &e);
+        if (e.type == xfixes + XFixesSelectionNotify) clip_seq++;
+    }
+    return clip_seq;
+}
