@@ -161,7 +161,6 @@ namespace KeyReverse
                 return true;
             }
             if (_busy) { _queue.Add(new Queued { Vk = vk, Down = true, At = at }); return false; }
-            if (Diag.Verbose) Diag.V("клавиша 0x" + vk.ToString("X2"));
             if (Modifier(vk, true, at)) return true;
             _shiftSolo = false; _shiftTap = DateTime.MinValue;
             bool armed = _bsArmed;
@@ -177,6 +176,9 @@ namespace KeyReverse
             if (!s.Enabled || License.IsBlocked || fg.IsOwn || s.SkipFullscreen && Win.IsFullscreen(fg)
                 || PasswordGuard.Check(fg) || Win.IsPasswordFocus(fg))
             { Reset(); return true; }
+            // клавиши и слова — в журнал, только где буквы можно писать
+            Diag.HideChars = !PasswordGuard.CharsLoggable(fg);
+            if (Diag.Verbose) Diag.V("клавиша 0x" + vk.ToString("X2"));
 
             if (_hint != null && HintKey(vk)) { _swallowUp.Add(vk); return false; }
             if (_menu != null && MenuKey(vk)) { _swallowUp.Add(vk); return false; }
@@ -328,6 +330,7 @@ namespace KeyReverse
             public int TokenStart, PrevStart;
             public ProcessResult R;
             public Lang Lang;
+            public bool? Valid;                     // оставлено как набрано: знает ли слово словарь
         }
 
         private bool Boundary(int vk, ForegroundInfo fg, AppSettings s)
@@ -393,6 +396,25 @@ namespace KeyReverse
             // подсказку у предыдущего слова выбирает это слово
             if (hintPast != null && p.PrevFix == null)
                 p.PrevFix = WordProcessor.PickHintByNext(hintPast.Typed, hintPast.Variants, p.Cur, hintPast.Lang);
+            // большая буква в начале предложения: «привет. как дела» → «Привет. Как дела»
+            if (s.CapitalizeSentences && sentenceStart && (p.R == null || !p.R.IsHint)) p.Cur = Capital(p.Cur, prev);
+            if (p.R == null && string.Equals(p.Cur, p.Token, StringComparison.OrdinalIgnoreCase))
+                p.Valid = WordProcessor.Validity(WordProcessor.TrimNonLetters(p.Token), p.Lang);
+        }
+
+        // Слово с большой буквы. Не трогаются адреса, код и слова с заглавными; слово после сокращения («т.е.», «др.»),
+        // инициала и многоточия; английское слово в начале поля или строки (не после точки).
+        public static string Capital(string text, string prev)
+        {
+            string core = WordProcessor.TrimNonLetters(text), pc = WordProcessor.TrimNonLetters(prev);
+            bool dot = prev != null && ".!?…".IndexOf(prev[prev.Length - 1]) >= 0;
+            if (core.Length == 0 || !core.All(ch => char.IsLower(ch) || ch == '-' || ch == '\'')
+                || dot && (prev.EndsWith("..") || prev.EndsWith("…") || pc.Contains('.') || pc.Length == 1 && char.IsUpper(pc[0])
+                    || !pc.Any(ch => "аеёиоуыэюяaeiouy".IndexOf(char.ToLowerInvariant(ch)) >= 0))
+                || !dot && Features.NoCapLatinStart && LayoutConverter.ScriptOf(core) == Lang.En)
+                return text;
+            int i = text.IndexOf(core, StringComparison.Ordinal);
+            return text.Substring(0, i) + char.ToUpperInvariant(core[0]) + text.Substring(i + 1);
         }
 
         private void Post(Action a)
@@ -439,6 +461,8 @@ namespace KeyReverse
                 _last = new Change { Typed = p.Token, Applied = p.Cur, At = at, Before = p.Lang, Kind = r == null ? ChangeKind.Case : r.Kind,
                     After = r != null && r.SwitchTo != Lang.None ? r.SwitchTo : p.Lang };
             else _last = null;
+            // незнакомое словарю слово, оставленное как набрано, на третий раз — в «Не трогать»
+            if (p.Valid == false) { string w = WordProcessor.TrimNonLetters(p.Token); LearnGate.Propose("набор", () => WordLearner.Typed(w, p.Valid), null); }
             if (r != null && r.IsHint && r.Hints != null && r.Hints.Length > 0) ShowHint(new Hint { Typed = p.Token, Variants = r.Hints, At = at, Lang = p.Lang }, s);
             if (p.Sep == "\n") { _tail.Clear(); _fresh = true; _last = null; }
 

@@ -209,6 +209,8 @@ namespace KeyReverse
         private static readonly object Lock = new object();
         private static DateTime    _lastPrune = DateTime.UtcNow;
         private static int         _sinceCheck;                    // записей с прошлого осмотра размера
+        // буквы сейчас писать нельзя (PasswordGuard.CharsLoggable): слова — только длиной, подробных строк нет
+        public static bool HideChars;
 
         public static string LogDir
         {
@@ -232,7 +234,7 @@ namespace KeyReverse
             {
                 // With word logging off, only the length is written, so "abcde" logs as "(5 зн.)";
                 // null logs as length 0.
-                return SettingsStore.Current.LogWords
+                return SettingsStore.Current.LogWords && !HideChars
                     ? ("«" + text + "»")
                     : ("(" + (text ?? "").Length + " зн.)");
             }
@@ -251,7 +253,7 @@ namespace KeyReverse
         }
         public static void V(string line)
         {
-            if (Verbose) WriteRaw(line);
+            if (Verbose && !HideChars) WriteRaw(line);
         }
 
         // Прямая запись мимо проверок настроек — нужна журналу ошибок, который

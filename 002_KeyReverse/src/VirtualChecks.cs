@@ -405,6 +405,7 @@ namespace KeyReverse
                 // The defaults are serialized and the case settings merged on top, so every key
                 // the case sets wins over the default.
                 settingsJson = Merge(new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(baseline), settingsJson);
+                WordLearner.Clear();                    // и счётчик наборов незнакомых слов — пустой
             }
             var settings = SettingsStore.ParseForSim(settingsJson);
             // Marking first run as done keeps the first-run flow out of every case.

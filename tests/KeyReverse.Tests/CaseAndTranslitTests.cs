@@ -32,6 +32,24 @@ public class CaseAndTranslitTests
         Assert.Equal(11, NumberWords.Start("итого 1250 12", 11));   // не группа тысяч
     }
 
+    // большая буква в начале предложения: prev — слово перед ним (null — начало поля или строки)
+    [Theory]
+    [InlineData("как,", "привет.", "Как,")]
+    [InlineData("(вот", "Что?", "(Вот")]
+    [InlineData("вот", "т.е.", "вот")]          // сокращения, инициал, многоточие — не конец предложения
+    [InlineData("вот", "др.", "вот")]
+    [InlineData("пушкин", "С.", "пушкин")]
+    [InlineData("вот", "ну...", "вот")]
+    [InlineData("mail@ya.ru", null, "mail@ya.ru")]   // адреса, код, слова с заглавными — как есть
+    [InlineData("getUserName", "так.", "getUserName")]
+    [InlineData("hello", null, "hello")]        // английское в начале поля или строки — с маленькой, после точки — с большой
+    [InlineData("hello", "так.", "Hello")]
+    [InlineData("привет", null, "Привет")]
+    public void SentenceStartGetsCapitalUnlessAbbreviationCodeOrLatinAtFieldStart(string word, string prev, string expected)
+    {
+        Assert.Equal(expected, InputEngine.Capital(word, prev));
+    }
+
     [Theory]
     [InlineData("привет", "privet")]
     [InlineData("Щука жуёт", "Shchuka zhuyot")]
