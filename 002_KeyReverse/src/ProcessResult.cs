@@ -24,7 +24,8 @@ namespace KeyReverse
         /// <summary>Сколько раз пара должна встретиться, чтобы слово перед ним решило выбор.</summary>
         public static double MinPair = 20d;
         /// <summary>Настоящее, но не то слово: вариант заменяет набранное, если его пара встречается
-        /// не реже RealMin и в RealRatio раз чаще пары с набранным.</summary>
+        /// не реже RealMin и в RealRatio раз чаще пары с набранным; пары с набранным в корпусе нет —
+        /// не реже RealRatio·RealMin (иначе ни исправления, ни подсказки).</summary>
         public static double RealMin = 20d;
         public static double RealRatio = 10d;
     }

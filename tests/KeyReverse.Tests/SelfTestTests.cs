@@ -1,5 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Runtime.CompilerServices;
+using System.Text.RegularExpressions;
 using KeyReverse;
 using Xunit;
 
@@ -55,4 +58,27 @@ public class SelfTestTests
         Assert.Equal(1, SelfTest.CtxEval("-", "-", P("cases.txt"), P("ctx.txt")));
         Assert.Contains("FAIL  она | сказал → сказал   получилось «сказала»", File.ReadAllText(P("ctx.txt")));
     }
+
+    // Верные фразы справки и журнала изменений (строки без примеров в «»), слово за словом после своих
+    // соседей, снова через движок: соседнее слово ни одного не меняет («больше не превращается», «и слово»)
+    [Fact]
+    public void ReplayOfOwnTextsChangesNoWordByContext()
+    {
+        var log = new HashSet<string>();
+        foreach (var f in new[] { "HelpForm.cs", "Changelog.cs" })
+            foreach (Match m in Regex.Matches(File.ReadAllText(Src(f)), "\"((?:[^\"\\\\]|\\\\.)*)\""))
+            {
+                var w = Regex.Replace(m.Groups[1].Value, "«[^«»]*(«[^«»]*»[^«»]*)*»", " ").Split(' ');
+                for (int i = 1; i < w.Length; i++)
+                    if (Regex.IsMatch(w[i - 1], "^[а-яё]+$", RegexOptions.IgnoreCase) && Regex.IsMatch(w[i], "^[а-яё]{4,}[.,:;!?)]*$", RegexOptions.IgnoreCase))
+                        log.Add("  слово «" + w[i] + "» [Ru] после «» «" + w[i - 1] + "» → оставить");
+            }
+        File.WriteAllLines(P("kr.log"), log);
+        SelfTest.Replay(P("kr.log"), P("replay.txt"));
+        string r = File.ReadAllText(P("replay.txt"));
+        Assert.Matches("слов: 1\\d{3},", r);
+        Assert.DoesNotContain("по соседнему слову", r);
+    }
+
+    private static string Src(string name, [CallerFilePath] string me = "") => Path.Combine(Path.GetDirectoryName(me), "../../002_KeyReverse/src", name);
 }
