@@ -25,8 +25,9 @@ namespace KeyReverse
         public static double MinPair = 20d;
         /// <summary>Настоящее, но не то слово: вариант заменяет набранное, если его пара встречается
         /// не реже RealMin и в RealRatio раз чаще пары с набранным; пары с набранным в корпусе нет —
-        /// не реже RealRatio·RealMin (иначе ни исправления, ни подсказки).</summary>
-        public static double RealMin = 20d;
+        /// не реже RealRatio·RealMin (иначе ни исправления, ни подсказки). RealMin 10 — пара, встреченная
+        /// в русском корпусе раз (счёт ×10).</summary>
+        public static double RealMin = 10d;
         public static double RealRatio = 10d;
     }
 }
