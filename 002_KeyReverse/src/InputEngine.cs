@@ -26,7 +26,8 @@ namespace KeyReverse
         private bool _fresh = true, _tailStart, _noFix, _address;
         private int _typed;                         // слов набрано подряд с последнего сброса
         private IntPtr _hwnd;
-        private Lang _tokLang;
+        private Lang _tokLang, _lang;               // раскладка слова и последней буквы (или та, на которую переключила программа)
+        private int _own = -1, _commaAt = -1;       // где в слове пользователь сам переключил раскладку; слово, где «?» стал запятой
         private readonly OrgNames.State _org = new OrgNames.State();
 
         // Последняя правка: что было набрано, что вставлено и где — для Pause и стирания.
@@ -169,7 +170,7 @@ namespace KeyReverse
 
             var s = SettingsStore.Current;
             var fg = Win.GetForeground();
-            if (fg.Hwnd != _hwnd) { _hwnd = fg.Hwnd; Reset(); PasswordGuard.Touch(fg, true); }
+            if (fg.Hwnd != _hwnd) { _hwnd = fg.Hwnd; Reset(); _lang = Lang.None; PasswordGuard.Touch(fg, true); }
             else PasswordGuard.Touch(fg);
             // «молчать» включается и выключается и там, где программа молчит
             if (Matches(s.HkSilence, vk) && s.Enabled && !License.IsBlocked)
@@ -265,6 +266,7 @@ namespace KeyReverse
             _fresh = true; _noFix = false; _tailStart = false; _typed = 0;
             _last = _erased = null;
             _hintPast = null;
+            _commaAt = -1;
             _org.Mode = 0;
             CloseHint(false);
         }
@@ -299,14 +301,18 @@ namespace KeyReverse
                 {
                     _tail.Append(before);
                     _tailStart = before.Length < 200;
-                    _noFix = before.Length > 0 && !char.IsWhiteSpace(before[before.Length - 1]);
+                    _noFix = Features.Fragments && before.Length > 0 && !char.IsWhiteSpace(before[before.Length - 1]);
                 }
             }
+            Lang lang = Win.LangOf(Win.CurrentLayout(fg));
             if (TokenStart() == _tail.Length)
             {
-                _tokLang = Win.LangOf(Win.CurrentLayout(fg));
-                _noFix = false;
+                _tokLang = lang;
+                _noFix = false; _own = -1;
             }
+            // раскладку сам переключил пользователь: перед словом или внутри него
+            if (_own < 0 && _lang != Lang.None && lang != _lang) _own = _tail.Length - TokenStart();
+            _lang = lang;
             if (_hint != null) { _hintPast = _hint; CloseHint(true); }
             _tail.Append(ch);
         }
@@ -325,7 +331,8 @@ namespace KeyReverse
         private sealed class Plan
         {
             public string Token, Cur, PrevFix, Sep;
-            public int TokenStart, PrevStart;
+            public int TokenStart, PrevStart, Own;
+            public bool RuText, Comma, CommaPast;
             public ProcessResult R;
             public Lang Lang;
         }
@@ -357,9 +364,12 @@ namespace KeyReverse
             bool sentenceStart = trimmed.Length == 0 ? _tailStart : ".!?…".IndexOf(trimmed[trimmed.Length - 1]) >= 0 || before.Substring(trimmed.Length).Contains('\n');
             var words = trimmed.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
             string prev = words.Length > 0 ? words[words.Length - 1] : null, prev2 = words.Length > 1 ? words[words.Length - 2] : null;
-            var p = new Plan { Token = token, Sep = sep, TokenStart = ts, PrevStart = prev == null ? ts : trimmed.Length - prev.Length, Lang = _tokLang };
+            var p = new Plan { Token = token, Sep = sep, TokenStart = ts, PrevStart = prev == null ? ts : trimmed.Length - prev.Length, Lang = _tokLang, Own = _own,
+                RuText = trimmed.Substring(trimmed.LastIndexOfAny(new[] { '.', '!', '?', '\n' }) + 1).Any(ch => ch >= '\u0400' && ch <= '\u04FF') };
             var hintPast = _hintPast != null && prev != null && _hintPast.At == p.PrevStart ? _hintPast : null;
             _hintPast = null;
+            p.CommaPast = prev != null && _commaAt == p.PrevStart;
+            _commaAt = -1;
             bool adjacent = _typed > 0, address = _address;
             bool limited = License.State == LicenseState.Limited;
 
@@ -393,6 +403,20 @@ namespace KeyReverse
             // подсказку у предыдущего слова выбирает это слово
             if (hintPast != null && p.PrevFix == null)
                 p.PrevFix = WordProcessor.PickHintByNext(hintPast.Typed, hintPast.Variants, p.Cur, hintPast.Lang);
+            // знак, перед которым пользователь сам переключил раскладку, остаётся как набран
+            string own = Features.OwnSwitch && p.Own > 0 ? p.Token.Substring(p.Own) : "";
+            if (own.Length > 0 && !own.Any(char.IsLetter) && p.Cur != p.Token && p.Cur.Length > own.Length && !p.Cur.Substring(p.Cur.Length - own.Length).Any(char.IsLetter))
+                p.Cur = p.Cur.Substring(0, p.Cur.Length - own.Length) + own;
+            // «?» сразу после английского слова в русском тексте — запятая (одна клавиша), если раскладку
+            // перед словом не переключали сами; новое предложение с большой русской буквы возвращает «?»
+            string core = WordProcessor.TrimNonLetters(p.Cur);
+            int q = p.Cur.LastIndexOf(core, StringComparison.Ordinal) + core.Length;
+            if (Features.RuComma && p.RuText && !(Features.OwnSwitch && p.Own >= 0) && (r == null || !r.IsHint) && p.Lang == Lang.En
+                && LayoutConverter.ScriptOf(core) == Lang.En && q < p.Cur.Length && p.Cur[q] == '?')
+            { p.Cur = p.Cur.Remove(q, 1).Insert(q, ","); p.Comma = true; }
+            int c = p.CommaPast ? prev.LastIndexOf(',') : -1;
+            if (c >= 0 && p.PrevFix == null && core.Length > 0 && char.IsUpper(core[0]) && LayoutConverter.ScriptOf(core) == Lang.Ru)
+                p.PrevFix = prev.Remove(c, 1).Insert(c, "?");
         }
 
         private void Post(Action a)
@@ -439,8 +463,9 @@ namespace KeyReverse
                 _last = new Change { Typed = p.Token, Applied = p.Cur, At = at, Before = p.Lang, Kind = r == null ? ChangeKind.Case : r.Kind,
                     After = r != null && r.SwitchTo != Lang.None ? r.SwitchTo : p.Lang };
             else _last = null;
+            _commaAt = p.Comma ? at : -1;
             if (r != null && r.IsHint && r.Hints != null && r.Hints.Length > 0) ShowHint(new Hint { Typed = p.Token, Variants = r.Hints, At = at, Lang = p.Lang }, s);
-            if (p.Sep == "\n") { _tail.Clear(); _fresh = true; _last = null; }
+            if (p.Sep == "\n") { _tail.Clear(); _fresh = true; _last = null; _commaAt = -1; }
 
             Lang to = r != null && !r.IsHint && p.Cur != p.Token ? r.SwitchTo : Lang.None;
             if (to != Lang.None)
@@ -469,6 +494,7 @@ namespace KeyReverse
         private void SwitchTo(Lang to, ForegroundInfo fg)
         {
             _busy = true;
+            _lang = to;
             if (!Win.SwitchLayout(to, FocusWindow(fg))) Win.SwitchToNextLayout(fg);
             var t0 = DateTime.UtcNow;
             _tick = () =>
