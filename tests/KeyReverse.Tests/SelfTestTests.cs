@@ -87,9 +87,9 @@ public class SelfTestTests
     }
 
     // Верные фразы справки и журнала изменений (строки без примеров в «»), слово за словом после своих
-    // соседей, снова через движок: соседнее слово ни одного не меняет («больше не превращается», «и слово»)
+    // соседей, снова через движок: ни одно не меняется («и слово», «справка», «лицензия», «т. п.»)
     [Fact]
-    public void ReplayOfOwnTextsChangesNoWordByContext()
+    public void ReplayOfOwnTextsChangesNoCorrectWord()
     {
         var log = new HashSet<string>();
         foreach (var f in new[] { "HelpForm.cs", "Changelog.cs" })
@@ -97,14 +97,14 @@ public class SelfTestTests
             {
                 var w = Regex.Replace(m.Groups[1].Value, "«[^«»]*(«[^«»]*»[^«»]*)*»", " ").Split(' ');
                 for (int i = 1; i < w.Length; i++)
-                    if (Regex.IsMatch(w[i - 1], "^[а-яё]+$", RegexOptions.IgnoreCase) && Regex.IsMatch(w[i], "^[а-яё]{4,}[.,:;!?)]*$", RegexOptions.IgnoreCase))
+                    if (Regex.IsMatch(w[i - 1], "^[а-яё]+$", RegexOptions.IgnoreCase) && Regex.IsMatch(w[i], "^[а-яё]+[.,:;!?)]*$", RegexOptions.IgnoreCase))
                         log.Add("  слово «" + w[i] + "» [Ru] после «» «" + w[i - 1] + "» → оставить");
             }
         File.WriteAllLines(P("kr.log"), log);
         SelfTest.Replay(P("kr.log"), P("replay.txt"));
         string r = File.ReadAllText(P("replay.txt"));
         Assert.Matches("слов: 1\\d{3},", r);
-        Assert.DoesNotContain("по соседнему слову", r);
+        Assert.DoesNotContain("стало «", r);
     }
 
     private static string Src(string name, [CallerFilePath] string me = "") => Path.Combine(Path.GetDirectoryName(me), "../../002_KeyReverse/src", name);
