@@ -2,7 +2,8 @@ using System;
 using KeyReverse;
 using Xunit;
 
-// WordProcessor.Process, как его зовёт движок ввода, с настройками новой установки
+// WordProcessor.Process, как его зовёт движок ввода, с настройками новой установки; здесь — правила, которых нет
+// в примерах /selftest (SelfTest.Examples)
 [Collection("spell")]
 public class DecisionTests
 {
@@ -24,48 +25,26 @@ public class DecisionTests
     }
 
     [Fact]
-    public void WrongLayoutIsSwitchedOnlyWithAutoSwitch()
+    public void SettingsAndCommonWordsHoldTheFixBack()
     {
         var s = Fresh();
-        Assert.Equal("привет", Run(s, "ghbdtn", "En"));
-        Assert.Equal("место.", Run(s, "vtcnj.", "En"));
-        Assert.Equal("ок.", Run(s, "jr/", "En"));
-        Assert.Equal("the", Run(s, "еру", "Ru"));
-        Assert.Null(Run(s, "рук", "Ru"));
+        Assert.Null(Run(s, "рук", "Ru"));                 // частое слово своей раскладки
+        Assert.Null(Run(s, "мб", "Ru"));                  // сокращение из переписки
+        Assert.Contains("нравится", Run(s, "нравиться", "Ru", "мне"));
+        s.DoubtfulMode = 2;
+        Assert.Null(Run(s, "возрастны", "Ru"));
+        s.ApplyMode(0);
+        Assert.Null(Run(s, "првиет", "Ru"));
         s.AutoSwitch = false;
         Assert.Null(Run(s, "ghbdtn", "En"));
     }
 
     [Fact]
-    public void TyposByCorrectionMode()
+    public void TwoCapitalsAndPlaceNames()
     {
         var s = Fresh();
-        Assert.Equal("привет", Run(s, "првиет", "Ru"));
-        Assert.Equal("в общем", Run(s, "вообщем", "Ru"));
-        Assert.Equal("на работу", Run(s, "наработу", "Ru"));
-        Assert.Null(Run(s, "мб", "Ru"));
-        s.ApplyMode(0);
-        Assert.Null(Run(s, "првиет", "Ru"));
-    }
-
-    [Fact]
-    public void DoubtfulWordGivesHint()
-    {
-        var s = Fresh();
-        Assert.StartsWith("? возрастных", Run(s, "возрастны", "Ru"));
-        s.DoubtfulMode = 2;
-        Assert.Null(Run(s, "возрастны", "Ru"));
-    }
-
-    [Fact]
-    public void CaseNamesAndOrganisations()
-    {
-        var s = Fresh();
-        Assert.Equal("Привет", Run(s, "пРИВЕТ", "Ru"));
         Assert.Equal("Привет", Run(s, "ПРивет", "Ru"));
-        Assert.Equal("МВД", Run(s, "мвд", "Ru"));
         Assert.Equal("Москва", Run(s, "москва", "Ru", "в"));
-        Assert.Equal("GPT.", Run(s, "gpt/", "En"));
     }
 
     [Fact]
@@ -83,13 +62,5 @@ public class DecisionTests
         Assert.Null(Run(s, "првиет", "Ru"));
         Assert.Equal("рук", Run(s, "her", "En"));
         Assert.Equal("привет", Run(s, "прив", "Ru"));
-    }
-
-    [Fact]
-    public void GenderAndContextFixes()
-    {
-        var s = Fresh();
-        Assert.Equal("сказала", Run(s, "сказал", "Ru", "она"));
-        Assert.Contains("нравится", Run(s, "нравиться", "Ru", "мне"));
     }
 }

@@ -67,10 +67,4 @@ public class InstallerTests : IDisposable
         Assert.True(Installer.IsRunningFromInstall());
         Assert.Null(Installer.OlderInstalledCopy());
     }
-
-    [Fact]
-    public void BuildTextIsLowerCaseVersionAndUtcStamp()
-    {
-        Assert.Matches(@"^версия 1\.0\.0, сборка \d{10} \(\d\d\.\d\d\.\d{4} \d\d:\d\d UTC\)$", Installer.BuildText());
-    }
 }

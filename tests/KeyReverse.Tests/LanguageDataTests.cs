@@ -1,20 +1,21 @@
-using System;
 using KeyReverse;
 using Xunit;
 
+// Данные в моделях, как их читает движок; что данные загрузились, проверяет /selftest
 public class LanguageDataTests
 {
-    // Таблицы ngram4 встроены: настоящее слово правдоподобно (выше порога −3 короткого слова),
-    // те же клавиши в другой раскладке — явно нет (ниже TypedBad −4).
-    [Theory]
-    [InlineData("привет", "Ru")]
-    [InlineData("hello", "En")]
-    public void NgramRanksRealWordAboveOtherLayoutReading(string word, string lang)
+    [Fact]
+    public void RanksPairsTriplesAndLetterModelFitTheLanguage()
     {
-        var l = (Lang)Enum.Parse(typeof(Lang), lang);
-        string keys = LayoutConverter.Convert(word, l);   // «ghbdtn», «руддщ»
-        Assert.True(NgramModel.IsAvailable);
-        Assert.True(NgramModel.Score(word, l) > -3);
-        Assert.True(NgramModel.Score(keys, LayoutConverter.Other(l)) < -4);
+        Assert.InRange(FreqModel.Rank("The", Lang.En), 1, 10);
+        Assert.Equal(0, FreqModel.Rank("ывапролд", Lang.Ru));
+        Assert.Equal("Извините", SpellRules.Misspelled("Извените", Lang.Ru));
+        Bigrams.LoadAsync();
+        Bigrams.WaitLoaded(10000);
+        Assert.True(Bigrams.Count("на", "работу", Lang.Ru) > Bigrams.Count("на", "работа", Lang.Ru));
+        Assert.True(Bigrams.Count3("one", "of", "the", Lang.En) > 0);
+        // настоящее слово правдоподобно (выше порога −3 короткого слова), те же клавиши в другой раскладке — нет (ниже −4)
+        Assert.True(NgramModel.Score("привет", Lang.Ru) > -3);
+        Assert.True(NgramModel.Score("ghbdtn", Lang.En) < -4);
     }
 }

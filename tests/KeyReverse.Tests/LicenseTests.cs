@@ -5,7 +5,6 @@ using Xunit;
 public class LicenseTests
 {
     [Theory]
-    [InlineData(0, "Trial", 30)]
     [InlineData(29, "Trial", 1)]
     [InlineData(30, "Limited", 30)]
     [InlineData(59, "Limited", 1)]

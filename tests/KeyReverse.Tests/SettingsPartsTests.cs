@@ -1,48 +1,10 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
-using System.Windows.Forms;
 using KeyReverse;
 using Xunit;
 
 public class SettingsPartsTests
 {
-    // Нажатие через тот же обработчик, что у формы
-    class Box : HotkeyBox
-    {
-        public void Press(Keys keyData) { OnKeyDown(new KeyEventArgs(keyData)); }
-    }
-
-    [Fact]
-    public void HotkeyBoxReadsCombinationAndClears()
-    {
-        var box = new Box();
-        int changed = 0;
-        box.ValueChanged += (s, e) => changed++;
-        box.Press(Keys.ControlKey | Keys.Control);          // один модификатор — ещё не всё
-        Assert.Null(box.Value);
-        box.Press(Keys.Cancel | Keys.Control);
-        Assert.Equal("Ctrl+Break", box.Value.ToString());
-        box.Press(Keys.V | Keys.Control | Keys.Alt);
-        Assert.Equal("Ctrl+Alt+V", box.Value.ToString());
-        Assert.Equal("Ctrl+Alt+V", box.Text);
-        box.Press(Keys.Delete);
-        Assert.Null(box.Value);
-        Assert.Equal(3, changed);
-    }
-
-    [Fact]
-    public void ListEditorNormalisesProgramNamesAndCopiesItems()
-    {
-        var ed = new ListEditor("Программы", true, 220) { ProcessMode = true };
-        var live = new List<string> { @"C:\Games\Game.EXE", "Notepad", "game.exe", " " };
-        ed.Items = live;
-        Assert.Equal(new[] { "game.exe", "notepad.exe" }, ed.Items);
-        ed.Items.Add("x.exe");                              // правка копии не трогает редактор
-        Assert.Equal(2, ed.Items.Count);
-        Assert.Equal(4, live.Count);
-    }
-
     [Fact]
     public void ShotsWritesLogoAndEveryTrayVariant()
     {

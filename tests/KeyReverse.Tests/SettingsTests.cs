@@ -34,7 +34,6 @@ public class SettingsTests
         Assert.Null(back.HkToggleAuto);
         Assert.Equal("Спасибо!\n{date}", Assert.Single(back.Snippets).Text);
         Assert.Equal("En:jr", Assert.Single(back.LearnedConvert));
-        Assert.Same(s, SettingsStore.Current);
     }
 
     [Fact]

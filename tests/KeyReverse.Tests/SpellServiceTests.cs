@@ -13,19 +13,9 @@ public class SpellServiceTests
     }
 
     [Fact]
-    public void ValidAndMisspeltWords()
-    {
-        Assert.True(SpellService.IsValid("привет", Lang.Ru));
-        Assert.False(SpellService.IsValid("првиет", Lang.Ru));
-        Assert.True(SpellService.IsValid("receive", Lang.En));
-        Assert.False(SpellService.IsValid("recieve", Lang.En));
-    }
-
-    [Fact]
     public void SuggestionsHoldTheRightWord()
     {
         Assert.Contains("привет", SpellService.Suggest("првиет", Lang.Ru));
-        Assert.Contains("receive", SpellService.Suggest("recieve", Lang.En));
         Assert.Equal(new[] { "привет" }, SpellService.Suggest("привет", Lang.Ru));
     }
 

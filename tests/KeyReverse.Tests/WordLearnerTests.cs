@@ -14,41 +14,27 @@ public class WordLearnerTests
     }
 
     // LearnMode 1 — в список, 2 — ничего, 0 — откат до ответа (вопрос снимается без ответа)
-    private static AppSettings Gate(int mode, Func<string> learn, string expectedMsg)
+    [Theory, InlineData(0), InlineData(1), InlineData(2)]
+    public void KeepAfterUndoByLearnMode(int mode)
     {
         var s = new AppSettings { LearnMode = mode };
         SettingsStore.SetForSim(s);
-        Assert.Equal(mode == 2 ? null : expectedMsg, LearnGate.Propose("тест", learn, null));
+        Assert.Equal(mode == 2 ? null : "Запомнено: «гугл» не трогать", LearnGate.Propose("тест", () => WordLearner.Keep("Гугл"), null));
         LearnGate.CancelPending("тест");
-        return s;
-    }
-
-    [Theory, InlineData(0), InlineData(1), InlineData(2)]
-    public void KeepAfterUndo(int mode)
-    {
-        var s = Gate(mode, () => WordLearner.Keep("Гугл"), "Запомнено: «гугл» не трогать");
         Assert.Equal(mode == 1 ? new[] { "гугл" } : new string[0], s.LearnedKeep);
     }
 
-    [Theory, InlineData(0), InlineData(1), InlineData(2)]
-    public void NoTypoAfterUndoingTypoFix(int mode)
+    [Fact]
+    public void NoTypoConvertAndFixGoToTheirLists()
     {
-        var s = Gate(mode, () => WordLearner.NoTypo("кринж"), "Запомнено: «кринж» не считать опечаткой");
-        Assert.Equal(mode == 1 ? new[] { "кринж" } : new string[0], s.LearnedNoTypo);
-    }
-
-    [Theory, InlineData(0), InlineData(1), InlineData(2)]
-    public void ConvertKeyedByTypedLayout(int mode)
-    {
-        var s = Gate(mode, () => WordLearner.Convert("jr", Lang.En), "Запомнено: «jr» переводить в другую раскладку");
-        Assert.Equal(mode == 1 ? new[] { "En:jr" } : new string[0], s.LearnedConvert);
-    }
-
-    [Theory, InlineData(0), InlineData(1), InlineData(2)]
-    public void FixPairFromChosenHint(int mode)
-    {
-        var s = Gate(mode, () => WordLearner.Fix("превет", "привет"), "Запомнено: «превет» исправлять на «привет»");
-        Assert.Equal(mode == 1 ? new[] { "превет→привет" } : new string[0], s.LearnedFixes.Select(f => f.Trigger + "→" + f.Text));
+        var s = new AppSettings();
+        SettingsStore.SetForSim(s);
+        Assert.Equal("Запомнено: «кринж» не считать опечаткой", WordLearner.NoTypo("кринж"));
+        Assert.Equal("Запомнено: «jr» переводить в другую раскладку", WordLearner.Convert("jr", Lang.En));
+        Assert.Equal("Запомнено: «превет» исправлять на «привет»", WordLearner.Fix("превет", "привет"));
+        Assert.Equal(new[] { "кринж" }, s.LearnedNoTypo);
+        Assert.Equal(new[] { "En:jr" }, s.LearnedConvert);      // ключ — раскладка набранного
+        Assert.Equal(new[] { "превет→привет" }, s.LearnedFixes.Select(f => f.Trigger + "→" + f.Text));
     }
 
     [Fact]

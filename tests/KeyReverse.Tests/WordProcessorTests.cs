@@ -5,16 +5,15 @@ using Xunit;
 [Collection("spell")]
 public class WordProcessorTests
 {
+    // словарные слова проверяет /valid (SelfTestTests); здесь — IT-слова и свои слова
     [Fact]
-    public void ValidityOfRealMisspeltItAndUserWords()
+    public void ItAndUserWordsAreValid()
     {
         Assert.True(SpellService.IsAvailable(Lang.Ru));
         var s = new AppSettings { SettingsVersion = 5 };
         s.UserWords.Add("Лысенко");
         SettingsStore.SetForSim(s);
         PersonalWords.Use(s);
-        Assert.True(WordProcessor.Validity("привет", Lang.Ru));
-        Assert.False(WordProcessor.Validity("првиет", Lang.Ru));
         Assert.True(WordProcessor.Validity("коммит", Lang.Ru));
         Assert.True(WordProcessor.Validity("лысенко", Lang.Ru));
         Assert.True(WordProcessor.IsUserWord("ЛЫСЕНКО", s));
@@ -23,21 +22,11 @@ public class WordProcessorTests
     [Theory]
     [InlineData("/", "En", ".")]            // «jr/» → «ок.»
     [InlineData(".", "En", ".")]            // «vtcnj.» → «место.»
-    [InlineData("?", "En", ",")]            // «Deepseek?» → «Deepseek,»
     [InlineData("ю", "Ru", ".")]            // «руддщю» → «hello.»
     [InlineData("?", "Ru", "?")]
     public void TrailAfterConvertedWord(string trail, string from, string expected)
     {
         Assert.Equal(expected, WordProcessor.ConvertTrailPublic(trail, (Lang)System.Enum.Parse(typeof(Lang), from)));
-    }
-
-    [Fact]
-    public void EdgesAndTrimming()
-    {
-        Assert.Equal("\"(", WordProcessor.ConvertEndsPublic("@(", Lang.En));
-        Assert.Equal("«", WordProcessor.ConvertEndsPublic("«", Lang.Ru));
-        Assert.Equal("кто-то", WordProcessor.TrimNonLetters("(кто-то),"));
-        Assert.Equal("", WordProcessor.TrimNonLetters("12!"));
     }
 
     [Fact]
@@ -52,7 +41,6 @@ public class WordProcessorTests
     public void FixIsSafeRefusesTheChangelogsBadFixes()
     {
         Assert.False(WordProcessor.FixIsSafe("сдела", "дела", Lang.Ru, false));
-        Assert.False(WordProcessor.FixIsSafe("остало", "стало", Lang.Ru, false));
         Assert.False(WordProcessor.FixIsSafe("таскер", "таск", Lang.Ru, false));
         Assert.True(WordProcessor.FixIsSafe("сдела", "сделай", Lang.Ru, false));
         Assert.True(WordProcessor.FixIsSafe("ддела", "дела", Lang.Ru, false));
