@@ -227,7 +227,9 @@ namespace KeyReverse
                         {
                             _shiftTap = DateTime.MinValue;
                             var s = SettingsStore.Current;
-                            if (s.DoubleShiftConverts && s.Enabled && !License.IsBlocked) ConvertWord(Win.GetForeground(), s);
+                            var fg = Win.GetForeground();
+                            // как Pause: в «молчать» и в полях паролей — ничего
+                            if (s.DoubleShiftConverts && s.Enabled && !License.IsBlocked && !PasswordGuard.Check(fg)) ConvertWord(fg, s);
                         }
                         else _shiftTap = at;
                     }
