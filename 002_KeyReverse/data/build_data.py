@@ -52,7 +52,7 @@ def forms(root, lang):
     h = os.path.join(root, "usr/share/hunspell", lang)
     out = subprocess.run([os.path.join(root, "usr/bin/unmunch"), h + ".dic", h + ".aff"],
                          capture_output=True, check=True).stdout.decode("utf-8", "replace")
-    return {norm(w) for w in out.split()}
+    return dict.fromkeys(norm(w) for w in out.split())  # по разу, в порядке словаря
 
 
 # ---------- letter 4-grams ----------
@@ -248,6 +248,9 @@ def main():
 
     write_gz("ngram4_ru.gz", ngram4(ru_forms, RU, ru[:10000]))
     write_gz("ngram4_en.gz", ngram4(en_forms, EN, en[:10000]))
+    # X-словарь (FreqModel.LoadX): частотный список, за ним словоформы словаря, каждая по разу
+    for name, freq, fs in (("freqx_ru.gz", ru, ru_forms), ("freqx_en.gz", en, en_forms)):
+        write_gz(name, ("\n".join(dict.fromkeys(freq + list(fs))) + "\n").encode("utf-8"))
 
 
 if __name__ == "__main__":
