@@ -408,6 +408,12 @@ namespace KeyReverse
             // подсказку у предыдущего слова выбирает это слово
             if (hintPast != null && p.PrevFix == null)
                 p.PrevFix = WordProcessor.PickHintByNext(hintPast.Typed, hintPast.Variants, p.Cur, hintPast.Lang);
+            // короткое слово перед словом, переведённым в другую раскладку, переводится вместе с ним, и большая
+            // буква тоже: «Z ,ele» → «Я буду», «b отключить» → «И отключить»
+            string pconv = prev == null ? null : LayoutConverter.Convert(prev, p.Lang);
+            if (p.PrevFix == null && adjacent && pconv != null && p.R != null && !p.R.IsHint && p.R.SwitchTo != Lang.None && p.Cur != p.Token
+                && prev.Length <= 4 && prev.All(char.IsLetter) && LayoutConverter.ScriptOf(prev) == p.Lang && WordProcessor.Validity(pconv, p.R.SwitchTo) == true)
+                p.PrevFix = s.CapitalizeSentences && (prev2 == null ? _tailStart : ".!?…".IndexOf(prev2[prev2.Length - 1]) >= 0) ? Capital(pconv, prev2) : pconv;
             // знак, перед которым пользователь сам переключил раскладку, остаётся как набран
             string own = Features.OwnSwitch && p.Own > 0 ? p.Token.Substring(p.Own) : "";
             if (own.Length > 0 && !own.Any(char.IsLetter) && p.Cur != p.Token && p.Cur.Length > own.Length && !p.Cur.Substring(p.Cur.Length - own.Length).Any(char.IsLetter))
