@@ -189,7 +189,7 @@ namespace KeyReverse
             if (canon == null || canon == core) return null;
             if (WordProcessor.IsUserWord(core, s)) return null;
             // дубль буквы двигается только у частых слов: «группа» не трогаем
-            if (Features.TooCase && core == core.ToLowerInvariant() && DoubledTypoOfFrequent(core.ToLowerInvariant(), cur == Lang.En ? Lang.Ru : Lang.En)) return null;
+            if (Features.TooCase && core == core.ToLowerInvariant() && DoubledTypoOfFrequent(core.ToLowerInvariant(), cur)) return null;
             // drg после «и» — ошибка раскладки, а не аббревиатура
             if (cur != default(Lang) && !string.IsNullOrEmpty(prevWord))
             {
