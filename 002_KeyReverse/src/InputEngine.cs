@@ -399,6 +399,9 @@ namespace KeyReverse
                 r = OrgNames.HintToNameFix(p.Token, r) ?? r;
             p.R = r;
             p.Cur = r == null || r.IsHint || string.IsNullOrEmpty(r.NewText) ? p.Token : r.NewText;
+            // адрес почты или сайта в другой раскладке на Enter только переводится, без переноса строки
+            if (Features.EnterAddrOnly && p.Sep == "\n" && r != null && !r.IsHint && r.Kind == ChangeKind.Switch
+                && System.Text.RegularExpressions.Regex.IsMatch(p.Cur, @"^([\w.+-]+@)?([a-z\d-]+\.)+[a-z]{2,}(/\S*)?$", System.Text.RegularExpressions.RegexOptions.IgnoreCase)) p.Sep = "";
             if (address || limited) return;
             string orgPrev;
             string org = OrgNames.Resolve(_org, prev, prev2, adjacent, p.Token, r != null && r.IsHint ? null : r, s, out orgPrev, out bool drop);
@@ -492,6 +495,7 @@ namespace KeyReverse
             _commaAt = p.Comma ? at : -1;
             if (r != null && r.IsHint && r.Hints != null && r.Hints.Length > 0) ShowHint(new Hint { Typed = p.Token, Variants = r.Hints, At = at, Lang = p.Lang }, s);
             if (p.Sep == "\n") { _tail.Clear(); _fresh = true; _last = null; _commaAt = -1; }
+            else if (p.Sep.Length == 0) _noFix = true;   // следующий Enter после адреса — как обычно
 
             Lang to = r != null && !r.IsHint && p.Cur != p.Token ? r.SwitchTo : Lang.None;
             if (to != Lang.None)
