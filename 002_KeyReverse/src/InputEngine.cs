@@ -328,6 +328,8 @@ namespace KeyReverse
             CloseHint(false);
             // стирают автоматическую правку — набранное заново не исправляется и предлагается запомнить
             if (_last != null && !_last.Manual && _tail.Length < _last.At + _last.Applied.Length) { _erased = _last; _last = null; }
+            // стёртый пробел за правкой её не забывает: Pause и двойной Shift её ещё возвращают
+            else if (!Features.BackKeepsLast) _last = null;
         }
 
         // ---------- конец слова ----------
