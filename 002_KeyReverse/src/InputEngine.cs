@@ -24,6 +24,8 @@ namespace KeyReverse
         // Текст перед кареткой, насколько он известен; после навигации — перечитывается из поля.
         private readonly StringBuilder _tail = new StringBuilder();
         private bool _fresh = true, _tailStart, _noFix, _address;
+        private string _after;                      // текст после каретки, прочитанный с текстом перед ней
+        private bool _extSpace;                     // пробел перед расширением файла ещё не поставлен
         private int _typed;                         // слов набрано подряд с последнего сброса
         private IntPtr _hwnd;
         private Lang _tokLang, _lang;               // раскладка слова и последней буквы (или та, на которую переключила программа)
@@ -198,6 +200,7 @@ namespace KeyReverse
                     // второй быстрый Backspace после пробела — выделить слово
                     if (armed && s.DoubleBackspaceSelects && (at - _bsAt).TotalMilliseconds < 350 && License.State != LicenseState.Limited)
                     { _swallowUp.Add(vk); SelectLastWord(fg, s); return false; }
+                    _extSpace = false;
                     if (s.DoubleBackspaceSelects) EnsureTail();
                     _bsArmed = _tail.Length > 0 && _tail[_tail.Length - 1] == ' ';
                     _bsAt = at;
@@ -209,6 +212,18 @@ namespace KeyReverse
             if (vk >= 0x21 && vk <= 0x2E) { Reset(); return true; }   // стрелки, Home, End, Delete…
             char ch = CharOf(vk, fg);
             if (ch == '\0' || char.IsControl(ch)) return true;
+            if (_extSpace)
+            {
+                // имя продолжают: ждавший пробел ставится перед знаком
+                var b = new List<Native.INPUT>();
+                Injector.Text(b, " " + ch);
+                Injector.Send(b);
+                _extSpace = false;
+                _tail.Append(' ');
+                Printable(ch, fg);
+                _swallowUp.Add(vk);
+                return false;
+            }
             Printable(ch, fg);
             return true;
         }
@@ -272,6 +287,7 @@ namespace KeyReverse
             _hintPast = null;
             _commaAt = -1;
             _org.Mode = 0;
+            _after = null; _extSpace = false;
             CloseHint(false);
         }
 
@@ -300,7 +316,7 @@ namespace KeyReverse
                 // каретка могла уйти: что перед ней — читаем из поля; буква вплотную к слову его продолжает
                 _fresh = false;
                 _tail.Clear();
-                string before = Win.UiaTextBeforeCaret(200, out _address, out _);
+                string before = Win.UiaTextBeforeCaret(200, out _address, out _after);
                 if (before != null)
                 {
                     _tail.Append(before);
@@ -336,7 +352,7 @@ namespace KeyReverse
         {
             public string Token, Cur, PrevFix, Sep;
             public int TokenStart, PrevStart, Own;
-            public bool RuText, Comma, CommaPast;
+            public bool RuText, Comma, CommaPast, Ext;
             public ProcessResult R;
             public Lang Lang;
             public bool? Valid;                     // оставлено как набрано: знает ли слово словарь
@@ -345,22 +361,23 @@ namespace KeyReverse
         private bool Boundary(int vk, ForegroundInfo fg, AppSettings s)
         {
             string sep = vk == 0x20 ? " " : "\n";
+            // пробел перед расширением ещё ждёт: второй пробел тоже ждёт, Enter его убирает
+            if (_extSpace) { if (vk == 0x20) { _swallowUp.Add(vk); return false; } Reset(); return true; }
             int ts = TokenStart();
             string token = _tail.ToString(ts, _tail.Length - ts);
             var erased = _erased; _erased = null;
-            if (token.Length == 0 || _noFix || !token.Any(char.IsLetter) || _tokLang == Lang.None
-                || s.Exclusions.Any(x => string.Equals(x, fg.Process, StringComparison.OrdinalIgnoreCase)))
-            {
-                Passed(sep);
-                return true;
-            }
+            bool excluded = s.Exclusions.Any(x => string.Equals(x, fg.Process, StringComparison.OrdinalIgnoreCase));
+            // имя файла: справа от каретки расширение (.docx) — пробел после слова ставится, только если имя продолжат
+            bool ext = Features.ExtSpace && vk == 0x20 && token.Length > 0 && !excluded && _after != null
+                && System.Text.RegularExpressions.Regex.IsMatch(_after, @"^\.[A-Za-z\d]{1,8}\b");
+            if (token.Length == 0 || _noFix || !token.Any(char.IsLetter) || _tokLang == Lang.None || excluded)
+                return Passed(sep, ext);
             if (erased != null && token == erased.Typed)
             {
                 // стёрли правку и набрали слово снова: больше не трогать и предложить запомнить
                 string w = WordProcessor.TrimNonLetters(token);
                 LearnGate.Propose("Backspace", () => erased.Kind == ChangeKind.Switch ? WordLearner.Keep(w) : WordLearner.NoTypo(w), null);
-                Passed(sep);
-                return true;
+                return Passed(sep, ext);
             }
 
             // пред. слова и начало предложения — по известному тексту перед словом
@@ -369,7 +386,7 @@ namespace KeyReverse
             bool sentenceStart = trimmed.Length == 0 ? _tailStart : ".!?…".IndexOf(trimmed[trimmed.Length - 1]) >= 0 || before.Substring(trimmed.Length).Contains('\n');
             var words = trimmed.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
             string prev = words.Length > 0 ? words[words.Length - 1] : null, prev2 = words.Length > 1 ? words[words.Length - 2] : null;
-            var p = new Plan { Token = token, Sep = sep, TokenStart = ts, PrevStart = prev == null ? ts : trimmed.Length - prev.Length, Lang = _tokLang, Own = _own,
+            var p = new Plan { Token = token, Sep = sep, Ext = ext, TokenStart = ts, PrevStart = prev == null ? ts : trimmed.Length - prev.Length, Lang = _tokLang, Own = _own,
                 RuText = trimmed.Substring(trimmed.LastIndexOfAny(new[] { '.', '!', '?', '\n' }) + 1).Any(ch => ch >= '\u0400' && ch <= '\u04FF') };
             var hintPast = _hintPast != null && prev != null && _hintPast.At == p.PrevStart ? _hintPast : null;
             _hintPast = null;
@@ -458,12 +475,14 @@ namespace KeyReverse
             catch (Exception ex) { ErrorLog.Write(ex); }
         }
 
-        // Пробел или Enter без правки.
-        private void Passed(string sep)
+        // Пробел или Enter без правки; пробел перед расширением ждёт (false — клавиша поглощена).
+        private bool Passed(string sep, bool ext)
         {
-            if (!_fresh) _tail.Append(sep);
             _typed++;
+            if (ext) { _extSpace = true; _swallowUp.Add(0x20); return false; }
+            if (!_fresh) _tail.Append(sep);
             if (sep == "\n") { _tail.Clear(); _fresh = true; }
+            return true;
         }
 
         private void Apply(Plan p, ForegroundInfo fg, AppSettings s)
@@ -477,7 +496,7 @@ namespace KeyReverse
                 string pw = between.TrimEnd();
                 between = p.PrevFix + between.Substring(pw.Length);
             }
-            string newText = between + p.Cur + p.Sep;
+            string newText = between + p.Cur + (p.Ext ? "" : p.Sep);
             var b = new List<Native.INPUT>();
             bool changed = p.Cur != p.Token || p.PrevFix != null;
             if (changed && Features.AutoCompleteSel && !Sim.On && Win.UiaHasSelection(50)) Injector.Tap(b, 0x2E);
@@ -501,6 +520,7 @@ namespace KeyReverse
             _commaAt = p.Comma ? at : -1;
             if (r != null && r.IsHint && r.Hints != null && r.Hints.Length > 0) ShowHint(new Hint { Typed = p.Token, Variants = r.Hints, At = at, Lang = p.Lang }, s);
             if (p.Sep == "\n") { _tail.Clear(); _fresh = true; _last = null; _commaAt = -1; }
+            else if (p.Ext) _extSpace = true;
             else if (p.Sep.Length == 0) _noFix = true;   // следующий Enter после адреса — как обычно
 
             Lang to = r != null && !r.IsHint && p.Cur != p.Token ? r.SwitchTo : Lang.None;
@@ -786,7 +806,7 @@ namespace KeyReverse
         private void EnsureTail()
         {
             if (!_fresh || _tail.Length > 0) return;
-            string before = Win.UiaTextBeforeCaret(200);
+            string before = Win.UiaTextBeforeCaret(200, out _, out _after);
             if (before != null) { _tail.Append(before); _fresh = false; }
         }
 
