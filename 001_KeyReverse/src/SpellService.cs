@@ -30,7 +30,7 @@ namespace KeyReverse
         /// </summary>
         public static double SoundCost = 0.7;
 
-        public static double DupCost = "".Length == 0 ? 1.2 : 0.9;
+        public static double DupCost = 0.9;
 
         private static readonly Dictionary<Lang, ISpellChecker> _checkers = new Dictionary<Lang, ISpellChecker>();
 

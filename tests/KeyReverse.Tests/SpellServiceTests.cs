@@ -24,6 +24,8 @@ public class SpellServiceTests
     {
         Assert.Equal("привет", SpellService.AutoCorrect("првиет", Lang.Ru, true));
         Assert.Null(SpellService.AutoCorrect("привет", Lang.Ru, true));
+        // лишняя удвоенная буква стоит дешевле другого удаления: не «умерли»
+        Assert.Equal("умели", SpellService.AutoCorrect("умеели", Lang.Ru, true));
     }
 
     [Fact]
