@@ -38,9 +38,11 @@ namespace KeyReverse
                 h = h * 31 + s.UserWords.Count;
                 h = h * 31 + s.LearnedKeep.Count;
                 h = h * 31 + s.LearnedConvert.Count;
-                // App names count only through their total number, so renaming an app without
-                // changing the count does not trigger a rebuild.
+                // App names count through their number and their names (summed, as the set has no
+                // order), so one app replaced by another also triggers a rebuild.
                 h = h * 31 + WordProcessor.AppNameCount();
+                foreach (string a in WordProcessor.AppNamesSnapshot())
+                    h += a.GetHashCode();
                 foreach (string a in s.UserWords)
                     h = h * 31 + (a ?? "").GetHashCode();
                 foreach (string a in s.LearnedKeep)

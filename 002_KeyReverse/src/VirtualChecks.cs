@@ -141,6 +141,8 @@ namespace KeyReverse
             if (vk == 0xA2 || vk == 0xA3 || vk == 0x11) { _injCtrl = down; return; }
             // Only key-downs change the field, so a tap of any key acts exactly once.
             if (!down) return;                         // действуем лишь на нажатии
+            // With Alt or Win held the key goes to the menu or the shell, not into the text.
+            if (Sim.Alt || Sim.Win) return;
             // A modifier counts as held if either the scripted state or the injected state says
             // so.
             bool sh = shift || _injShift, ct = ctrl || _injCtrl;
@@ -625,7 +627,8 @@ namespace KeyReverse
                 else if (mod == "shift") { Sim.Shift = true; held.Add(0xA0); }
                 else if (mod == "alt") { Sim.Alt = true; held.Add(0xA4); }
                 else if (mod == "win") { Sim.Win = true; held.Add(0x5B); }
-                else return "непонятный модификатор «" + mod + "»";
+                // Modifiers already pressed are let go, or the field would keep them for the next case.
+                else { foreach (int k in held) eng.SimKey(k, false); return "непонятный модификатор «" + mod + "»"; }
                 eng.SimKey(held[held.Count - 1], true);
                 Pump(eng, 10);
             }

@@ -114,6 +114,17 @@ public class StartTests
         finally { app.ExitApp(); }
     }
 
+    // Справка из меню: второй вызов поднимает то же окно; немодальное окно закрывает его же кнопка «Закрыть» (и Esc)
+    [Fact]
+    public void HelpOpensOnceAndItsButtonClosesIt()
+    {
+        HelpForm.ShowHelp(); HelpForm.ShowHelp(); Pump(300);
+        var help = Application.OpenForms.Cast<Form>().Where(f => f.Text == "KeyReverse — справка").ToList();
+        Assert.Single(help);
+        ((Button)help[0].CancelButton).PerformClick(); Pump(300);
+        Assert.True(help[0].IsDisposed);
+    }
+
     private static void Pump(int ms)
     {
         var sw = Stopwatch.StartNew();
