@@ -141,8 +141,6 @@ namespace KeyReverse
             if (vk == 0xA2 || vk == 0xA3 || vk == 0x11) { _injCtrl = down; return; }
             // Only key-downs change the field, so a tap of any key acts exactly once.
             if (!down) return;                         // действуем лишь на нажатии
-            // With Alt or Win held the key goes to the menu or the shell, not into the text.
-            if (Sim.Alt || Sim.Win) return;
             // A modifier counts as held if either the scripted state or the injected state says
             // so.
             bool sh = shift || _injShift, ct = ctrl || _injCtrl;
@@ -197,6 +195,9 @@ namespace KeyReverse
                     return;
                 }
             }
+
+            // With Alt or Win held a letter goes to the menu or the shell, not into the text.
+            if (Sim.Alt || Sim.Win) return;
 
             // печатный символ — с раскладки, которая действует НА МОМЕНТ события;
             // состояние Caps Lock симуляция ведёт сама
