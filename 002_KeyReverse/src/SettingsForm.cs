@@ -278,8 +278,7 @@ namespace KeyReverse
             // Pins are edited on copies; PinnedStore is replaced only in Apply, so Cancel throws
             // the edits away.
             _pinList = PinnedStore.Items.Select(x => x.Copy()).ToList();
-            var pl = new Label { Left = 14, Top = y, Width = 880, Height = 44, Text = "Закреплённое: адрес, реквизиты, подпись — всё, что часто вставляете. Порядок как в окне истории буфера (клавиши 1–9 вставляют сразу). Записи одной группы стоят рядом под общим заголовком." };
-            pg.Controls.Add(pl);
+            pg.Controls.Add(new Label { Left = 14, Top = y, Width = 880, Height = 44, Text = "Закреплённое: адрес, реквизиты, подпись — всё, что часто вставляете. Порядок как в окне истории буфера (клавиши 1–9 вставляют сразу). Записи одной группы стоят рядом под общим заголовком." });
             y += 48;
             _pinView = new ListView
             {
@@ -322,8 +321,7 @@ namespace KeyReverse
             };
 
             y += 40;
-            var hl = new Label { Left = 14, Top = y, Width = 880, Height = 22, Text = "История буфера обмена (★ — уже закреплено). Выберите запись и закрепите её:" };
-            pg.Controls.Add(hl);
+            pg.Controls.Add(new Label { Left = 14, Top = y, Width = 880, Height = 22, Text = "История буфера обмена (★ — уже закреплено). Выберите запись и закрепите её:" });
             y += 24;
             _histView = new ListView
             {
@@ -416,10 +414,10 @@ namespace KeyReverse
             // triggers the limit message.
             int dup = _pinList.FindIndex(x => PinnedStore.Norm(x.Text) == t);
             if (dup >= 0) { RefreshPinView(dup); return; }      // уже закреплено: найти и показать
-            // Pins are capped at 60; the message reuses the same number.
-            if (_pinList.Count >= 60)
+            // Pins are capped at PinnedStore.MaxItems; the message reuses the same number.
+            if (_pinList.Count >= PinnedStore.MaxItems)
             {
-                MessageBox.Show(this, "Можно закрепить не больше " + 60 + " записей.", "KeyReverse");
+                MessageBox.Show(this, "Можно закрепить не больше " + PinnedStore.MaxItems + " записей.", "KeyReverse");
                 return;
             }
             _pinList.Add(new PinnedItem { Text = t });
@@ -540,7 +538,7 @@ namespace KeyReverse
             pg.Controls.Add(lblL);
             pg.Controls.Add(_cmbLearn);
             y += 34;
-            Note(pg, "Вы отменили исправление, перевели слово сами или стёрли исправление — программа может запомнить это на будущее. Окошко «Запомнить?» появляется под словом, печатать можно дальше; нет ответа " + 25 + " секунд — не запоминается.", ref y, 40);
+            Note(pg, "Вы отменили исправление, перевели слово сами или стёрли исправление — программа может запомнить это на будущее. Окошко «Запомнить?» появляется под словом, печатать можно дальше; нет ответа " + LearnGate.AskSeconds + " секунд — не запоминается.", ref y, 40);
 
             if (!SpellService.IsAvailable(Lang.Ru) || !SpellService.IsAvailable(Lang.En))
                 Note(pg, DictionaryStatus(), ref y, 70).ForeColor = Color.Firebrick;
@@ -764,8 +762,6 @@ namespace KeyReverse
                 // then saves only the listed ids, so unknown ids are removed for good.
                 if (title == null) continue;           // неизвестный в этой версии пункт — не показываем
                 int ki;
-                // The per-iteration copy keeps the closure bound to this item's id.
-                string key = id;                       // своя копия: захват в замыкании
                 var item = new MenuListItem { Id = id, Title = title };
                 if (MenuKeyIndex.TryGetValue(id, out ki))
                 {
@@ -777,7 +773,7 @@ namespace KeyReverse
                 }
                 int i = _menuList.Items.Add(item);
                 // A null hidden list means every item is checked, that is, visible.
-                _menuList.SetItemChecked(i, hidden == null || !hidden.Contains(key));
+                _menuList.SetItemChecked(i, hidden == null || !hidden.Contains(id));
             }
         }
 
@@ -797,7 +793,7 @@ namespace KeyReverse
 
         private static string WordOf(WordRow r)
         {
-            if (r.Kind == 2)
+            if (r.Kind == KConvert)
             {
                 // For convert rows the word follows the first colon; a key with no colon is shown
                 // whole.
@@ -811,9 +807,9 @@ namespace KeyReverse
         {
             switch (r.Kind)
             {
-                case 0: return "Не трогать";
-                case 1: return "Не считать опечаткой";
-                case 2:
+                case KKeep: return "Не трогать";
+                case KNoTypo: return "Не считать опечаткой";
+                case KConvert:
                     // The target layout comes only from the "Ru" key prefix; any other prefix, or
                     // a key with no colon, is taken as English.
                     var to = r.Key.StartsWith("Ru") ? Lang.Ru : Lang.En;
@@ -827,12 +823,12 @@ namespace KeyReverse
         {
             var pg = Page("Слова");
             _wordRows = new List<WordRow>();
-            foreach (var w in _s.UserWords) _wordRows.Add(new WordRow { Kind = 0, Key = w });
-            foreach (var w in _s.LearnedKeep) _wordRows.Add(new WordRow { Kind = 0, Key = w, Learned = true });
-            foreach (var w in _s.LearnedNoTypo) _wordRows.Add(new WordRow(){ Kind = 1, Key = w, Learned = true });
-            foreach (var w in _s.LearnedConvert) _wordRows.Add(new WordRow(){ Kind = 2, Key = w, Learned = true });
+            foreach (var w in _s.UserWords) _wordRows.Add(new WordRow { Kind = KKeep, Key = w });
+            foreach (var w in _s.LearnedKeep) _wordRows.Add(new WordRow { Kind = KKeep, Key = w, Learned = true });
+            foreach (var w in _s.LearnedNoTypo) _wordRows.Add(new WordRow(){ Kind = KNoTypo, Key = w, Learned = true });
+            foreach (var w in _s.LearnedConvert) _wordRows.Add(new WordRow(){ Kind = KConvert, Key = w, Learned = true });
             foreach (var f in _s.LearnedFixes.Where(x => x != null && !String.IsNullOrEmpty(x.Trigger)))
-                _wordRows.Add(new WordRow(){ Kind = 3, Key = f.Trigger, Extra = f.Text, Learned = true });
+                _wordRows.Add(new WordRow(){ Kind = KFix, Key = f.Trigger, Extra = f.Text, Learned = true });
 
             int y = 10;
             Note(pg, "Здесь всё, что программа знает о ваших словах: что вы добавили сами и чему она научилась (после Pause, Backspace, выбора подсказки и по трём верным наборам). " +
@@ -847,7 +843,7 @@ namespace KeyReverse
             {
                 "Не трогать", "Не считать опечаткой", "Переводить в другую раскладку", "Исправлять на…"
             });
-            _wordRule.SelectedIndex = 0;
+            _wordRule.SelectedIndex = KKeep;
             _wordArrow = new Label { Left = 556, Top = y + 4, Width = 24, Text = "→", Visible = false };
             _wordFix = new TextBox { Left = 580, Top = y, Width = 170, Visible = false };
             var add = new Button { Left = 760, Top = y - 2, Width = 100, Height = 28, Text = "Добавить" };
@@ -859,12 +855,12 @@ namespace KeyReverse
 
             _wordRule.SelectedIndexChanged += (s, e) =>
             {
-                bool fix = _wordRule.SelectedIndex == 3;
+                bool fix = _wordRule.SelectedIndex == KFix;
                 _wordArrow.Visible = _wordFix.Visible = fix;
                 _wordHint.Text =
-                    _wordRule.SelectedIndex == 0 ? "Слово не будет переключаться, исправляться и менять регистр (имена, названия, жаргон, сокращения)." :
-                    _wordRule.SelectedIndex == 1 ? "Слово не будет считаться опечаткой, но раскладку и регистр программа по-прежнему может поправить." :
-                    _wordRule.SelectedIndex == 2 ? "Введите слово так, как оно набирается в неверной раскладке (например, рш или jr): оно будет переводиться само." :
+                    _wordRule.SelectedIndex == KKeep ? "Слово не будет переключаться, исправляться и менять регистр (имена, названия, жаргон, сокращения)." :
+                    _wordRule.SelectedIndex == KNoTypo ? "Слово не будет считаться опечаткой, но раскладку и регистр программа по-прежнему может поправить." :
+                    _wordRule.SelectedIndex == KConvert ? "Введите слово так, как оно набирается в неверной раскладке (например, рш или jr): оно будет переводиться само." :
                     "Слева ошибка, справа исправление (например, превет → привет).";
             };
             _wordHint.Text = "Слово не будет переключаться, исправляться и менять регистр (имена, названия, жаргон, сокращения).";
@@ -884,7 +880,7 @@ namespace KeyReverse
                 // "Forget learned" removes every learned row and every row of kind 1, 2 or 3; only
                 // kind 0 rows the user added (Learned false) survive. Rows the user added with
                 // "convert" or "fix" are created with Learned set, so they go too.
-                _wordRows.RemoveAll(r => r.Learned || r.Kind != 0);
+                _wordRows.RemoveAll(r => r.Learned || r.Kind != KKeep);
                 WordLearner.Clear();
                 RefreshWordView();
             });
@@ -940,8 +936,8 @@ namespace KeyReverse
             if (w.Length < 1) return;
             // Rules 0 and 1 are stored as added by the user; rules 2 and 3 are marked Learned, so
             // they go into the Learned* lists in Apply.
-            if (kind == 0 || kind == 1) row = new WordRow { Kind = kind, Key = w };
-            else if (kind == 2)
+            if (kind == KKeep || kind == KNoTypo) row = new WordRow { Kind = kind, Key = w };
+            else if (kind == KConvert)
             {
                 var script = LayoutConverter.ScriptOf(w);      // по буквам введённого слова
                 if (w.Length < 2 || script == Lang.None)
@@ -952,7 +948,7 @@ namespace KeyReverse
                 // Convert rules are keyed "<script>:<word>", and both WordOf and RuleOf parse that
                 // prefix back. RuleOf treats any key starting with "Ru" as Russian, so the script
                 // name must keep that prefix for the label to be right.
-                row = new WordRow { Kind = 2, Key = script + ":" + w, Learned = true };
+                row = new WordRow { Kind = KConvert, Key = script + ":" + w, Learned = true };
             }
             else
             {
@@ -965,7 +961,7 @@ namespace KeyReverse
                     MessageBox.Show(this, "Слева нужна ошибка (от 2 букв), справа исправление.", "KeyReverse");
                     return;
                 }
-                row = new WordRow { Kind = 3, Key = from, Extra = to, Learned = true };
+                row = new WordRow { Kind = KFix, Key = from, Extra = to, Learned = true };
             }
             // An exact duplicate of kind, key and extra is ignored silently and the input is kept.
             if (_wordRows.Any(r => r.Kind == row.Kind && r.Key == row.Key && r.Extra == row.Extra))
@@ -1132,11 +1128,11 @@ namespace KeyReverse
                 HotkeyDefs[i].Set(_s, _hkBoxes[i].Value);
 
             // Слова: обычные и выученные — по разным спискам настроек
-            _s.UserWords = _wordRows.Where(r => r.Kind == 0 && !r.Learned).Select(r => r.Key).ToList();
-            _s.LearnedKeep = _wordRows.Where(r => r.Kind == 0 && r.Learned).Select(r => r.Key).ToList();
-            _s.LearnedNoTypo = _wordRows.Where(r => r.Kind == 1).Select(r => r.Key).ToList();
-            _s.LearnedConvert = _wordRows.Where(r => r.Kind == 2).Select(r => r.Key).ToList();
-            _s.LearnedFixes = _wordRows.Where(r => r.Kind == 3).Select(r => new Snippet{Trigger=r.Key,Text=r.Extra}).ToList();
+            _s.UserWords = _wordRows.Where(r => r.Kind == KKeep && !r.Learned).Select(r => r.Key).ToList();
+            _s.LearnedKeep = _wordRows.Where(r => r.Kind == KKeep && r.Learned).Select(r => r.Key).ToList();
+            _s.LearnedNoTypo = _wordRows.Where(r => r.Kind == KNoTypo).Select(r => r.Key).ToList();
+            _s.LearnedConvert = _wordRows.Where(r => r.Kind == KConvert).Select(r => r.Key).ToList();
+            _s.LearnedFixes = _wordRows.Where(r => r.Kind == KFix).Select(r => new Snippet{Trigger=r.Key,Text=r.Extra}).ToList();
 
             _s.SkipFullscreen = _chkFull.Checked;
             _s.Exclusions = _exclusions.Items;
