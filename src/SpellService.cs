@@ -264,13 +264,13 @@ namespace KeyReverse
         public static string LikelyFix(string word, IList<string> candidates, Lang lang, bool tieByLetterPatterns)
         {
             string lw = word.ToLowerInvariant();
-            double W = PosWeight >= 0 ? PosWeight : 0.05;
+            double posWeight = PosWeight >= 0 ? PosWeight : 0.05;
             var pool = new List<Cand>();
             var seen = new HashSet<string>();
             // Generated candidates are produced only for words of four letters or more.
-            var mints = lw.Length >= 4
+            var generated = lw.Length >= 4
                 ? SpellGenerator.Candidates(word, lang, 8) : new List<string>();
-            var mintSet = new HashSet<string>(mints);
+            var generatedSet = new HashSet<string>(generated);
             for (int i = 0; i < candidates.Count; i++)
             {
                 string c = candidates[i];
@@ -279,11 +279,11 @@ namespace KeyReverse
                     || !seen.Add(c.ToLowerInvariant())) continue;
                 // Both marks a suggestion that the generator also produced, comparing with ё read
                 // as е.
-                pool.Add(new Cand { Text = c, Index = i, Penalty = W * i,
-                    Both = !Legacy && mintSet.Contains(c.ToLowerInvariant().Replace('ё', 'е')) });
+                pool.Add(new Cand { Text = c, Index = i, Penalty = posWeight * i,
+                    Both = !Legacy && generatedSet.Contains(c.ToLowerInvariant().Replace('ё', 'е')) });
             }
-            foreach (var w in mints)
-                if (seen.Add(w)) pool.Add(new Cand { Text = w, Index = -1, Penalty = W * 3, Generated = true });
+            foreach (var w in generated)
+                if (seen.Add(w)) pool.Add(new Cand { Text = w, Index = -1, Penalty = posWeight * 3, Generated = true });
             foreach (var p in pool) { p.Cost = TypingCost(lw, p.Text.ToLowerInvariant()); p.Bonus = FreqModel.Bonus(p.Text, lang) + Bigrams.CtxBonus(p.Text, lang); }
             if (SpellDecoder.Trace != null)
                 foreach (var p in pool.OrderBy(x => x.Cost + x.Penalty - x.Bonus).Take(6))
@@ -484,7 +484,7 @@ namespace KeyReverse
         {
             if (string.IsNullOrEmpty(word)) return true;
             if (ItWords.Is(word, lang)) return true;
-            return Worker.Call(() => IsValidCore(word, lang), (bool?)null);
+            return Worker.Call(() => IsValidCore(word, lang), null);
         }
 
         public static bool? IsValidExact(string word, Lang lang)
@@ -499,8 +499,7 @@ namespace KeyReverse
                 string ck = (lang == Lang.Ru ? "R:" : "E:") + word;
                 bool cached;
                 if (_cache.TryGetValue(ck, out cached)) return (bool?)cached;
-                string repl;
-                var r = CheckExact(c, word, out repl);
+                var r = CheckExact(c, word, out _);
                 if (!r.HasValue) return (bool?)null;
                 if (_cache.Count > 60000) _cache.Clear();
                 _cache[ck] = r.Value;
@@ -515,8 +514,7 @@ namespace KeyReverse
             string ck = (lang == Lang.Ru ? "r:" : "e:") + word;
             bool cached;
             if (_cache.TryGetValue(ck, out cached)) return cached;
-            string repl;
-            var r = CheckExact(c, word, out repl);
+            var r = CheckExact(c, word, out _);
             if (!r.HasValue) return null;
             _cache[(lang == Lang.Ru ? "R:" : "E:") + word] = r.Value;
             // A flagged word is tried again in lower case and then with only its first letter
@@ -524,11 +522,11 @@ namespace KeyReverse
             if (r == false)
             {
                 string low = word.ToLowerInvariant();
-                if (low != word) r = CheckExact(c, low, out repl);
+                if (low != word) r = CheckExact(c, low, out _);
                 if (r == false && low.Length > 0)
                 {
                     string cap = char.ToUpperInvariant(low[0]) + low.Substring(1);
-                    if (cap != word) r = CheckExact(c, cap, out repl);
+                    if (cap != word) r = CheckExact(c, cap, out _);
                 }
             }
             if (r == null) return null;
@@ -559,7 +557,7 @@ namespace KeyReverse
             return results;
         }
 
-        // return right word For replacing or null if spell not fixing
+        // Returns the replacement for a misspelled word, or null when there is none
         public static string AutoCorrect(string word, Lang lang, bool aggressive)
         {
             if (string.IsNullOrEmpty(word)) return null;
@@ -584,7 +582,7 @@ namespace KeyReverse
                 if (!string.Equals(rep, word, StringComparison.OrdinalIgnoreCase)
                     || rep.Skip(1).Any(char.IsUpper) || FreqModel.Rank(word, lang) > 0)
                     return MatchCase(word, rep);
-                swapRep = rep;   // точный раскол только в регистре — см. PickFix
+                swapRep = rep;   // точное расхождение только в регистре — см. PickFix
             }
             return AutoCorrectBySuggestions(word, lang, aggressive, swapRep);
         }
