@@ -19,7 +19,7 @@ namespace KeyReverse {
         /// frequency bonus capped at 0.9, an unlisted word with no listed relative gets a heavy
         /// -1.6.
         /// </summary>
-        private static double B(string w,Lang l){ if(w.Length==1)return 0.4; if(FreqModel.Rank(w,l)>0)return Math.Min(0.9,FreqModel.Bonus(w,l));
+        private static double SplitPartBonus(string w,Lang l){ if(w.Length==1)return 0.4; if(FreqModel.Rank(w,l)>0)return Math.Min(0.9,FreqModel.Bonus(w,l));
             if(!HasFrequentRelative(w,l))return -1.6; return 0.3; }
         private static bool HasFrequentRelative(string w,Lang l){ if(w.Length<5)return false;
             // The root drops the last two letters but keeps at least four, so a five-letter word
@@ -32,7 +32,7 @@ namespace KeyReverse {
             if(p.Length!=2)return null; string a=p[0].ToLowerInvariant().Replace('ё','е'),b=p[1].ToLowerInvariant().Replace('ё','е');
             // Example: two listed parts with bonus 0.9 each give 1.2-0.5*1.8 = 0.3; two unknown
             // parts give 1.2+1.6 = 2.8.
-            double s=1.2-0.50*(B(a,l)+B(b,l)); return new Prop{Text=merged,Score=s,Source="склейка"}; }
+            double s=1.2-0.50*(SplitPartBonus(a,l)+SplitPartBonus(b,l)); return new Prop{Text=merged,Score=s,Source="склейка"}; }
         /// <summary>
         /// An alias from the known-typo list gets a fixed low score of 0.2 regardless of typing
         /// distance.
@@ -88,8 +88,8 @@ namespace KeyReverse {
             "ть","ет","ут","ют","ит","ат","ят","ем","им","ла","ли","ло","ый","ой","ий","ая","ое","ые","ов","ах","ам"};
         private static readonly string[] EnEndings=new[]{"","s","es","ed","d","ing","er","ly","y","e"};
         // родственные формы: такие же буквы в начале, разные окончания — «слова», «слово»
-        private static System.Collections.Generic.IEnumerable<string> SiblingForms(string word,Lang lang){
-            var outl=new System.Collections.Generic.List<string>();
+        private static IEnumerable<string> SiblingForms(string word,Lang lang){
+            var outl=new List<string>();
             if(word.Length<4)return outl;
             var endings=lang==Lang.Ru?RuEndings:EnEndings;
             for(int cut=1;cut<=2;cut++){ string root=word.Substring(0,word.Length-cut);
@@ -165,7 +165,7 @@ namespace KeyReverse {
                 var variants=new List<string>{best.Text};
                 // Variants never exceed three and each must itself be under the hint limit; the
                 // best one is always first.
-                foreach(var v in eff.Skip(1))if(variants.Count<3&&v.Score<=hintMax
+                foreach(var v in eff.Skip(1))if(variants.Count<MaxVariants&&v.Score<=hintMax
                     &&!variants.Any(x=>string.Equals(x,v.Text,StringComparison.OrdinalIgnoreCase)))variants.Add(v.Text);
                 res.Variants=variants.ToArray();
                 res.Why="подсказка: "+string.Join(" | ",variants)+" ("+best.Score.ToString("0.00")+(tooClose?", близко к «"+alt.Text+"»":"")+")";return res;}
@@ -196,7 +196,7 @@ namespace KeyReverse {
             int rankSelf=FreqModel.Rank(cl,cur);
             // Only words the dictionary rejects outright qualify; a null (unknown) result also
             // skips the word.
-            if(rankSelf>0&&rankSelf<3000)return; var v0=WordProcessor.Validity(core,cur);if(v0!=false)return;
+            if(rankSelf>0&&rankSelf<3000)return; if(WordProcessor.Validity(core,cur)!=false)return;
             string vow=cur==Lang.Ru?"аеёиоуыэюя":"aeiouy";
             if(!cl.Any(ch=>vow.IndexOf(ch)>=0))return;
             var other=LayoutConverter.Other(cur); string conv=LayoutConverter.Convert(core,cur);
@@ -256,37 +256,37 @@ namespace KeyReverse {
                 string rest=WordProcessor.TrimNonLetters(afterSwitch);
                 string prim=WordProcessor.TrimNonLetters(primaryFull);
                 if(rest.Length<3||!rest.All(char.IsLetter)||LayoutConverter.ScriptOf(rest)!=lang)return outl.ToArray();
-                string restl=rest.ToLowerInvariant().Replace('ё','е');
+                string restLower=rest.ToLowerInvariant().Replace('ё','е');
                 int at=primaryFull.IndexOf(prim,StringComparison.Ordinal);
                 if(at<0||prim.Length==0)return outl.ToArray();
                 string pre=primaryFull.Substring(0,at);
                 string post=primaryFull.Substring(at+prim.Length);
-                string primarl=prim.ToLowerInvariant().Replace('ё','е');
+                string primaryLower=prim.ToLowerInvariant().Replace('ё','е');
                 // Candidates are judged against the primary's own cost, typing distance minus
                 // frequency and context bonuses.
-                double primCost=SpellService.TypingCost(restl,primarl)-FreqModel.Bonus(primarl,lang)-Bigrams.CtxBonus(primarl,lang);
+                double primCost=SpellService.TypingCost(restLower,primaryLower)-FreqModel.Bonus(primaryLower,lang)-Bigrams.CtxBonus(primaryLower,lang);
                 var best=new Dictionary<string,double>();
                 var sources=new List<string>();
                 // Suggestion sources are optional; a failing source just contributes nothing.
-                try{ sources.AddRange(SpellService.Suggest(restl,lang,8)); } catch{}
-                try{ sources.AddRange(SpellGenerator.Candidates(restl,lang,8)); } catch{}
+                try{ sources.AddRange(SpellService.Suggest(restLower,lang,8)); } catch{}
+                try{ sources.AddRange(SpellGenerator.Candidates(restLower,lang,8)); } catch{}
                 // родственные формы выбранного слова
-                sources.AddRange(SiblingForms(primarl,lang));
+                sources.AddRange(SiblingForms(primaryLower,lang));
                 foreach(var cand in sources){
                     if(string.IsNullOrEmpty(cand)||cand.IndexOf(' ')>=0||cand.IndexOf('-')>=0)continue;
                     string cl=cand.ToLowerInvariant().Replace('ё','е');
-                    if(cl==restl||cl==primarl||cl.Length<2||!cl.All(char.IsLetter))continue;
+                    if(cl==restLower||cl==primaryLower||cl.Length<2||!cl.All(char.IsLetter))continue;
                     if(!((WordProcessor.Validity(cl,lang)??false)||FreqModel.Rank(cl,lang)!=0))continue;
-                    double c=SpellService.TypingCost(restl,cl);
+                    double c=SpellService.TypingCost(restLower,cl);
                     // Candidates too far from the typed text (cost above 2.4) are dropped before
                     // scoring.
                     if(c>2.4)continue;
                     double cost=c-FreqModel.Bonus(cl,lang)-Bigrams.CtxBonus(cl,lang);
                     int common=0;
-                    while(common<cl.Length&&common<primarl.Length&&cl[common]==primarl[common])common++;
+                    while(common<cl.Length&&common<primaryLower.Length&&cl[common]==primaryLower[common])common++;
                     // A candidate sharing the primary's stem gets 0.5 off, so forms of the chosen
                     // word rank near it.
-                    if(common>=Math.Max(4,primarl.Length-2))cost-=0.5;
+                    if(common>=Math.Max(4,primaryLower.Length-2))cost-=0.5;
                     // Keep only candidates at most 0.9 worse than the primary.
                     if(cost>primCost+0.9)continue;
                     if(!best.TryGetValue(cl,out var old)||cost<old)best[cl]=cost; }
