@@ -4,7 +4,7 @@ namespace KeyReverse
 {
     /// <summary>
     /// Индивидуальные выключатели фич (для аблации). Дефолт = всё включено.
-    /// Переопределение: env KR_OFF=Slash,MisKey,MisKeyUni (или all).
+    /// Переопределение: env KR_OFF=yo,stray,gender (или all).
     /// </summary>
     internal static class Features
     {

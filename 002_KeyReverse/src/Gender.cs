@@ -14,7 +14,7 @@ namespace KeyReverse
     internal static class Gender
     {
         // Наречия и частицы между подлежащим и глаголом: «она уже знала».
-        private static readonly System.Collections.Generic.HashSet<string> Between = new System.Collections.Generic.HashSet<string>(System.StringComparer.Ordinal) { "уже", "тоже", "не", "ещё", "еще", "же", "ведь", "так", "сразу", "просто", "вчера", "сегодня", "только", "даже", "и", "потом", "всё", "все", "давно", "ничего", "точно", "наверное", "опять", "снова", "тогда", "там", "тут", "здесь", "сейчас", "недавно", "вообще", "лично" };
+        private static readonly HashSet<string> Between = new HashSet<string>(StringComparer.Ordinal) { "уже", "тоже", "не", "ещё", "еще", "же", "ведь", "так", "сразу", "просто", "вчера", "сегодня", "только", "даже", "и", "потом", "всё", "все", "давно", "ничего", "точно", "наверное", "опять", "снова", "тогда", "там", "тут", "здесь", "сейчас", "недавно", "вообще", "лично" };
         /// <summary>
         /// A bigram count decides only when it reaches MinPair and is Ratio times the competing
         /// count, with the competitor floored at 1: against 0 or 1 the bar is 20, against 7 it is
@@ -176,7 +176,7 @@ namespace KeyReverse
             double o = Bigrams.Count(otherPronoun, t, Lang.Ru);
             if (o < MinPair || o < Ratio * Math.Max(have, 1.0)) return null;
             Func<string, bool> fits = g == G.Female
-                ? (System.Func<string, bool>)(c => c.EndsWith("а", StringComparison.Ordinal) || c.EndsWith("ась", StringComparison.Ordinal))
+                ? (c => c.EndsWith("а", StringComparison.Ordinal) || c.EndsWith("ась", StringComparison.Ordinal))
                 : (c => c.EndsWith("ся", StringComparison.Ordinal) || "бвгджзйклмнпрстфхцчшщ".IndexOf(c[c.Length - 1]) >= 0);
             var cand = Forms(t).Where(c => c != t && fits(c) && WordProcessor.Validity(c, Lang.Ru) == true).ToList();
             // When the ending fits more than one valid form, there is no change.
@@ -190,7 +190,7 @@ namespace KeyReverse
             // Candidates come from suffix rules alone and include non-words; callers keep only
             // those that WordProcessor.Validity accepts. «пришёл» gives «пришла», «пришли»,
             // «пришёла», «пришёли».
-            var r = new System.Collections.Generic.List<string>();
+            var r = new List<string>();
             Action<string> add = x => { if (x.Length >= 2 && !r.Contains(x)) r.Add(x); };
             // Reflexive forms return early, so the rules below never see them: «училась» gives
             // «учился», «училась», «училось», «учились».

@@ -29,7 +29,7 @@ namespace KeyReverse
             // A null message means the engine learned nothing; its list changes, if any, stay in
             // memory unsaved.
             if (msg == null) return null;
-            if (!Features.LearnAsk || s.LearnMode == 1)      // без LearnAsk или в режиме «молча» вопроса не задают
+            if (!Features.LearnAsk || s.LearnMode == (int)Learn.Always)      // без LearnAsk или в режиме «молча» вопроса не задают
             {
                 SettingsStore.Save();
                 Diag.Write("самообучение (" + source + "): " + msg);
@@ -43,9 +43,9 @@ namespace KeyReverse
             // An engine that returned a message but changed no list yields nothing to ask about,
             // so null is returned and no prompt appears.
             if (d.Empty) return null;
-            // Mode 2 is checked only after the rollback, so in this mode learned changes are
+            // Never is checked only after the rollback, so in this mode learned changes are
             // dropped rather than kept in memory.
-            if (s.LearnMode == 2) { Diag.Write("самообучение выключено (" + source + "): не запоминаю — " + msg); return null; }
+            if (s.LearnMode == (int)Learn.Never) { Diag.Write("самообучение выключено (" + source + "): не запоминаю — " + msg); return null; }
             Ask(source, msg, d);
             return msg;
         }

@@ -228,24 +228,24 @@ namespace KeyReverse
             {
                 // лишняя пробельная буква внутри фамилии — спорный хотфикс
                 State t = new State { Mode = st.Mode, Index = st.Index, Left = st.Left };
-                bool tk;
+                bool trialTaken;
                 // The trial runs on a copy of State, so a rejected attempt leaves the caller's
                 // mode, index and countdown untouched. They are copied back only when the raw
                 // typed word was taken.
-                string ta = Apply(t, prev, prev2, adjacent, typed, s, out prevFix, out tk);
-                if (tk)
+                string trialText = Apply(t, prev, prev2, adjacent, typed, s, out prevFix, out trialTaken);
+                if (trialTaken)
                 {
                     st.Mode = t.Mode; st.Index = t.Index; st.Left = t.Left;
                     dropFix = true;
                     // When the typed word itself fits the name, the typo fix is dropped. Null
                     // means nothing changed and there is no fix for the previous word.
-                    return ta == typed && prevFix == null ? null : ta;
+                    return trialText == typed && prevFix == null ? null : trialText;
                 }
             }
             string basis = r != null ? r.NewText : typed;
             bool f;
-            string tail = Apply(st, prev, prev2, adjacent, basis, s, out prevFix, out f);
-            return tail == basis && prevFix == null ? null : tail;
+            string result = Apply(st, prev, prev2, adjacent, basis, s, out prevFix, out f);
+            return result == basis && prevFix == null ? null : result;
         }
 
         /// <summary>Опечатка в части названия компании: просто разные буквы трогать нельзя — лишняя буква разбивает фамилию</summary>
@@ -367,7 +367,7 @@ namespace KeyReverse
         }
 
         /// <summary>word может начинаться с кавычки</summary>
-        private static string QuoteName(string word, AppSettings s, bool ooo, State st)
+        private static string QuoteName(string word, AppSettings s, bool soft, State st)
         {
             // A leading apostrophe also counts as an opening quote.
             bool open = word[0] == '"' || word[0] == '«' || word[0] == '„' || word[0] == '“' || word[0] == '\'';
@@ -388,7 +388,7 @@ namespace KeyReverse
                 if (WordProcessor.IsUserWord(core, s) && char.IsLower(core[0])) return null;
                 // A frequent word is one with a rank from 1 to 2000. Rank 0 means unknown, so
                 // unknown words still pass.
-                if (ooo && char.IsLower(core[0]) && Rank(lwc) > 0 && Rank(lwc) <= 2000) return null;
+                if (soft && char.IsLower(core[0]) && Rank(lwc) > 0 && Rank(lwc) <= 2000) return null;
             }
             string word2 = char.ToUpper(core[0]) + core.Substring(1);
             if (open)

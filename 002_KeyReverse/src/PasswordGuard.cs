@@ -101,7 +101,7 @@ namespace KeyReverse
 
         /// <summary>
         /// Вызывается с UI-потока на каждое нажатие: пишу, куда фокус (дёшево),
-        /// и — если просят — будлю фоновый поток сразу.
+        /// и — если просят — бужу фоновый поток сразу.
         /// </summary>
         public static void Touch(ForegroundInfo fg, bool kickNow = false)
         {
@@ -181,7 +181,7 @@ namespace KeyReverse
             catch { /* окно закрылось / процесс не отвечает */ }
         }
 
-        //  --- то, что спрашивает KeyHook ---
+        //  --- то, что спрашивает перехват клавиатуры ---
 
         public static string Reason(ForegroundInfo fg)
         {

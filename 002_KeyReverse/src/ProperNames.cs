@@ -45,14 +45,14 @@ namespace KeyReverse
                 // Results containing a space are not processed, because Fix works on a single
                 // word.
                 if (string.IsNullOrEmpty(w) || w.IndexOf(' ') >= 0) return r;
-                string why2;
-                string fixed_ = Fix(w, prevWord, prevWord2, s, out why2);
-                if (fixed_ == null || fixed_ == w) return r;
-                Diag.Write("  большая буква: " + why2 + " → " + Diag.Word(fixed_));
+                string reason;
+                string capitalized = Fix(w, prevWord, prevWord2, s, out reason);
+                if (capitalized == null || capitalized == w) return r;
+                Diag.Write("  большая буква: " + reason + " → " + Diag.Word(capitalized));
                 // With no earlier result, the capitalization becomes the whole change.
-                if (r == null) return new ProcessResult { NewText = fixed_, Kind = ChangeKind.Case,
+                if (r == null) return new ProcessResult { NewText = capitalized, Kind = ChangeKind.Case,
                     Feat = "имя" };
-                r.NewText = fixed_;
+                r.NewText = capitalized;
                 // An existing kind of change is kept; Case is set only when nothing else was
                 // changed.
                 if (r.Kind == ChangeKind.None) r.Kind = ChangeKind.Case;
@@ -141,13 +141,11 @@ namespace KeyReverse
                 // blocks the fix.
                 if (pc == null || cc == null || pb != prevText.Length) return null;
                 if (!pc.All(char.IsLower) || !char.IsUpper(cc[0])) return null;
-                string pl = pc;
                 // Имя из списков и только перед отчеством
-            string lc = cc.ToLowerInvariant();
                 // Only listed names are raised, and only when the next word has a patronymic
                 // ending.
-                if (!AmbiguousNames.Contains(pl) && !NamesOnly.Contains(pl)) return null;
-                if (!IsPatronymic(lc)) return null;
+                if (!AmbiguousNames.Contains(pc) && !NamesOnly.Contains(pc)) return null;
+                if (!IsPatronymic(cc.ToLowerInvariant())) return null;
                 if (WordProcessor.IsUserWord(pc, s)) return null;
                 // The brackets and quotes around the previous word are kept.
                 return prevText.Substring(0, pa) + Title(pc) + prevText.Substring(pb);
@@ -280,7 +278,7 @@ namespace KeyReverse
             // A variant explains the typo only if it is valid, ranks within 15000, and is more
             // than five times more frequent. For example, with rk = 40000 a variant at rank 7000
             // qualifies (7000·5 = 35000 < 40000), but one at rank 9000 does not.
-            Func<string, bool> degen = v =>
+            Func<string, bool> explainsTypo = v =>
             {
                 int vr = FreqModel.RankX(v, lg);
                 return vr > 0 && vr <= 15000 && vr * 5L < rk && SpellService.IsValidExact(v, lg) == true;
@@ -301,15 +299,15 @@ namespace KeyReverse
             for (int i = 0; i <= lw.Length; i++)
             {
                 if (i >= floor) break;
-                if (i < lw.Length && degen(lw.Remove(i, 1))) return false;
+                if (i < lw.Length && explainsTypo(lw.Remove(i, 1))) return false;
                 if (i + 1 < lw.Length &&
-                    degen(lw.Substring(0, i) + lw[i + 1] + lw[i] + lw.Substring(i + 2)))
+                    explainsTypo(lw.Substring(0, i) + lw[i + 1] + lw[i] + lw.Substring(i + 2)))
                     return false;
                 foreach (char c in alpha)
                 {
-                    if (degen(lw.Insert(i, c.ToString()))) return false;
+                    if (explainsTypo(lw.Insert(i, c.ToString()))) return false;
                     if (i < lw.Length && c != lw[i] &&
-                        degen(lw.Substring(0, i) + c + lw.Substring(i + 1)))
+                        explainsTypo(lw.Substring(0, i) + c + lw.Substring(i + 1)))
                         return false;
                 }
             }
@@ -323,11 +321,11 @@ namespace KeyReverse
             // The previous word must end its token, so "зовут, вера" gives no context.
             if (p == null || b != prev.Length) return null;   // между словами не должно быть знаков
             string lp = p.ToLowerInvariant();
-            bool amb = AmbiguousNames.Contains(core) || NamesOnly.Contains(core) ||
+            bool inNameList = AmbiguousNames.Contains(core) || NamesOnly.Contains(core) ||
                       lg == Lang.En && EnNames.Contains(core);
             // Trigger words work for any word in the name lists. "my name is" is detected through
             // prev2 == "name" together with prev == "is".
-            if (amb && (Triggers.Contains(lp) ||
+            if (inNameList && (Triggers.Contains(lp) ||
                 lp == "is" && string.Equals(Core(prev2 ?? "", out a, out b), "name", StringComparison.OrdinalIgnoreCase)))
                 return "имя после «" + p + "»";
             // Фамилия после имени и имя после фамилии: только в русском тексте и только
@@ -336,12 +334,12 @@ namespace KeyReverse
                 p.Length < 3 || !p.Skip(1).All(ch => char.IsLower(ch) || ch == '-'))
                 return null;
             // A word in the name lists is never taken as a surname, even with a surname ending.
-            bool nameS = NamesOnly.Contains(lp) || AmbiguousNames.Contains(lp);
-            bool surname = !nameS && LooksSurname(lp);
+            bool prevIsName = NamesOnly.Contains(lp) || AmbiguousNames.Contains(lp);
+            bool surname = !prevIsName && LooksSurname(lp);
             // Frequent words with surname endings, such as common nouns, are not capitalized after
             // a name.
-            if (nameS && LooksSurname(core) && !CommonWord(core)) return "фамилия после имени";
-            if (surname && amb) return "имя после фамилии";
+            if (prevIsName && LooksSurname(core) && !CommonWord(core)) return "фамилия после имени";
+            if (surname && inNameList) return "имя после фамилии";
             return null;
         }
 
