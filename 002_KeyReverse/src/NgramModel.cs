@@ -26,8 +26,7 @@ namespace KeyReverse
         {
             try
             {
-                var asm = Assembly.GetExecutingAssembly();
-                using (var s = asm.GetManifestResourceStream(name))
+                using (var s = Assembly.GetExecutingAssembly().GetManifestResourceStream(name))
                 {
                     if (s == null) return null;
                     // This sizes the buffer from the stream length, and the loop keeps reading
@@ -62,8 +61,7 @@ namespace KeyReverse
         {
             try
             {
-                var asm = Assembly.GetExecutingAssembly();
-                using (var s = asm.GetManifestResourceStream(name))
+                using (var s = Assembly.GetExecutingAssembly().GetManifestResourceStream(name))
                 {
                     if (s == null) return null;
                     using (var gz = new System.IO.Compression.GZipStream(s, System.IO.Compression.CompressionMode.Decompress))
@@ -123,8 +121,8 @@ namespace KeyReverse
             int n = alpha.Length + 1;
             // A table of size n^4 is read in windows of four letters. Any other size is read with
             // windows of three and two boundary slots.
-            bool tri = table.Length == n * n * n * n;   // таблица из четвёрок букв
-            int pad = tri ? 3 : 2;
+            bool quad = table.Length == n * n * n * n;   // таблица из четвёрок букв
+            int pad = quad ? 3 : 2;
             var idx = new int[word.Length + pad + 1];
             int m = pad;
             foreach (char raw in word)
@@ -137,7 +135,7 @@ namespace KeyReverse
             }
             idx[m++] = 0;
             double s = 0;
-            if (tri)
+            if (quad)
             {
                 for (int p = 3; p < m; p++)
                     s += -table[((idx[p - 3] * n + idx[p - 2]) * n + idx[p - 1]) * n + idx[p]] / 16.0;

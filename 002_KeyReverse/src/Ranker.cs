@@ -152,14 +152,14 @@ namespace KeyReverse
             string oldText = null, oldHint = null;
             if (oldSteps != null)
             {
-                ProcessResult bang = null;
+                ProcessResult oldResult = null;
                 // An exception from the older pipeline is logged and treated as no proposal, so
                 // the ranker still decides.
-                try { bang = oldSteps(); } catch (Exception ex) { ErrorLog.Write(ex); }
-                if (bang != null && !bang.IsHint && !string.IsNullOrEmpty(bang.NewText)
-                    && bang.NewText != word) oldText = bang.NewText;
-                if (bang != null && bang.IsHint && bang.Hints != null && bang.Hints.Length > 0)
-                    oldHint = bang.Hints[0];
+                try { oldResult = oldSteps(); } catch (Exception ex) { ErrorLog.Write(ex); }
+                if (oldResult != null && !oldResult.IsHint && !string.IsNullOrEmpty(oldResult.NewText)
+                    && oldResult.NewText != word) oldText = oldResult.NewText;
+                if (oldResult != null && oldResult.IsHint && oldResult.Hints != null && oldResult.Hints.Length > 0)
+                    oldHint = oldResult.Hints[0];
             }
             // K_OLD marks keep as agreeing with the older steps when they proposed no replacement.
             if (oldText == null) keep.F[F_K_OLD] = 1;
@@ -235,7 +235,7 @@ namespace KeyReverse
                 List<string> sug;
                 try { sug = SpellService.Suggest(src.Core, src.Lang, 8); }
                 catch { sug = new List<string>(); }
-                var sugSet = sug.Select(x => x.ToLowerInvariant().Replace('ё', 'е')).ToList();
+                var sugLower = sug.Select(x => x.ToLowerInvariant().Replace('ё', 'е')).ToList();
                 Dictionary<string, double> raw;
                 try { raw = SpellDecoder.Candidates(src.Core, src.Lang, sug, true); }
                 catch (Exception ex) { ErrorLog.Write(ex); continue; }
@@ -246,18 +246,18 @@ namespace KeyReverse
                 var pool = raw.Where(kv => kv.Key != src.Core && kv.Value <= budget + 1e-9)
                     .Select(kv => new { W = kv.Key, Cost = kv.Value, Pre = kv.Value - FreqModel.BonusX(kv.Key, src.Lang) - 0.2 * Bigrams.CtxLog(kv.Key, src.Lang) - 0.2 * Bigrams.CtxBonus2(kv.Key, src.Lang) })
                     .OrderBy(x => x.Pre).ToList();
-                var fuze = pool.Take(PerSource).ToList();
+                var shortlist = pool.Take(PerSource).ToList();
                 // Spell-service suggestions beyond the top PerSource are still kept, so the
                 // suggester's picks are never cut.
                 foreach (var extra in pool.Skip(PerSource))
-                    if (sugSet.Contains(extra.W)) fuze.Add(extra);
+                    if (sugLower.Contains(extra.W)) shortlist.Add(extra);
                 foreach (var pe in PersonalWords.Near(src.Core, src.Lang))
-                    if (pe.Value <= budget + 1e-9 && !fuze.Any(x => x.W == pe.Key))
-                        fuze.Add(new { W = pe.Key, Cost = pe.Value, Pre = pe.Value });
+                    if (pe.Value <= budget + 1e-9 && !shortlist.Any(x => x.W == pe.Key))
+                        shortlist.Add(new { W = pe.Key, Cost = pe.Value, Pre = pe.Value });
                 // For a capital in mid-sentence, which may be a name, fixes must be cheap, keep
                 // the first letter, and be reasonably frequent.
                 if (src.UpperMid)
-                    fuze = fuze.Where(x => x.Cost <= UpperMidMaxCost + 1e-9 && x.W.Length > 0
+                    shortlist = shortlist.Where(x => x.Cost <= UpperMidMaxCost + 1e-9 && x.W.Length > 0
                         && x.W[0] == src.Core[0] && FreqModel.Rank(x.W, src.Lang) > 0
                         && FreqModel.Rank(x.W, src.Lang) <= UpperMidMaxRank).ToList();
                 Dictionary<string, double> orthoV = null;
@@ -265,12 +265,12 @@ namespace KeyReverse
                 {
                     orthoV = SpellRules.OrthoVariants(src.Core, true);
                     foreach (var kv in orthoV.OrderBy(o => o.Value))
-                        if (!fuze.Any(x => x.W == kv.Key) && FreqModel.RankX(kv.Key, src.Lang) != 0
+                        if (!shortlist.Any(x => x.W == kv.Key) && FreqModel.RankX(kv.Key, src.Lang) != 0
                             && WordProcessor.Validity(kv.Key, src.Lang) == true)
-                            fuze.Add(new { W = kv.Key, Cost = SpellService.TypingCost(src.Core, kv.Key), Pre = 0.0 });
+                            shortlist.Add(new { W = kv.Key, Cost = SpellService.TypingCost(src.Core, kv.Key), Pre = 0.0 });
                 }
 
-                foreach (var f in fuze)
+                foreach (var f in shortlist)
                 {
                     int ed = SpellGenerator.Distance(src.Core, f.W, 3);
                     var c = NewCand(src, f.W, f.Cost, ed, gain, s);
@@ -278,7 +278,7 @@ namespace KeyReverse
                     c.F[F_SWEDITS] = src.Switched ? ed : 0;
                     c.F[F_LENINV] = 3.0 / src.Core.Length;
                     c.F[F_EDGES] = EdgesAgree(src.Core, f.W) ? 0 : 1;
-                    int si = sugSet.IndexOf(f.W);
+                    int si = sugLower.IndexOf(f.W);
                     c.F[F_SUGG1] = si == 0 ? 1 : 0;
                     c.F[F_SUGG] = si >= 0 ? 1 : 0;
                     // ORTH is set for spelling-rule variants, except when the only change is one
@@ -289,11 +289,11 @@ namespace KeyReverse
                 }
 
                 if (!src.Switched && !src.UpperMid)
-                    for (int si = 0; si < sugSet.Count; si++)
+                    for (int si = 0; si < sugLower.Count; si++)
                     {
                         // Only two-word suggestions that add one space to the typed core become
                         // split candidates.
-                        var pr = sugSet[si].Split(' ');
+                        var pr = sugLower[si].Split(' ');
                         if (pr.Length != 2 || pr.Any(x => x.Length == 0 || !x.All(char.IsLetter)) || pr[0] + pr[1] != src.Core)
                             continue;
                         var raw2 = sug[si];
@@ -302,7 +302,7 @@ namespace KeyReverse
                         // word was capitalised there, so the case follows what was typed.
                         if (pr2.Length == 2 && pr2[0].Length > 1 && pr2[0].All(char.IsUpper)
                             && !src.Pattern.Substring(0, pr2[0].Length).All(char.IsUpper))
-                            raw2 = pr2[0].ToLowerInvariant() + " " + pr2[1]; // крышку диктует исходное слово
+                            raw2 = pr2[0].ToLowerInvariant() + " " + pr2[1]; // регистр диктует исходное слово
                         var c = new Cand { Text = src.Lead + SpellService.MatchCase(src.Pattern, raw2) + src.Trail, Kind = "склейка", Lang = src.Lang };
                         c.F[F_CHANGE] = 1; c.F[F_SPLIT] = 1;
                         c.F[F_FREQ] = pr.Average(x => x.Length == 1 ? 0.4 : FreqModel.BonusX(x, src.Lang));
@@ -368,14 +368,14 @@ namespace KeyReverse
             // can be compared with the others.
             if (oldText != null && !cands.Any(c => string.Equals(c.Text, oldText, StringComparison.OrdinalIgnoreCase)))
             {
-                string pt = WordProcessor.TrimNonLetters(oldText).ToLowerInvariant().Replace('ё', 'е');
+                string oldCore = WordProcessor.TrimNonLetters(oldText).ToLowerInvariant().Replace('ё', 'е');
                 var c = new Cand { Text = oldText, Kind = "прежние шаги",
                     Lang = LayoutConverter.ScriptOf(oldText) == Lang.None ? cur : LayoutConverter.ScriptOf(oldText) };
                 c.Switched = c.Lang != cur;
                 c.F[F_CHANGE] = 1;
                 c.F[F_SWITCH] = c.Switched ? 1 : 0;
-                c.F[F_FREQ] = pt.IndexOf(' ') >= 0 ? 0 : FreqModel.BonusX(pt, c.Lang);
-                c.F[F_SPLIT] = pt.IndexOf(' ') >= 0 ? 1 : 0;
+                c.F[F_FREQ] = oldCore.IndexOf(' ') >= 0 ? 0 : FreqModel.BonusX(oldCore, c.Lang);
+                c.F[F_SPLIT] = oldCore.IndexOf(' ') >= 0 ? 1 : 0;
                 cands.Add(c);
             }
             foreach (var c in cands)
@@ -404,7 +404,7 @@ namespace KeyReverse
                     Func<Cand, bool> own = c => (c.Kind == "опечатка" || c.Kind == "прежние шаги") && !c.Switched && c.F[F_SPLIT] == 0;
                     // The typo equal to the core without its first letter is removed only if a
                     // frequent fix keeping that first letter exists.
-                    if (cands.Any(c => own(c) && low(c).Length >= 0x1 && low(c)[0] == own0.Core[0]
+                    if (cands.Any(c => own(c) && low(c).Length >= 1 && low(c)[0] == own0.Core[0]
                              && low(c) != own0.Core && FreqModel.RankX(low(c), own0.Lang) > 0))
                         cands.RemoveAll(c => own(c) && low(c) == rest0);
                 }
@@ -437,9 +437,9 @@ namespace KeyReverse
             // Candidates are deduplicated case-insensitively after sorting by U, so each distinct
             // text keeps its highest score; uniq is never empty because keep is always present.
             var uniq = new List<Cand>();
-            Func<string, string> same = x => Features.YoMerge ? x.Replace('ё', 'е').Replace('Ё', 'Е') : x;
+            Func<string, string> foldYo = x => Features.YoMerge ? x.Replace('ё', 'е').Replace('Ё', 'Е') : x;
             foreach (var c in cands.OrderByDescending(x => x.U))
-                if (!uniq.Any(u => string.Equals(same(u.Text), same(c.Text), StringComparison.OrdinalIgnoreCase))) uniq.Add(c);
+                if (!uniq.Any(u => string.Equals(foldYo(u.Text), foldYo(c.Text), StringComparison.OrdinalIgnoreCase))) uniq.Add(c);
             var best = uniq[0];
             // Softmax over unique candidates: z = Σ exp(U − best.U), so the best term is 1 and
             // prob = 1/z. Example: scores 3.0, 1.0, 0.0 give z ≈ 1 + 0.135 + 0.050 = 1.185 and
@@ -528,8 +528,8 @@ namespace KeyReverse
 
             // Below HintProb the choice counts as unsure and becomes hints or no action, depending
             // on DoubtfulMode.
-            bool closed = Features.Hint && prob < HintProb;
-            if (!closed && Features.EndForms && Features.Hint && s.DoubtfulMode != 1
+            bool unsure = Features.Hint && prob < HintProb;
+            if (!unsure && Features.EndForms && Features.Hint && s.DoubtfulMode != 1
                 && !ReferenceEquals(best, keep) && !upperMid)
             {
                 var forms = EndFormRivals(core0, best, uniq, keep);
@@ -545,8 +545,8 @@ namespace KeyReverse
                 }
             }
 
-            if (closed && s.DoubtfulMode == 2) return true;
-            if (closed && s.DoubtfulMode == 0)
+            if (unsure && s.DoubtfulMode == 2) return true;
+            if (unsure && s.DoubtfulMode == 0)
             {
                 // Hints include only candidates with at least 5% probability, at most three, and
                 // never keep.
@@ -690,7 +690,7 @@ namespace KeyReverse
                     string cand = head + " " + fixedTail;
                     var c = new Cand { Text = src.Lead + SpellService.MatchCase(src.Pattern, cand) + src.Trail,
                         Kind = "склейка+опечатка", Lang = src.Lang, Switched = src.Switched,
-                        Edits = (SpellGenerator.Distance(tail, f.W, 3)) };
+                        Edits = SpellGenerator.Distance(tail, f.W, 3) };
                     c.F[F_CHANGE] = 1; c.F[F_SPLIT] = 1; c.F[F_SWITCH] = src.Switched ? 1 : 0;
                     c.F[F_SIGNS] = src.Signs;
                     c.F[F_COST] = f.Cost;
@@ -735,10 +735,9 @@ namespace KeyReverse
         {
             string core = src.Core;
             if (core.Length < 5) return;
-            // lastCh is the second to last letter and prev is the last one.
-            char lastCh = core[core.Length-2], prev = core[core.Length-1];
-            if (OneLetterTailRu.IndexOf(prev) < 0 || lastCh == prev || SpellService.KeysAdjacent(lastCh, prev)) return;
-            string suf = prev.ToString(), body = core.Substring(0, core.Length-1);
+            char beforeLast = core[core.Length-2], last = core[core.Length-1];
+            if (OneLetterTailRu.IndexOf(last) < 0 || beforeLast == last || SpellService.KeysAdjacent(beforeLast, last)) return;
+            string suf = last.ToString(), body = core.Substring(0, core.Length-1);
             foreach (var c in cands)
             {
                 if (c.Kind != "опечатка" && c.Kind != "прежние шаги") continue;
@@ -809,7 +808,7 @@ namespace KeyReverse
         /// <summary>
         /// Preserves the casing of a matching earlier proposal.
         /// </summary>
-        static string CaseOf(string text, string oldText, string oldHint) // вид прежнего выбора — сравнение без учета крышки
+        static string CaseOf(string text, string oldText, string oldHint) // вид прежнего выбора — сравнение без учета регистра
         {
             if (oldText != null && string.Equals(text, oldText, StringComparison.OrdinalIgnoreCase)) return oldText;
             if (oldHint != null && string.Equals(text, oldHint, StringComparison.OrdinalIgnoreCase)) return oldHint;

@@ -15,14 +15,14 @@ namespace KeyReverse
         // Включать ли весь разбор.
         public static bool Enabled = true;
         public static double BrokenSpot = -6.0;
-        public static double ItBroken = -5f;
+        public static double ItBroken = -5.0;
         public static double LongBudget = 3.3;
         public static bool Deep = true;
         // Редкое слово (нет в списке частотных).
         public static double RareMaxCost = 1;
         static readonly Dictionary<Lang, Bucket[]> _byLen = new Dictionary<Lang, Bucket[]>();
         static readonly Dictionary<Lang, Bucket[]> _byLenX = new Dictionary<Lang, Bucket[]>();
-        static readonly object L = new object();
+        static readonly object Lock = new object();
 
         // Битовая маска состава: быстрый отсев кандидатов одного расстояния.
         sealed class Bucket { public string[] Words; public ulong[] Masks; }
@@ -56,7 +56,7 @@ namespace KeyReverse
             if (!FreqModel.HasX(lang)) return ByLen(lang);
             // Both caches share one lock, so each list is built at most once even when several
             // threads ask at the same time.
-            lock (L)
+            lock (Lock)
             {
                 Bucket[] b;
                 if (_byLenX.TryGetValue(lang, out b)) return b;
@@ -70,7 +70,7 @@ namespace KeyReverse
 
         static Bucket[] ByLen(Lang lang)
         {
-            lock (L)
+            lock (Lock)
             {
                 Bucket[] b;
                 if (_byLen.TryGetValue(lang, out b)) return b;

@@ -12,13 +12,13 @@ namespace KeyReverse
     {
         /// <summary>Словарь типичных орфографических ошибок: ошибочное написание → верное (для ru и en).</summary>
         private static Dictionary<string, string> _ru, _en;
-        private static readonly object L = new object();
+        private static readonly object Lock = new object();
         private static void Ensure()
         {
             // Double-checked lock: _ru is assigned last, after _en, so a non-null _ru means both
             // maps are ready.
             if (_ru != null) return;
-            lock (L)
+            lock (Lock)
             {
                 if (_ru != null) return;
                 var ru = new Dictionary<string, string>(StringComparer.Ordinal);
@@ -80,7 +80,7 @@ namespace KeyReverse
         private static readonly string[] SoundCons = { "зс", "дт", "бп", "гк", "вф", "жш", "чш", "щш", "щч" };
         private static bool IsVowel(char c) { return Vowels.IndexOf(c) >= 0; }
         private static bool IsConsonant(char c) { return c >= 'а' && c <= 'я' && !IsVowel(c) && c != 'ь' && c != 'ъ'; }
-        private static bool Tier1(char a, char b) { foreach (var p in SoundVowels) if ((p[0] == a && p[1] == b) || (p[0] == b && p[1] == a)) return true; return false; }
+        private static bool VowelsSoundAlike(char a, char b) { foreach (var p in SoundVowels) if ((p[0] == a && p[1] == b) || (p[0] == b && p[1] == a)) return true; return false; }
         private static char PairOf(char c, string[] pairs) { foreach (var p in pairs) { if (p[0] == c) return p[1]; if (p[1] == c) return p[0]; } return '\0'; }
         private struct Var { public string Text; public double Cost; public string Rule; }
         private static readonly string[][] Prefixes = new[] {
@@ -107,7 +107,7 @@ namespace KeyReverse
                     if (hiss && (c == 'ю' || c == 'у')) yield return Rep(w, i, c == 'ю' ? 'у' : 'ю', 0.3, "шипящие");
                 }
                 // Vowel pairs in SoundVowels sound alike and cost 0.5; other vowel swaps cost 0.9.
-                if (IsVowel(c)) foreach (char x in "аеёиоуыэюя") if (x != c) yield return Rep(w, i, x, Tier1(c, x) ? 0.5 : 0.9, "гласная");
+                if (IsVowel(c)) foreach (char x in "аеёиоуыэюя") if (x != c) yield return Rep(w, i, x, VowelsSoundAlike(c, x) ? 0.5 : 0.9, "гласная");
                 if (c >= 'а' && c <= 'я' && !IsVowel(c)) { char p = PairOf(c, SoundCons); if (p != 0) yield return Rep(w, i, p, 0.6, "согласная"); }
                 // двойные согласные: одно удаление и одно вставление — дешёвые
                 if (i + 1 < n && c == w[i + 1] && DoubleOk.IndexOf(c) >= 0) yield return new Var { Text = w.Remove(i, 1), Cost = 0.5, Rule = "двойная-" };
@@ -216,7 +216,7 @@ namespace KeyReverse
             if (!Features.SpellRules || l == Lang.None || core.Length < 4 || core.Length > 20 || !core.All(char.IsLetter)) return null;
             // The word must be in the script of the requested language, or no rule applies.
             string lw = core.ToLowerInvariant(); if (LayoutConverter.ScriptOf(lw) != l) return null;
-            int tr = FreqModel.Rank(lw, l); // 0 — не в списке; больше — реже
+            int typedRank = FreqModel.Rank(lw, l); // 0 — не в списке; больше — реже
             // слова из списка ItWords не правим
             if (ItWords.Is(lw, l)) return null;
             // в приоритетном режиме корректно набранное слово не трогаем
@@ -244,7 +244,7 @@ namespace KeyReverse
                 }
             string chosen = null; double bc = double.MaxValue, secondBc = double.MaxValue; string cr = null;
             // кандидаты вне частотного списка — проверяются валидатором в конце
-            var logged = new List<Var>();
+            var rareCands = new List<Var>();
             foreach (var kv in best)
             {
                 // The limit 1.2 admits two-step chains of 0.6 each; a single vowel or soft-sign
@@ -256,15 +256,15 @@ namespace KeyReverse
                 if (lw.Length >= 7 && cand.Length == lw.Length && ((v.Rule.Contains("гласная") || v.Rule.Contains("согласная")) && LastDiff(lw, cand) >= lw.Length - 3)) continue;
                 int r = FreqModel.Rank(cand, l);
                 // если набранное слово корректно — только частотное исправление с достаточным запасом
-                if (typedValid && !((tr <= 0 && r > 0 && r <= 3000 && v.Cost <= 0.6))) continue;
+                if (typedValid && !((typedRank <= 0 && r > 0 && r <= 3000 && v.Cost <= 0.6))) continue;
                 // Consonant swaps and edits above 0.6 need a candidate ranked within 10000.
                 if ((v.Rule == "согласная" || v.Cost > 0.6) && r > 10000) continue; // парная согласная и дорогие правки — только к частым словам
                 if (l == Lang.En && r > 8000) continue; // редкое английское слово
                 // Rank grows as frequency falls, so with typed rank 20000 a candidate needs rank
                 // 2000 or lower to pass.
-                if (tr > 0 && r > 0 && r * 10 > tr) continue; // кандидат должен быть минимум ×10 частотнее набранного
+                if (typedRank > 0 && r > 0 && r * 10 > typedRank) continue; // кандидат должен быть минимум ×10 частотнее набранного
                 // A listed typed word is never replaced by an unlisted candidate.
-                if (tr > 0 && r == 0) continue; // набранное слово есть в частотном списке — кандидат вне списка ему не сосед (стекол→стёкол)
+                if (typedRank > 0 && r == 0) continue; // набранное слово есть в частотном списке — кандидат вне списка ему не сосед (стекол→стёкол)
                 // Frequent candidates must pass validity; an unknown result (null) is still
                 // accepted.
                 if (r > 0 && r <= 50000) { // все частотные соседи проходят проверку валидности
@@ -278,7 +278,7 @@ namespace KeyReverse
                         else if (cost < secondBc) secondBc = cost;
                     }
                 }
-                else if (r == 0 && !typedValid && lw.Length >= 5 && v.Cost <= 0.9 && v.Rule.IndexOf('~') < 0 && v.Rule != "согласная") logged.Add(v);
+                else if (r == 0 && !typedValid && lw.Length >= 5 && v.Cost <= 0.9 && v.Rule.IndexOf('~') < 0 && v.Rule != "согласная") rareCands.Add(v);
             }
             if (chosen != null)
             {
@@ -287,13 +287,13 @@ namespace KeyReverse
                 if (secondBc - bc < 0.08 && secondBc < double.MaxValue) { Diag.V("  правила: «" + core + "» → «" + chosen + "» неоднозначно, пропускаю"); return null; }
                 rule = cr; return chosen; // частотный кандидат с достаточным отрывом
             }
-            int okL = 0; string pick = null, pickR = null;
+            int validCount = 0; string pick = null, pickRule = null;
             // если набранное слово правдоподобно по n-граммам — редкие кандидаты не рассматриваем
-            if (logged.Count > 0 && NgramModel.Score(lw, l) >= -3.8) logged.Clear();
-            foreach (var v in logged.OrderBy(x => x.Cost).Take(40))
-                if (WordProcessor.Validity(v.Text, l) == true) { okL++; if (pick == null) { pick = v.Text; pickR = v.Rule; } }
+            if (rareCands.Count > 0 && NgramModel.Score(lw, l) >= -3.8) rareCands.Clear();
+            foreach (var v in rareCands.OrderBy(x => x.Cost).Take(40))
+                if (WordProcessor.Validity(v.Text, l) == true) { validCount++; if (pick == null) { pick = v.Text; pickRule = v.Rule; } }
             // Exactly one valid rare candidate is returned; none or several means no correction.
-            if (okL == 1) { rule = pickR; return pick; } // ровно один валидный вариант; иначе неоднозначность — отказ
+            if (validCount == 1) { rule = pickRule; return pick; } // ровно один валидный вариант; иначе неоднозначность — отказ
             return null;
         }
 
