@@ -23,7 +23,6 @@ namespace KeyReverse
         private const string ExeName = "KeyReverse.exe";
         private const string RegKey = @"Software\KeyReverse";
         private const string UninstallKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\KeyReverse";
-        private const string ExitEventName = "KeyReverse.ExitEvent";       // его ждёт работающая копия
         private const string MutexName = "KeyReverse.SingleInstance";
 
         private static string ExeDir { get { return Path.GetDirectoryName(SettingsStore.ExePath); } }
@@ -162,7 +161,7 @@ namespace KeyReverse
         {
             try
             {
-                if (!EventWaitHandle.TryOpenExisting(ExitEventName, out var ev)) return;
+                if (!EventWaitHandle.TryOpenExisting(TrayApp.ExitEventName, out var ev)) return;
                 using (ev) ev.Set();
                 var until = DateTime.UtcNow.AddSeconds(5);
                 while (DateTime.UtcNow < until && Mutex.TryOpenExisting(MutexName, out var m))

@@ -161,9 +161,9 @@ namespace KeyReverse
                     TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine
                   | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
                 // Подсказка клавиши у выбранного — напоминание, что можно жать.
-                string stroke = (i == _sel) ? "Enter" : "";
-                if (stroke.Length > 0)
-                    TextRenderer.DrawText(g, stroke, SmallFont,
+                string keyHint = (i == _sel) ? "Enter" : "";
+                if (keyHint.Length > 0)
+                    TextRenderer.DrawText(g, keyHint, SmallFont,
                         new Rectangle(Width - 62, row.Y, 54, row.Height), Muted,
                         TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.Right
                       | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
@@ -266,7 +266,7 @@ namespace KeyReverse
                 {
                     File.AppendAllText(Path.Combine(LogDir, "keyreverse.log"),
                         DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + "  " + line + Environment.NewLine,
-                        new System.Text.UTF8Encoding(true));
+                        new UTF8Encoding(true));
                     // Раз в 500 записей или раз в час — проверим размер и сутки.
                     if (++_sinceCheck >= 500
                         || (DateTime.UtcNow - _lastPrune).TotalHours >= 1) PruneLocked();
@@ -369,7 +369,7 @@ namespace KeyReverse
                 // Пишем во временный и подменяем разом: сбой посреди записи не должен
                 // оставить журнал пустым.
                 string tmp = cur + ".tmp";
-                using (StreamWriter w = new StreamWriter(tmp, false, new System.Text.UTF8Encoding(true)))
+                using (StreamWriter w = new StreamWriter(tmp, false, new UTF8Encoding(true)))
                     for (int i = start; i < kept.Count; i++) w.WriteLine(kept[i]);
                 // File.Move throws if the target exists, so the old file is deleted first. For a
                 // moment between the two calls, no current log exists.

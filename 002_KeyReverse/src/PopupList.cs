@@ -441,8 +441,7 @@ sealed class PopupList : Form
             Sim.PopupItems = rows.Select(r => r.Text).ToList(); Sim.PopupPick = i => onPick(rows[i]); Sim.PopupCancel = null;
             return;
         }
-        var popup = new PopupList(title, rows, onPick, returnTo, onPin, onMove, onTag);
-        popup.PositionAndShow(where);
+        new PopupList(title, rows, onPick, returnTo, onPin, onMove, onTag).PositionAndShow(where);
     }
 
     void StartDrag()   // ручной перенос окна — за полосу заголовка; заменяет штатный перенос в этих окнах без рамки

@@ -65,8 +65,6 @@ static class Program
 
         if (mode == "/uishots" && args.Length > 1)
         {
-            Application.EnableVisualStyles();
-            Application.SetCompatibleTextRenderingDefault(false);
             return SelfTest.UiShots(args[1]);
         }
         if (mode == "/iconshots" && args.Length > 1)
@@ -137,7 +135,7 @@ static class Program
             {
                 // The named event is only opened, never created, here. If no copy has created it
                 // yet, this does nothing and exits quietly.
-                if (EventWaitHandle.TryOpenExisting("KeyReverse.ShowSettingsEvent", out var showSettings))
+                if (EventWaitHandle.TryOpenExisting(TrayApp.ShowSettingsEventName, out var showSettings))
                 {
                     showSettings.Set();
                     showSettings.Dispose();
@@ -149,7 +147,7 @@ static class Program
 
         // Первый запуск не из установленной папки и не в портативном режиме: предложить установку.
         bool newInstall = !SettingsStore.SettingsFileExists;
-        bool requireProfile = false;
+        bool openSettings = false;
         if (!SettingsStore.SettingsFileExists && !SettingsStore.IsPortable && !Installer.IsRunningFromInstall())
         {
             var r = Installer.ShowInstallDialog(firstRun: true, out var newExe);
@@ -159,9 +157,9 @@ static class Program
                 return 0;
             }
             if (r == DialogResult.Cancel) return 0;
-            // The user chose to run without installing, so the tray app is asked to require a
-            // profile. The tour overrides this below.
-            requireProfile = true;
+            // The user chose to run without installing, so the tray app is asked to open the
+            // settings. The tour overrides this below.
+            openSettings = true;
         }
 
         var s = SettingsStore.Current;
@@ -176,7 +174,7 @@ static class Program
         // An empty handler suppresses the default WinForms error dialog for unhandled UI-thread
         // exceptions.
         Application.ThreadException += (_, _) => { };
-        Application.Run(new TrayApp(requireProfile && !runTour, runTour));
+        Application.Run(new TrayApp(openSettings && !runTour, runTour));
         return 0;
     }
 }

@@ -35,7 +35,7 @@ namespace KeyReverse
         private uint _clipSeq;
         private bool _exiting;
 
-        public TrayApp(bool requireProfile, bool runTour)
+        public TrayApp(bool openSettings, bool runTour)
         {
             Application.ThreadException += (_, e) => ErrorLog.Write(e.Exception);
             var s = SettingsStore.Current;
@@ -94,7 +94,7 @@ namespace KeyReverse
             // строка о запуске — когда всё готово, сигналы тоже
             Diag.Write("запуск: " + Installer.BuildText() + (SettingsStore.IsPortable ? ", портативная копия" : "") + "; " + License.StatusText());
             if (runTour) Post(ShowTour);
-            else if (requireProfile) Post(ShowSettings);
+            else if (openSettings) Post(ShowSettings);
         }
 
         private static ToolStripMenuItem Item(string text, Action click)

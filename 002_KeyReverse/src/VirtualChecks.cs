@@ -13,7 +13,7 @@ namespace KeyReverse
     /// <summary>Виртуальные проверки: весь путь ввода проходит по-настоящему — очередь,
     /// обещание отложенности, слежение. Только ввод в поле и раскладка «текущей
     /// вкладки» подменяются.
-    /// Запуск: KeyReverse.exe --sim файл_с_проверками файл_отчёта — означает,
+    /// Запуск: KeyReverse.exe /sim файл_с_проверками файл_отчёта — означает,
     /// что ввод и настройки не настоящие; отчёт пишется в указанный файл,
     /// кодировка UTF-8.</summary>
     internal static class Sim
@@ -358,7 +358,7 @@ namespace KeyReverse
                     // Only a trailing "|number" is read as the caret, so a "|" elsewhere in the
                     // text stays literal; without it the caret is -1, which puts it at the end of
                     // the text.
-                    case "field": { int c = val.LastIndexOf('|'); int n; if (c >= 0 && int.TryParse(val.Substring(c + 1).Trim(), out n)) { cur.Field = Vis(val.Substring(0, c)); cur.Caret = n; } else cur.Field = Vis(val); } break;
+                    case "field": { int c = val.LastIndexOf('|'); int n; if (c >= 0 && int.TryParse(val.Substring(c + 1).Trim(), out n)) { cur.Field = FromVisible(val.Substring(0, c)); cur.Caret = n; } else cur.Field = FromVisible(val); } break;
                     case "singleline": cur.SingleLine = val.Trim() == "1"; break;
                     case "address": cur.Address = val.Trim() == "1"; break;
                     // If the number does not parse, TryParse writes 0 into the field.
@@ -367,7 +367,7 @@ namespace KeyReverse
                     // Several keys lines in one case join into one sequence.
                     case "keys": cur.Keys += val; break;
                     case "speed": int.TryParse(val.Trim(), out cur.Speed); break;
-                    case "expect": cur.Expect = Vis(val); break;
+                    case "expect": cur.Expect = FromVisible(val); break;
                     case "expect-ask": cur.ExpectAsk = val.Trim().ToLowerInvariant(); break;
                     case "expect-layout": cur.ExpectLayout = val.Trim().ToLowerInvariant(); break;
                     case "expect-caps": cur.ExpectCaps = val.Trim().ToLowerInvariant(); break;
@@ -385,14 +385,14 @@ namespace KeyReverse
             if (string.IsNullOrWhiteSpace(a)) return b;
             if (string.IsNullOrWhiteSpace(b)) return a;
             var j = new JavaScriptSerializer();
-            var da = j.Deserialize<System.Collections.Generic.Dictionary<string, object>>(a);
-            foreach (var kv in j.Deserialize<System.Collections.Generic.Dictionary<string, object>>(b))
+            var da = j.Deserialize<Dictionary<string, object>>(a);
+            foreach (var kv in j.Deserialize<Dictionary<string, object>>(b))
                 da[kv.Key] = kv.Value;
             return j.Serialize(da);
         }
 
-        private static string Vis(string s) { return s.Replace('·', ' ').Replace("⏎", "\n"); }
-        private static string Show(string s) { return (s ?? "").Replace(' ', '·').Replace("\r\n", "⏎").Replace("\n", "⏎"); }
+        private static string FromVisible(string s) { return s.Replace('·', ' ').Replace("⏎", "\n"); }
+        private static string ToVisible(string s) { return (s ?? "").Replace(' ', '·').Replace("\r\n", "⏎").Replace("\n", "⏎"); }
 
         // --- один случай ---------------------------------------------------
 
@@ -403,11 +403,11 @@ namespace KeyReverse
             string settingsJson = c.Settings;
             if (c.Fresh)
             {
-                var baseline = new AppSettings { SettingsVersion = 5 };
+                var baseline = new AppSettings { SettingsVersion = AppSettings.CurrentVersion };
                 baseline.ApplyNewInstallDefaults();
                 // The defaults are serialized and the case settings merged on top, so every key
                 // the case sets wins over the default.
-                settingsJson = Merge(new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(baseline), settingsJson);
+                settingsJson = Merge(new JavaScriptSerializer().Serialize(baseline), settingsJson);
                 WordLearner.Clear();                    // и счётчик наборов незнакомых слов — пустой
             }
             var settings = SettingsStore.ParseForSim(settingsJson);
@@ -439,7 +439,7 @@ namespace KeyReverse
                 Pump(eng, 50);
                 foreach (var tok in Tokens(c.Keys))
                 {
-                    string bad = Do(eng, tok, c.Speed);
+                    string bad = RunToken(eng, tok, c.Speed);
                     if (bad != null) return bad;
                 }
                 // The 700 ms pump gives the engine time for its rescan before anything is checked.
@@ -451,7 +451,7 @@ namespace KeyReverse
                 {
                     // The comparison ignores CR, but the report shows the raw text.
                     string got = f.Text.Replace("\r\n", "\n");
-                    if (got != c.Expect) problems.Add("ожидалось=[" + Show(c.Expect) + "] получено=[" + Show(f.Text) + "]");
+                    if (got != c.Expect) problems.Add("ожидалось=[" + ToVisible(c.Expect) + "] получено=[" + ToVisible(f.Text) + "]");
                 }
                 if (c.ExpectAsk != null)
                 {
@@ -528,7 +528,7 @@ namespace KeyReverse
             }
         }
 
-        private static string Do(InputEngine eng, string tok, int speed)
+        private static string RunToken(InputEngine eng, string tok, int speed)
         {
             // "{}" is two characters long and is typed as the literal character "{".
             if (tok.StartsWith("{") && tok.Length > 2)

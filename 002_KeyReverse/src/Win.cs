@@ -17,7 +17,7 @@ namespace KeyReverse
 {
     internal static class Win
     {
-        private static readonly uint OwnPid = (uint)Win.Process_.CurrentPid();
+        private static readonly uint OwnPid = (uint)Process.GetCurrentProcess().Id;
 
         private static nint _ruHkl = IntPtr.Zero;
         private static nint _enHkl = IntPtr.Zero;
@@ -379,9 +379,9 @@ namespace KeyReverse
                 {
                     try
                     {
-                        var doc10 = ((TextPattern)tp).DocumentRange;
-                        if (r.CompareEndpoints(TextPatternRangeEndpoint.Start, doc10, TextPatternRangeEndpoint.Start) < 0)
-                            r.MoveEndpointByRange(TextPatternRangeEndpoint.Start, doc10, TextPatternRangeEndpoint.Start);
+                        var docRange = ((TextPattern)tp).DocumentRange;
+                        if (r.CompareEndpoints(TextPatternRangeEndpoint.Start, docRange, TextPatternRangeEndpoint.Start) < 0)
+                            r.MoveEndpointByRange(TextPatternRangeEndpoint.Start, docRange, TextPatternRangeEndpoint.Start);
                     }
                     catch { }
                 }
@@ -391,13 +391,12 @@ namespace KeyReverse
                 // текст ПОСЛЕ каретки: до 16 символов, не дальше конца документа
                 try
                 {
-                    var tp2 = (TextPattern)tp;
                     var af = ranges[0].Clone();
                     // The after-range starts at the end of the selection, so selected text appears
                     // in neither string.
                     af.MoveEndpointByRange(TextPatternRangeEndpoint.Start, af, TextPatternRangeEndpoint.End);
                     af.MoveEndpointByUnit(TextPatternRangeEndpoint.End, TextUnit.Character, 16);
-                    var doc = tp2.DocumentRange;                       // верхняя граница конца — конец документа
+                    var doc = ((TextPattern)tp).DocumentRange;                       // верхняя граница конца — конец документа
                     if (af.CompareEndpoints(TextPatternRangeEndpoint.End, doc, TextPatternRangeEndpoint.End) > 0)
                         af.MoveEndpointByRange(TextPatternRangeEndpoint.End, doc, TextPatternRangeEndpoint.End);
                     // Reading 17 characters allows one character of slack over the 16 that were
@@ -475,11 +474,6 @@ namespace KeyReverse
                 await Task.Delay(15);
                 waited += 15;
             }
-        }
-
-        private static class Process_
-        {
-            public static int CurrentPid() { return Process.GetCurrentProcess().Id; }
         }
     }
 }

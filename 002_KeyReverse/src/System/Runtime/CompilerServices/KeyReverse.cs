@@ -59,12 +59,12 @@ namespace KeyReverse
         }
 
         // Полный список (включая скрытые) в сохранённом порядке; новые — в конец
-        public static System.Collections.Generic.List<string> FullOrder(AppSettings s)
+        public static List<string> FullOrder(AppSettings s)
         {
             // Unknown and repeated saved ids are dropped. Catalog ids not yet saved are appended
             // in catalog order, so saved ["pin","bad","pin"] gives pin, layout, spell, cycle,
             // translit, remember.
-            var res = new System.Collections.Generic.List<string>();
+            var res = new List<string>();
             if (s.MenuOrder != null)
                 foreach (var id in s.MenuOrder)
                     if (TitleOf(id) != null && !res.Contains(id)) res.Add(id);
@@ -73,9 +73,9 @@ namespace KeyReverse
             return res;
         }
 
-        public static System.Collections.Generic.List<string> Shown(AppSettings s)
+        public static List<string> Shown(AppSettings s)
         {
-            var hidden = s.MenuHidden ?? new System.Collections.Generic.List<string>();
+            var hidden = s.MenuHidden ?? new List<string>();
             // Hidden ids are removed after ordering, so they keep their place in FullOrder.
             return FullOrder(s).Where(id => !hidden.Contains(id)).ToList();
         }
@@ -116,7 +116,7 @@ namespace KeyReverse
             get
             {
                 var cp = base.CreateParams;
-                cp.ExStyle |= unchecked((int)0x08000088) /*WS_EX_NOACTIVATE | WS_EX_TOOLWINDOW | WS_EX_TOPMOST*/;
+                cp.ExStyle |= 0x08000088 /*WS_EX_NOACTIVATE | WS_EX_TOOLWINDOW | WS_EX_TOPMOST*/;
                 cp.ClassStyle |= 0x00020000 /*CS_DROPSHADOW*/;
                 return cp;
             }
@@ -304,15 +304,15 @@ namespace KeyReverse
         /// </summary>
         static string EndSufKey3(string w) => w.Length >= 5 ? "3" + w.Substring(w.Length - 3) : null;
 
-        static Endings BuildEndings(string[] words, uint[] keys, byte[] q, int v)
+        static Endings BuildEndings(string[] words, uint[] keys, byte[] q, int usableCount)
         {
             var e = new Endings();
             for (int k = 0; k < keys.Length; k++)
             {
                 int a = (int)(keys[k] >> 16), b = (int)(keys[k] & 0xFFFF);
-                // Pairs whose ids fall outside the usable lexicon, min(N, words.Length), are
+                // Pairs whose ids fall outside the usable lexicon, min(wordCount, words.Length), are
                 // skipped.
-                if (a >= v || b >= v) continue;
+                if (a >= usableCount || b >= usableCount) continue;
                 string suf = EndSufKey(words[b]);
                 if (suf == null || words[a].Length == 0) continue;
                 string prev = EndPrevKey(words[a], a);
@@ -405,7 +405,7 @@ namespace KeyReverse
             LoadAsync();
             // Polls every 20 ms. It may return with tables still null, and callers then get zero
             // bonuses.
-            var sw = System.Diagnostics.Stopwatch.StartNew();
+            var sw = Stopwatch.StartNew();
             while (!_done && sw.ElapsedMilliseconds < ms) System.Threading.Thread.Sleep(20);
         }
 
@@ -431,11 +431,11 @@ namespace KeyReverse
         {
             var br = new BinaryReader(st, Encoding.UTF8);
             if (br.ReadByte() != 'K' || br.ReadByte() != 'R' || br.ReadByte() != 'B' || br.ReadByte() != '2') return null;
-            int N = br.ReadInt32(), lexLen = br.ReadInt32();
+            int wordCount = br.ReadInt32(), lexLen = br.ReadInt32();
             var words = Encoding.UTF8.GetString(br.ReadBytes(lexLen)).Split('\n');
             var id = new Dictionary<string, int>(words.Length, StringComparer.Ordinal);
-            // Only the first N words get ids. A word that appears twice keeps its last index.
-            for (int i = 0; i < words.Length && i < N; i++) id[words[i]] = i;
+            // Only the first wordCount words get ids. A word that appears twice keeps its last index.
+            for (int i = 0; i < words.Length && i < wordCount; i++) id[words[i]] = i;
 
             int pairs = br.ReadInt32();
             var keys = new uint[pairs]; uint prev = 0;
@@ -448,7 +448,7 @@ namespace KeyReverse
                 prev += d; keys[i] = prev;
             }
             var q = br.ReadBytes(pairs);
-            return new Table { Id = id, Keys = keys, Q = q, End = BuildEndings(words, keys, q, Math.Min(N, words.Length)) };
+            return new Table { Id = id, Keys = keys, Q = q, End = BuildEndings(words, keys, q, Math.Min(wordCount, words.Length)) };
         }
 
         static void LoadTri(Table t, string resource)
