@@ -366,7 +366,7 @@ namespace KeyReverse
 
         /// <summary>
         /// An all-caps original longer than one letter makes the fix all caps; a capital first
-        /// letter capitalizes the fix. Words that ItWords.CanonInternal returns keep their own
+        /// letter capitalizes the fix. Words that ItWords.CanonOf returns keep their own
         /// spelling unless the original is all caps.
         /// </summary>
         internal static string MatchCase(string original, string fix)
@@ -374,7 +374,7 @@ namespace KeyReverse
             if (fix.Length == 0) return fix;
             if (Features.ItList && fix[0] < 128)
             {
-                var it = ItWords.CanonInternal(fix, Lang.En);
+                var it = ItWords.CanonOf(fix, Lang.En);
                 if (it != null)
                 {
                     if (original.Length <= 1 || !original.All(ch => !char.IsLetter(ch) || char.IsUpper(ch)))

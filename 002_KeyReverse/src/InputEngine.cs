@@ -190,7 +190,7 @@ namespace KeyReverse
             { PopupList.ExternalKey(vk); _swallowUp.Add(vk); return false; }
             if (Sim.On && vk == 0x1B && Sim.PopupItems != null) { CancelSimPopup(); _swallowUp.Add(vk); return false; }
             if (Matches(s.HkConvertWord, vk)) { _swallowUp.Add(vk); ConvertWord(fg, s); return false; }
-            if (Hotkey(vk, fg, s)) { _swallowUp.Add(vk); return false; }
+            if (ActionKey(vk, fg, s)) { _swallowUp.Add(vk); return false; }
             if (_ctrl || _alt || _win) { Reset(); return true; }
 
             switch (vk)
@@ -760,7 +760,7 @@ namespace KeyReverse
         // ---------- клавиши действий, двойной Backspace и меню ----------
 
         // Сработала клавиша действия (true — поглощена). Без ключа — только раскладка, «молчать» и автопереключение.
-        private bool Hotkey(int vk, ForegroundInfo fg, AppSettings s)
+        private bool ActionKey(int vk, ForegroundInfo fg, AppSettings s)
         {
             if (Matches(s.HkSwitchLayout, vk) || vk == 0x14 && s.CapsLockSwitchesLayout && !_shift && !_ctrl && !_alt && !_win)
             { Win.SwitchToNextLayout(fg); Reset(); return true; }

@@ -65,7 +65,7 @@ namespace KeyReverse
         }
 
         /// <summary>Написание названия с его заглавными («GitHub»); null, если слово не из списка или пишется строчными.</summary>
-        public static string CanonInternal(string word, Lang lang)
+        public static string CanonOf(string word, Lang lang)
         {
             string c;
             return Is(word, lang) && Canon.TryGetValue(Fold(word), out c) ? c : null;

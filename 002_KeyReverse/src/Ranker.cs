@@ -194,8 +194,8 @@ namespace KeyReverse
                         int sign = (b - k) + ((word.Length - e) - m);
                         srcs.Add(new Src { Core = conv.ToLowerInvariant().Replace('ё', 'е'),
                             Pattern = conv, Lang = other, Switched = true,
-                            Lead = WordProcessor.ConvertEndsPublic(word.Substring(0, k), cur),
-                            Trail = WordProcessor.ConvertTrailPublic(word.Substring(word.Length - m), cur),
+                            Lead = WordProcessor.ConvertLead(word.Substring(0, k), cur),
+                            Trail = WordProcessor.ConvertTrail(word.Substring(word.Length - m), cur),
                             Signs = sign,
                         Edits = !apos && (sign == 0 || (k == 0 && m == 0)) });
                     }
@@ -208,8 +208,8 @@ namespace KeyReverse
                     if (ic.All(char.IsLetter) && LayoutConverter.ScriptOf(ic) == other)
                         srcs.Add(new Src { Core = ic.ToLowerInvariant(), Pattern = inner, Lang = other,
                             Switched = true, Edits = true, Punct = true,
-                            Lead = WordProcessor.ConvertEndsPublic(word.Substring(0, b), cur),
-                            Trail = WordProcessor.ConvertTrailPublic(word.Substring(e - 1), cur) });
+                            Lead = WordProcessor.ConvertLead(word.Substring(0, b), cur),
+                            Trail = WordProcessor.ConvertTrail(word.Substring(e - 1), cur) });
                 }
             }
 

@@ -62,18 +62,18 @@ namespace KeyReverse
         }
 
         // /valid: слово в строке → «слово<TAB>1|0|?» (язык по письму слова); код выхода — число «?» (нет ответа словаря).
-        public static int ValidList(string a, string b)
+        public static int ValidList(string wordsFile, string report)
         {
             Warm(null, null);
             var o = new StringBuilder();
             int unknown = 0;
-            foreach (var w in File.ReadAllLines(a, Encoding.UTF8).Select(x => x.Trim()).Where(x => x.Length > 0))
+            foreach (var w in File.ReadAllLines(wordsFile, Encoding.UTF8).Select(x => x.Trim()).Where(x => x.Length > 0))
             {
                 bool? v = WordProcessor.Validity(w, LayoutConverter.ScriptOf(w));
                 if (v == null) unknown++;
                 o.Append(w).Append('\t').AppendLine(v == true ? "1" : v == false ? "0" : "?");
             }
-            File.WriteAllText(b, o.ToString(), new UTF8Encoding(false));
+            File.WriteAllText(report, o.ToString(), new UTF8Encoding(false));
             return unknown;
         }
 
@@ -112,39 +112,39 @@ namespace KeyReverse
             return wrong;
         }
 
-        // /ctxeval: a и b — таблицы пар ru/en вместо встроенных («-» — встроенная), c — случаи
-        // «предыдущие слова | набранное → ожидаемое», d — отчёт. Таблицы читаются один раз за процесс.
-        public static int CtxEval(string a, string b, string c, string d)
+        // /ctxeval: ruPairs и enPairs — таблицы пар ru/en вместо встроенных («-» — встроенная), casesFile — случаи
+        // «предыдущие слова | набранное → ожидаемое», report — отчёт. Таблицы читаются один раз за процесс.
+        public static int CtxEval(string ruPairs, string enPairs, string casesFile, string report)
         {
-            if (Refused(d)) return 3;
-            Warm(a, b);
+            if (Refused(report)) return 3;
+            Warm(ruPairs, enPairs);
             var log = new StringBuilder("таблицы пар: ru " + (Bigrams.OverrideRu ?? "встроенная") + (Bigrams.IsLoaded(Lang.Ru) ? "" : " (не загрузилась)")
                 + ", en " + (Bigrams.OverrideEn ?? "встроенная") + (Bigrams.IsLoaded(Lang.En) ? "" : " (не загрузилась)") + "\n\n");
             var sw = Stopwatch.StartNew();
             var s = Fresh();
             int failed = 0, count = 0;
-            foreach (var line in File.ReadAllLines(c, Encoding.UTF8).Select(x => x.Trim()).Where(x => x.Length > 0 && x[0] != '#'))
+            foreach (var line in File.ReadAllLines(casesFile, Encoding.UTF8).Select(x => x.Trim()).Where(x => x.Length > 0 && x[0] != '#'))
             {
                 count++;
                 string err = Case(line, s);
                 if (err == null) log.AppendLine("OK    " + line);
                 else { failed++; log.AppendLine("FAIL  " + line + "   " + err); }
             }
-            return Finish(log, failed, count, sw, d);
+            return Finish(log, failed, count, sw, report);
         }
 
         // /replay: строки «слово …» подробного журнала (их пишет WordProcessor.Process) снова через движок
-        // с настройками новой установки (журнал настроек не хранит); в b — слова, чей итог теперь другой
+        // с настройками новой установки (журнал настроек не хранит); в report — слова, чей итог теперь другой
         // (итог без пометки причины в скобках). Слова, записанные только длиной, пропускаются и считаются.
-        public static int Replay(string a, string b)
+        public static int Replay(string logFile, string report)
         {
-            if (Refused(b)) return 3;
+            if (Refused(report)) return 3;
             Warm(null, null);
             var s = Fresh();
             var re = new Regex("  слово «(.*?)» \\[(\\w+)(, начало)?\\] после «(.*?)» «(.*?)» → (.*)$");
             int words = 0, hidden = 0, diff = 0;
             var o = new StringBuilder();
-            foreach (var line in File.ReadAllLines(a, Encoding.UTF8))
+            foreach (var line in File.ReadAllLines(logFile, Encoding.UTF8))
             {
                 if (line.Contains("  слово (")) { hidden++; continue; }
                 var m = re.Match(line);
@@ -162,7 +162,7 @@ namespace KeyReverse
                     + (r != null && !r.IsHint ? " (" + r.Kind + ", " + r.Feat + ")" : ""));
             }
             o.AppendLine().AppendLine("слов: " + words + ", отличий: " + diff + ", пропущено (в журнале только длина): " + hidden);
-            File.WriteAllText(b, o.ToString(), new UTF8Encoding(false));
+            File.WriteAllText(report, o.ToString(), new UTF8Encoding(false));
             return diff;
         }
 
@@ -285,7 +285,7 @@ namespace KeyReverse
         // Настройки новой установки становятся текущими только в памяти.
         private static AppSettings Fresh()
         {
-            var s = new AppSettings { SettingsVersion = 5 };
+            var s = new AppSettings { SettingsVersion = AppSettings.CurrentVersion };
             s.ApplyNewInstallDefaults();
             SettingsStore.SetForSim(s);
             return s;

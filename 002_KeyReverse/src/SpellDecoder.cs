@@ -372,7 +372,7 @@ namespace KeyReverse
             string p = word.Substring(0, i), s = word.Substring(i + bare.Length);
             // Once the layout is switched, the leading and trailing punctuation is converted too,
             // so it matches the new layout.
-            if (sw) { switched = true; p = WordProcessor.ConvertEndsPublic(p, cur); s = WordProcessor.ConvertTrailPublic(s, cur); }
+            if (sw) { switched = true; p = WordProcessor.ConvertLead(p, cur); s = WordProcessor.ConvertTrail(s, cur); }
             return p + SpellService.MatchCase(bare, c) + s;
         }
     }

@@ -26,7 +26,7 @@ public class WordProcessorTests
     [InlineData("?", "Ru", "?")]
     public void TrailAfterConvertedWord(string trail, string from, string expected)
     {
-        Assert.Equal(expected, WordProcessor.ConvertTrailPublic(trail, (Lang)System.Enum.Parse(typeof(Lang), from)));
+        Assert.Equal(expected, WordProcessor.ConvertTrail(trail, (Lang)System.Enum.Parse(typeof(Lang), from)));
     }
 
     [Fact]
