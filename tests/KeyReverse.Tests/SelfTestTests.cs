@@ -107,5 +107,5 @@ public class SelfTestTests
         Assert.DoesNotContain("стало «", r);
     }
 
-    private static string Src(string name, [CallerFilePath] string me = "") => Path.Combine(Path.GetDirectoryName(me), "../../002_KeyReverse/src", name);
+    private static string Src(string name, [CallerFilePath] string me = "") => Path.Combine(Path.GetDirectoryName(me), "../../src", name);
 }
