@@ -302,7 +302,7 @@ namespace KeyReverse
                 if (suf == null || words[a].Length == 0) continue;
                 string prev = EndPrevKey(words[a], a);
                 double c = Math.Pow(2, q[k] / 8.0);
-                int pi, si;
+                int pi;
                 if (!e.Prev.TryGetValue(prev, out pi)) { pi = e.Prev.Count; e.Prev[prev] = pi; e.PrevTotal.Add(0); }
                 AddSuf(e, pi, suf, c);
                 var suf3 = EndSufKey3(words[b]);
